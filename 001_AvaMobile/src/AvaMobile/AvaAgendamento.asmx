@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaAgendamento.asmx.cs" Class="AvaMobile.AvaAgendamento" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaChat.asmx.cs" Class="AvaMobile.AvaChat" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaCheckList.asmx.cs" Class="AvaMobile.AvaCheckList" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaColetaEntrega.asmx.cs" Class="AvaMobile.AvaColetaEntrega" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaJornada.asmx.cs" Class="AvaMobile.AvaJornada" %>

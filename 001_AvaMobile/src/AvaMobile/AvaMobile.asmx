@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaMobile.asmx.cs" Class="AvaMobile.AvaMobile" %>

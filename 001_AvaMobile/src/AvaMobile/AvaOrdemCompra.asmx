@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="AvaOrdemCompra.asmx.cs" Class="AvaMobile.AvaOrdemCompra" %>

@@ -1,0 +1,22 @@
+using System;
+using DrateVio.Virtual.OpenAccess;
+
+namespace DrateVio.Virtual.BLL
+{
+    /// <summary>
+    /// Base das regras de negócio. A conexão é aberta a cada comando (ou pela transação de AvaConnection), então não há o que liberar.
+    /// </summary>
+    public abstract class BaseBLL : IDisposable
+    {
+        public AvaConnection Conexao { get; private set; }
+
+        protected BaseBLL(AvaConnection pConexao)
+        {
+            Conexao = pConexao;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DrateVio.Virtual.Util
+{
+    public class Krypto : DrateVio.Virtual.OpenAccess.Krypto
+    {
+    }
+}

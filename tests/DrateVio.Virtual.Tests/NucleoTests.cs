@@ -1,0 +1,72 @@
+using System;
+using System.Configuration.Install;
+using System.Diagnostics;
+using System.IO;
+using Devart.Data.PostgreSql;
+using DrateVio.Virtual.OpenAccess;
+using Xunit;
+
+namespace DrateVio.Virtual.Tests
+{
+    public class NucleoTests
+    {
+        [Fact]
+        public void Install_WritesEncryptedConnectionThatLoadingOpens()
+        {
+            string raiz = Banco.Instalar("DbHost=127.0.0.1", "DbPort=" + Banco.Porta + "a", "DbName=" + Banco.Nome);
+            var gravada = Banco.ConexaoGravada(raiz);
+
+            Assert.Equal("Devart.Data.PostgreSql", gravada.ProviderName);
+            Assert.DoesNotContain("Host", gravada.ConnectionString);
+            string texto = new Util.Krypto().ConnectionStringDecrypt(gravada.ConnectionString);
+            Assert.Equal("Host=127.0.0.1;Port=" + Banco.Porta + ";User Id=postgres;Password=;Database=" + Banco.Nome + ";Pooling=false", texto);
+            Assert.Equal("777", Process.Start(new ProcessStartInfo("stat", "-c %a " + raiz) { RedirectStandardOutput = true, UseShellExecute = false }).StandardOutput.ReadToEnd().Trim());
+
+            AvaConnection conexao = Banco.Conexao;
+            Assert.Equal("Devart.Data.PostgreSql", conexao.ProviderName);
+            Assert.Equal("UTF8", BLL.Generico.GetDBClientEncoding(conexao));
+        }
+
+        [Theory]
+        [InlineData("Servidor de banco de dados não informado.", "DbPort=5432", "DbName=x")]
+        [InlineData("Porta para conexão com o banco de dados não informada.", "DbHost=h", "DbPort=porta", "DbName=x")]
+        [InlineData("Nome do banco do dados não informado.", "DbHost=h", "DbPort=5432")]
+        public void Install_RefusesMissingParameters(string mensagem, params string[] parametros)
+        {
+            Assert.Equal(mensagem, Assert.Throws<InstallException>(() => Banco.Instalar(parametros)).Message);
+        }
+
+        [Fact]
+        public void Reader_BuffersRows_NullAsDBNull_AndAllowsNestedQueries()
+        {
+            PgSqlDataReader externo = Banco.Sql("SELECT * FROM (VALUES (1, NULL::text), (2, 'b')) t(n, texto) ORDER BY n");
+            Assert.True(externo.Read());
+            Assert.Same(DBNull.Value, externo["texto"]);
+            PgSqlDataReader interno = Banco.Sql("SELECT @p0::int + 1 AS valor", externo["N"]);
+            Assert.True(interno.Read());
+            Assert.Equal(2, interno["valor"]);
+            Assert.Throws<IndexOutOfRangeException>(() => externo["inexistente"]);
+            Assert.True(externo.Read());
+            Assert.Equal("b", externo["texto"]);
+            Assert.False(externo.Read());
+            Assert.Throws<InvalidOperationException>(() => externo["n"]);
+            Assert.False(Banco.Sql("UPDATE cadastro SET razaosocial = razaosocial WHERE false").Read());
+        }
+
+        [Fact]
+        public void Transaction_RollbackDiscards_CommitKeeps()
+        {
+            AvaConnection conexao = AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
+            conexao.ConnectionString = Banco.Conexao.ConnectionString + ";unicode=true";
+            conexao.BeginTransaction();
+            DAL.Generico.SelectByQueryString<PgSqlDataReader>(conexao, "INSERT INTO cadastro (codigo) VALUES ('rollback')");
+            Assert.True(conexao.InTransaction);
+            conexao.RollbackTransaction();
+            conexao.BeginTransaction();
+            DAL.Generico.SelectByQueryString<PgSqlDataReader>(conexao, "INSERT INTO cadastro (codigo) VALUES ('commit')");
+            conexao.CommitTransaction();
+            Assert.False(conexao.InTransaction);
+            Assert.Equal(1L, Banco.Valor("SELECT count(*) AS valor FROM cadastro WHERE codigo IN ('rollback', 'commit')"));
+        }
+    }
+}

@@ -15,32 +15,5 @@ i.Context = new System.Configuration.Install.InstallContext();
 i.Context.Parameters[\"DbHost\"] = \"127.0.0.1\"; i.Context.Parameters[\"DbPort\"] = \"$DRATEVIO_PGPORT\";
 i.Context.Parameters[\"DbName\"] = \"$DRATEVIO_DB\"; i.Context.Parameters[\"assemblypath\"] = \"$WEBROOT/bin/AvaMobile.dll\";
 i.Install(new System.Collections.Hashtable());"
-RUN=/tmp/dratevio-web-$DRATEVIO_HTTP_PORT
-mkdir -p "$RUN"
-pkill -f "fastcgi-mono-server4.exe.*tcp:127.0.0.1:$DRATEVIO_FASTCGI_PORT" || true
-[ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null || true
-nohup fastcgi-mono-server4 /applications=/:"$WEBROOT"/ /socket=tcp:127.0.0.1:$DRATEVIO_FASTCGI_PORT > "$RUN/fastcgi.log" 2>&1 &
-cat > "$RUN/nginx.conf" <<CONF
-pid $RUN/nginx.pid;
-error_log $RUN/nginx-error.log;
-events {}
-http {
-    access_log $RUN/nginx-access.log;
-    server {
-        listen 127.0.0.1:$DRATEVIO_HTTP_PORT;
-        root $WEBROOT;
-        location / {
-            fastcgi_pass 127.0.0.1:$DRATEVIO_FASTCGI_PORT;
-            include /etc/nginx/fastcgi_params;
-            fastcgi_param PATH_INFO "";
-            fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
-        }
-    }
-}
-CONF
-nginx -c "$RUN/nginx.conf"
-for i in $(seq 60); do
-    curl -sf -o /dev/null "http://127.0.0.1:$DRATEVIO_HTTP_PORT/AvaChat.asmx" && break
-    sleep 1
-done
-echo "DrateVio Virtual web services: http://127.0.0.1:$DRATEVIO_HTTP_PORT/ (logs in $RUN)"
+bash "$ROOT/scripts/host.sh"
+echo "DrateVio Virtual web services: http://127.0.0.1:$DRATEVIO_HTTP_PORT/ (logs in /tmp/dratevio-web-$DRATEVIO_HTTP_PORT)"

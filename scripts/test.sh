@@ -7,6 +7,7 @@ bash "$ROOT/scripts/install.sh"
 bash "$ROOT/scripts/db.sh" fresh
 cd "$ROOT"
 dotnet build DrateVioVirtual.sln -nologo -v q
+bash "$ROOT/scripts/host.sh"
 export DOTNET_CLI_UI_LANGUAGE=en
 dotnet test DrateVioVirtual.sln --no-build -nologo | tee /tmp/dratevio-test-$DRATEVIO_PGPORT.log
 # the totals as one plain line

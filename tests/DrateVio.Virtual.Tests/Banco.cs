@@ -3,6 +3,7 @@ using System.Collections;
 using System.Configuration;
 using System.Configuration.Install;
 using System.IO;
+using System.Reflection;
 using Devart.Data.PostgreSql;
 using DrateVio.AvaMobile;
 using DrateVio.Virtual.OpenAccess;
@@ -50,6 +51,9 @@ namespace DrateVio.Virtual.Tests
             config.ConnectionStrings.ConnectionStrings.Add(new ConnectionStringSettings("default", gravada.ConnectionString, gravada.ProviderName));
             config.Save();
             ConfigurationManager.RefreshSection("connectionStrings");
+            // Mono's RefreshSection keeps the configuration it read first: drop it so that the next read sees the file
+            object sistema = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
+            sistema?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(sistema, null);
             return AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
         }
 

@@ -10,14 +10,7 @@ using System.Xml.Serialization;
 using DrateVio.Virtual.BLL;
 using DrateVio.Virtual.BLL.AvaMobile;
 using System.Web.Script.Serialization;
-using DrateVio.Virtual.BLL.Exceptions;
-using DrateVio.Virtual.Resources.Util;
-using DrateVio.Virtual.Resources.Types;
 using System.Web.Script.Services;
-using DrateVio.Virtual.Resources.Util.Constants;
-using DrateVio.Virtual.Resources.Util.Constants.System_Constant;
-using DrateVio.Virtual.DataAccess.Types.AvaMobile;
-using DrateVio.Virtual.DataAccess.Types;
 using DrateVio.Virtual.OpenAccess;
 
 namespace AvaMobile

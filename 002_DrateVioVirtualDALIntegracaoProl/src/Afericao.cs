@@ -263,10 +263,10 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.Append("        * ");
             SQL.Append("        FROM fnc_integracaoprolog_afericao_incluirmedida( ");
             SQL.AppendFormat(" E'{0}', ", Escapar(Convert.ToString(med.numeroFogoPneu)));
-            SQL.AppendFormat(" {0}, ", med.triangulo1PrimeiroSulco);
-            SQL.AppendFormat(" {0},  ", med.triangulo1SegundoSulco);
-            SQL.AppendFormat(" {0},  ", med.triangulo1TerceiroSulco);
-            SQL.AppendFormat(" {0},  ", med.triangulo1QuartoSulco);
+            SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0}, ", med.triangulo1PrimeiroSulco);
+            SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", med.triangulo1SegundoSulco);
+            SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", med.triangulo1TerceiroSulco);
+            SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", med.triangulo1QuartoSulco);
             SQL.AppendFormat(" {0})  ", med.calibragem);
 
             var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());

@@ -1,6 +1,4 @@
-using DrateVio.Virtual.DAL.Negocio;
 using DrateVio.Virtual.OpenAccess;
-using DrateVio.Virtual.OpenAccess.Negocio;
 using DrateVio.Virtual.Types.IntegracaoProlog.Cadastro;
 using DrateVio.Virtual.Util;
 

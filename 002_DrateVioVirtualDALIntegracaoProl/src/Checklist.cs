@@ -474,7 +474,7 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                         sb.AppendFormat(" {0},  ", vinculo);
                         sb.AppendFormat(" {0},  ", usuario);
                         sb.AppendFormat(" {0})  ", tipoAvaliacao);
-                        sb.AppendFormat("  WHERE veiculo = E'{0}' ", escaparTexto(veiculo));
+                        sb.AppendFormat("  WHERE veiculo = E'{0}' ", escaparTexto(veiculoPl));
                         sb.AppendFormat(" ORDER BY sequenciaquestao ");
 
                         PgSqlDataReader dr3_2 = Generico.SelectByQueryString<PgSqlDataReader>(this.AvaConection, sb.ToString());
@@ -578,8 +578,8 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             sb.AppendFormat(" E'{0}',  ", escaparTexto(cliente));
             sb.AppendFormat(" {0},  ", vinculo);
             sb.AppendFormat(" {0},  ", usuario);
-            sb.AppendFormat(" {0},  ", latitude);
-            sb.AppendFormat(" {0})  ", longitude);
+            sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", latitude);
+            sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0})  ", longitude);
             sb.Append(" ORDER BY grupo, empresa, codigoavaliacao, sequenciaquestao, codigoresposta ");
 
             PgSqlDataReader dr = Generico.SelectByQueryString<PgSqlDataReader>(this.AvaConection, sb.ToString());
@@ -667,6 +667,13 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                     v1.placa = Convert.ToString(dr["veiculo"]);
                     veiculos.Add(v1);
                     marcador = Convert.ToInt32(dr["codigoquestionario"]);
+                    int ret2 = 0;
+                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = ret2; }
+                    quest.codigoQuestionario = marcador;
+                    quest.cliente = Convert.ToString(dr["cnpjcpfcodigo"]);
+                    quest.descricao = Convert.ToString(dr["questionariodescricao"]);
+                    quest.nomeCliente = Convert.ToString(dr["razaosocial"]);
+                    questionarioVeiculos.questionario = quest;
                 }
 
             }
@@ -682,7 +689,6 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             }
             catch (System.Exception er)
             {
-                ret.sucesso = true;
             }
             
             ret.questionarioVeiculos.Add(questionarioVeiculos);

@@ -1,6 +1,6 @@
 #!/bin/bash
 # Starts a private PostgreSQL cluster (trust authentication, user postgres) on $DRATEVIO_PGPORT
-# and creates the database $DRATEVIO_DB from db/*.sql. With "fresh", an existing database is dropped first.
+# and creates or updates the database $DRATEVIO_DB from db/*.sql. With "fresh", an existing database is dropped first.
 set -e
 source "$(dirname "$0")/env.sh"
 PGBIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)
@@ -15,7 +15,11 @@ if ! as_pg "$PGBIN/pg_ctl" -D "$DRATEVIO_PGDATA" status >/dev/null 2>&1; then
 fi
 PSQL="$PGBIN/psql -X -q -h 127.0.0.1 -p $DRATEVIO_PGPORT -U postgres -v ON_ERROR_STOP=1"
 [ "$1" = fresh ] && $PSQL -d postgres -c "DROP DATABASE IF EXISTS $DRATEVIO_DB"
-if [ -z "$($PSQL -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$DRATEVIO_DB'")" ]; then
-    $PSQL -d postgres -c "CREATE DATABASE $DRATEVIO_DB"
-    for f in "$ROOT"/db/*.sql; do $PSQL -d "$DRATEVIO_DB" -f "$f"; done
-fi
+[ -n "$($PSQL -d postgres -tAc "SELECT 1 FROM pg_database WHERE datname = '$DRATEVIO_DB'")" ] || $PSQL -d postgres -c "CREATE DATABASE $DRATEVIO_DB"
+# each file of db/ is applied once, in order; db_aplicado keeps the ones already applied
+$PSQL -d "$DRATEVIO_DB" -c "SET client_min_messages = warning; CREATE TABLE IF NOT EXISTS db_aplicado (arquivo text PRIMARY KEY)"
+for f in "$ROOT"/db/*.sql; do
+    n=$(basename "$f")
+    [ -n "$($PSQL -d "$DRATEVIO_DB" -tAc "SELECT 1 FROM db_aplicado WHERE arquivo = '$n'")" ] && continue
+    $PSQL -d "$DRATEVIO_DB" -1 -f "$f" -c "INSERT INTO db_aplicado VALUES ('$n')"
+done

@@ -6,6 +6,8 @@ source "$(dirname "$0")/env.sh"
 RUN=/tmp/dratevio-web-$DRATEVIO_HTTP_PORT
 mkdir -p "$RUN"
 pkill -f "fastcgi-mono-server4.exe.*tcp:127.0.0.1:$DRATEVIO_FASTCGI_PORT" || true
+# the new server can only listen once the old one has let the port go
+for i in $(seq 20); do ss -ltn | grep -q "127.0.0.1:$DRATEVIO_FASTCGI_PORT " || break; sleep 0.5; done
 [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null || true
 nohup fastcgi-mono-server4 /applications=/:"$WEBROOT"/,/stubs:"$ROOT"/stubs/Servers/ /socket=tcp:127.0.0.1:$DRATEVIO_FASTCGI_PORT > "$RUN/fastcgi.log" 2>&1 &
 cat > "$RUN/nginx.conf" <<CONF

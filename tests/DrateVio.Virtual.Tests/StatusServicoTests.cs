@@ -1,0 +1,117 @@
+using System;
+using System.Configuration;
+using System.Reflection;
+using DrateVio.Virtual.Services.DrateVioVirtual2;
+using DrateVio.Virtual.Types.DrateVioVirtual2;
+using Xunit;
+
+// Mono's configuration is not safe to read from threads while it is being set up (a test could miss the "default" connection)
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DrateVio.Virtual.Tests
+{
+    public class StatusServicoTests
+    {
+        private static readonly string Http = Environment.GetEnvironmentVariable("DRATEVIO_HTTP_PORT") ?? "8080";
+
+        static StatusServicoTests()
+        {
+            Banco.Sql("UPDATE estado_parametrodocumentoeletronico SET urlwebservicedocumentoeletronicoproducao = replace(urlwebservicedocumentoeletronicoproducao, ':8080/', @p0), " +
+                "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0)", ":" + Http + "/");
+            // Once System.Web is loaded, Mono reads the settings of a process that is not a web site from no file: the settings
+            // (App.config) are read again from this test domain's configuration file, as the web site reads its Web.config
+            new Services.WS.AvaRisk.Opentech.sgrOpentech().Dispose();
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null,
+                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
+        }
+
+        /// <summary>A new unit (grupo fresh) in the state and environment given; returns its grupo.</summary>
+        private static int Unidade(string pUf, int pAmbiente)
+        {
+            int grupo = Guid.NewGuid().GetHashCode() & 0x7fffffff;
+            Banco.Sql("INSERT INTO unidade (grupo, empresa, filial, unidade, uf, ambientedocumentoeletronico) VALUES (@p0, 1, 1, 1, @p1, @p2)", grupo, pUf, pAmbiente);
+            return grupo;
+        }
+
+        private static RetornoDrateVioVirtual2Simples Consultar(int pTipo, int pGrupo, string pContingencia = "")
+        {
+            using (StatusServico s = new StatusServico(Banco.Conexao, "chave"))
+                return s.Consultar(pTipo, pGrupo, 1, 1, 1, pContingencia);
+        }
+
+        private static long Logs(int pGrupo)
+        {
+            return (long)Banco.Valor("SELECT count(*) AS valor FROM logsistema WHERE solicitacao = @p0 AND descricao = 'Consultar Status Servico'",
+                "Tipo Documento: 57 Grupo: " + pGrupo + " Empresa: 1 Filial: 1 Unidade: 1 ");
+        }
+
+        [Fact]
+        public void CTe_EmOperacao_ComLog()
+        {
+            int grupo = Unidade("SP", 2);
+            RetornoDrateVioVirtual2Simples ret = Consultar(57, grupo);
+            Assert.True(ret.Sucesso, ret.DescricaoRetorno);
+            Assert.Equal("107 - Serviço em Operação", ret.DescricaoRetorno);
+            Assert.Equal(1L, Logs(grupo));
+            Assert.True(Consultar(57, grupo, "SVC-RS").Sucesso);
+        }
+
+        [Fact]
+        public void CTe_Rejeitado_SemLog()
+        {
+            int grupo = Unidade("RS", 1);
+            Banco.Sql("UPDATE estado_parametrodocumentoeletronico SET urlwebservicedocumentoeletronicoproducao = urlwebservicedocumentoeletronicohomologacao WHERE uf = 'AC'");
+            Banco.Sql("UPDATE unidade SET uf = 'AC' WHERE grupo = @p0", grupo);
+            RetornoDrateVioVirtual2Simples ret = Consultar(57, grupo);
+            Assert.False(ret.Sucesso);
+            Assert.Equal("252 - Rejeição: Ambiente informado diverge do Ambiente de recebimento", ret.DescricaoRetorno);
+            Assert.Equal(0L, Logs(grupo));
+        }
+
+        [Fact]
+        public void NFe_EmOperacao_NuncaLogado()
+        {
+            int grupo = Unidade("MG", 1);
+            RetornoDrateVioVirtual2Simples ret = Consultar(55, grupo);
+            Assert.True(ret.Sucesso, ret.DescricaoRetorno);
+            Assert.Equal("107 - Serviço em Operação", ret.DescricaoRetorno);
+            Assert.Equal(0L, (long)Banco.Valor("SELECT count(*) AS valor FROM logsistema WHERE solicitacao LIKE @p0", "%Grupo: " + grupo + " %"));
+        }
+
+        [Fact]
+        public void TipoNaoHomologado_E_Falhas_VoltamSemExcecao()
+        {
+            int grupo = Unidade("PR", 2);
+            Assert.Equal("Tipo de documento NFS-e não homologado para Consulta de Status de Serviço.", Consultar(2, grupo).DescricaoRetorno);
+            Assert.Equal("Ao tentar consulta o status de serviço. Valor 999 inválido para TipoDocumento.", Consultar(999, grupo).DescricaoRetorno);
+            Assert.Equal("Ao tentar consulta o status de serviço. Unidade 0/1/1/1 não cadastrada.", Consultar(55, 0).DescricaoRetorno);
+            Assert.Equal("Ao tentar consulta o status de serviço. Serviço de status de NF-e não configurado para SVC-XX.", Consultar(55, grupo, "SVC-XX").DescricaoRetorno);
+            Banco.Sql("INSERT INTO estado_parametrodocumentoeletronico VALUES ('BRA', 'SVC-FORA', 57, 3, NULL, 'http://127.0.0.1:1/x.asmx') ON CONFLICT DO NOTHING");
+            RetornoDrateVioVirtual2Simples fora = Consultar(57, grupo, "SVC-FORA");
+            Assert.False(fora.Sucesso);
+            Assert.StartsWith("Ao tentar consulta o status de serviço.", fora.DescricaoRetorno);
+        }
+
+        [Fact]
+        public void QuickType_RetornoLogin_LeEEscreve()
+        {
+            QuickType.RetornoLogin login = QuickType.RetornoLogin.FromJson(
+                "{\"S\":[{\"id\":\"7\",\"text\":\"Cargas\",\"menu\":{\"items\":[{\"id\":\"8\",\"text\":\"Nova\"}]}}],\"C\":{\"userName\":\"ana\"},\"success\":1}");
+            Assert.Equal("Nova", login.S[0].Menu.Items[0].Text);
+            Assert.Equal("ana", login.C.UserName);
+            string json = QuickType.Serialize.ToJson(login);
+            Assert.Contains("\"userName\":\"ana\"", json);
+            Assert.Equal(1L, QuickType.RetornoLogin.FromJson(json).Success);
+        }
+
+        [Fact]
+        public void Opentech_UrlDaConfiguracao()
+        {
+            Services.WS.AvaRisk.Opentech.sgrOpentech ws = new Services.WS.AvaRisk.Opentech.sgrOpentech();
+            Assert.Equal("http://203.0.113.10/sgropentech/sgropentech.asmx", ws.Url);
+            ws.Url = ConfigurationManager.AppSettings["sgrOpentechUrl"];
+            Assert.Equal("http://localhost:8080/stubs/sgropentech.asmx", ws.Url);
+            Assert.False(ws.UseDefaultCredentials);
+        }
+    }
+}

@@ -140,7 +140,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                             conexao.RollbackTransaction();
                         throw;
                     }
-                } else if (tResultLote_GNRE.situacaoProcess.codigo == "401" || tResultLote_GNRE.situacaoProcess.codigo == "402") {
+                } else if (tResultLote_GNRE.situacaoProcess.codigo == "401" || tResultLote_GNRE.situacaoProcess.codigo == "400") {
                     if (!conexao.InTransaction)
                         conexao.BeginTransaction();
                     try {
@@ -251,7 +251,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
             // The barcode is the 44 characters from position 1026, so a type-1 line must have at
             // least 1070 characters.
             var clocal_pagamento = linha.Substring(1026, 44);
-            if (!string.IsNullOrEmpty(clocal_pagamento)) {
+            if (!string.IsNullOrWhiteSpace(clocal_pagamento)) {
                 guia.CodigoBarras = clocal_pagamento;
                 var dpagamento = linha.Substring(892, 8);
                 // The payment date at 892 is read as day (2 digits), month (2) and year (4).
@@ -425,9 +425,8 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     gnreTransmissao.c05_referencia.periodoSpecified = true;
                     var mesAno = gnreTransmissao.c05_referencia;
                     mesAno.ano = conhecimento.DtEmissao.Value.Year.ToString();
-                    // The month number as text (1–12) is parsed into TMes. If parsing fails, the
-                    // default TMes value is sent and still flagged as specified.
-                    Enum.TryParse<TMes>(conhecimento.DtEmissao.Value.Month.ToString(), true, out mes);
+                    // The month (1–12) maps to TMes, whose first member (Item01) is 0.
+                    mes = (TMes)(conhecimento.DtEmissao.Value.Month - 1);
                     gnreTransmissao.c05_referencia.mes = mes;
                     gnreTransmissao.c05_referencia.mesSpecified = true;
 

@@ -23,7 +23,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
     public class GnreRJ
     {
         private Configuracao configuracao;
-        private SynoVel conexao;
+        private AvaConnection conexao;
 
         private Configuracao Configuracao
         {
@@ -33,7 +33,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
             }
         }
 
-        public GnreRJ(SynoVel pConexao)
+        public GnreRJ(AvaConnection pConexao)
         {
             conexao = pConexao;
             configuracao = new Configuracao(pConexao);
@@ -110,7 +110,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
 
             try
             {
-                var ws = new GerarDocumentoArrecadacaoWS() { Proxy = Network.CreateWebProxy(Configuracao.Proxy), Url = "https://www1.fazenda.rj.gov.br/projetoGCTBradesco/br/gov/rj/sef/gct/webservice/GerarDocumentoArrecadacaoWS.jws" };
+                var ws = new GerarDocumentoArrecadacaoWS() { Proxy = Network.CreateWebProxy(Configuracao.Proxy), Url = System.Configuration.ConfigurationManager.AppSettings["GerarDocumentoArrecadacaoWS"] ?? "https://www1.fazenda.rj.gov.br/projetoGCTBradesco/br/gov/rj/sef/gct/webservice/GerarDocumentoArrecadacaoWS.jws" };
                 ConsultaDadosWebService consultaDadosWebService = ws.consultarDados(long.Parse(documentoEletronicoLote_Documento.CnpjCpfCodigoEmissorDocumento), true, gnre_transmissao.idsessao);
                 if (consultaDadosWebService.Retorno.CodigoRetorno == 0)
                 {
@@ -285,7 +285,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                 var documento = GeraDocumento(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Parametrizacao, dataVencimento, cadastroParticipante);
                 documentos.Add(documento);
 
-                ChamadaDadosWebServiceRefLote wsRetorno = new GerarDocumentoArrecadacaoWS() { Proxy = Network.CreateWebProxy(Configuracao.Proxy), Url = "https://www1.fazenda.rj.gov.br/projetoGCTBradesco/br/gov/rj/sef/gct/webservice/GerarDocumentoArrecadacaoWS.jws" }.enviarDados(emitente, documentos.ToArray());
+                ChamadaDadosWebServiceRefLote wsRetorno = new GerarDocumentoArrecadacaoWS() { Proxy = Network.CreateWebProxy(Configuracao.Proxy), Url = System.Configuration.ConfigurationManager.AppSettings["GerarDocumentoArrecadacaoWS"] ?? "https://www1.fazenda.rj.gov.br/projetoGCTBradesco/br/gov/rj/sef/gct/webservice/GerarDocumentoArrecadacaoWS.jws" }.enviarDados(emitente, documentos.ToArray());
                 // Code 14 means the service accepted the documents. Only then is a transmission
                 // recorded. Any other code marks the batch as Erro outside a transaction, with no
                 // transmission row.

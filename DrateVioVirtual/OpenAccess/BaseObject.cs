@@ -1,0 +1,9 @@
+namespace DrateVio.Virtual.OpenAccess
+{
+    /// <summary>
+    /// Base dos objetos de serviço (GNRE, EFD-Reinf, PEF)
+    /// </summary>
+    public abstract class BaseObject
+    {
+    }
+}

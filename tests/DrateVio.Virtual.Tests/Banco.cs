@@ -8,6 +8,9 @@ using Devart.Data.PostgreSql;
 using DrateVio.AvaMobile;
 using DrateVio.Virtual.OpenAccess;
 
+// Mono's configuration is swapped while Banco and the SOAP tests set it up: no test may read it meanwhile
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DrateVio.Virtual.Tests
 {
     /// <summary>

@@ -11,9 +11,6 @@ using DrateVio.Virtual.Types.Dratevioi;
 using Xunit;
 using GnreServico = DrateVio.Virtual.Services.Gnre.Gnre;
 
-// GnreTests swaps Mono's configuration system for a moment (see its static constructor): no test may read the configuration meanwhile
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace DrateVio.Virtual.Tests
 {
     public class GnreTests

@@ -5,9 +5,6 @@ using DrateVio.Virtual.Services.DrateVioVirtual2;
 using DrateVio.Virtual.Types.DrateVioVirtual2;
 using Xunit;
 
-// Mono's configuration is not safe to read from threads while it is being set up (a test could miss the "default" connection)
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace DrateVio.Virtual.Tests
 {
     public class StatusServicoTests

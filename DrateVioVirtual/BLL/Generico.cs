@@ -22,5 +22,15 @@ namespace DrateVio.Virtual.BLL
         {
             DAL.Generico.SelectByQueryString<PgSqlDataReader>(pConexao, "SELECT 1");
         }
+
+        /// <summary>
+        /// Data e hora do servidor de banco de dados
+        /// </summary>
+        public static System.DateTime DataHoraServidor(AvaConnection pConexao)
+        {
+            PgSqlDataReader dr = DAL.Generico.SelectByQueryString<PgSqlDataReader>(pConexao, "SELECT localtimestamp AS agora");
+            dr.Read();
+            return (System.DateTime)dr["agora"];
+        }
     }
 }

@@ -347,8 +347,8 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
         }
 
         /// <summary>
-        /// Closes the freight contract and then re-syncs it. The retry here rebuilds the request
-        /// with the flag still true, so it resends the same content.
+        /// Closes the freight contract and then re-syncs it, with the same retry-without-branch-tags
+        /// rule as the update methods.
         /// </summary>
         public RetornoWSDrateVio EncerrarContratoFrete(int pGrupo, int pEmpresa, long pSequenciaPEF)
         {
@@ -367,7 +367,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
 
                     if (retornogpspamary.MensagemCompleta.Contains("Viagem não existe\r\n"))
                     {
-                        contrato = contratoFrete.GerarEncerramento(pGrupo, pEmpresa, pSequenciaPEF, true);
+                        contrato = contratoFrete.GerarEncerramento(pGrupo, pEmpresa, pSequenciaPEF, false);
                         retornogpspamary = pamcard.TransmiteArquivoPEF(pGrupo, pEmpresa, contrato, DRATEVIOPEFTypes.GPSPamcary.Enums.Context.CloseFreightContract, true);
                     }
 
@@ -420,8 +420,8 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                     pagamento_eletronico.DtEncerramento = dtAlt;
                 }
 
-                // The instance Update always runs; the static Update runs a second time only when
-                // the query succeeded.
+                // Both Updates run only when the query succeeded.
+                if (retorno.SituacaoEnvio == SituacaoEnvio.Sucesso)
                 new BLL.PagamentoEletronicoFrete(avaConnection).Update(pagamento_eletronico);
 
                 if (retorno.SituacaoEnvio == SituacaoEnvio.Sucesso)
@@ -471,6 +471,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                     pagamento_eletronico.DtEncerramento = dtAlt;
                 }
 
+                if (retorno.SituacaoEnvio == SituacaoEnvio.Sucesso)
                 new BLL.PagamentoEletronicoFrete(avaConnection).Update(pagamento_eletronico);
 
                 if (retorno.SituacaoEnvio == SituacaoEnvio.Sucesso)
@@ -823,11 +824,10 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                     PEFBLL.ContratoFrete.ProcessarRetornoAdministradora(avaConnection, new ArgumentContainter(grupo, empresa, pSequenciaPEF), TipoProcessamento.Inclusao, retornogpspamary, true);
 
                     // With toll voucher payment form 2, the toll value returned by the
-                    // administrator is parsed with pt-BR formatting, so a comma is the decimal
-                    // separator, e.g. "123,45" gives 123.45.
+                    // administrator is parsed with a dot as the decimal separator, e.g. "123.45".
                     if (pef.formapagamentovalepedagio == 2)
                     {
-                        PEFBLL.ContratoFrete.AtualizarValorPedagio(avaConnection, pef.Grupo, pef.Empresa, (long)pef.SequenciaPEF, Convert.ToDecimal(retornogpspamary.PedagioValor, new System.Globalization.CultureInfo("pt-BR")));
+                        PEFBLL.ContratoFrete.AtualizarValorPedagio(avaConnection, pef.Grupo, pef.Empresa, (long)pef.SequenciaPEF, Convert.ToDecimal(retornogpspamary.PedagioValor, System.Globalization.CultureInfo.InvariantCulture));
                     }
 
                     retornogpspamary.Mensagens.ForEach(x => {

@@ -150,22 +150,23 @@ CREATE TABLE gnre_transmissao_retorno (
     dtinc timestamp NOT NULL DEFAULT now()
 );
 
--- Contas a pagar (o título de cada guia de GNRE paga ao credor da UF)
+-- Contas a pagar (o título de cada guia de GNRE paga ao credor da UF; as parcelas de um PEF, com db/14_pef.sql)
 CREATE TABLE contaapagar (
-    id bigserial PRIMARY KEY,
     grupo integer NOT NULL,
     empresa integer NOT NULL,
     filial integer NOT NULL,
     unidade integer NOT NULL,
-    credor text NOT NULL,
-    codigohistorico integer NOT NULL,
-    reduzido integer NOT NULL,
+    sequencia serial,
+    credor text,
+    codigohistorico integer,
+    reduzido integer,
     dtvencimento date,
     valor numeric(15,2) NOT NULL,
     codigobarras text,
     idgnretransmissaoguia bigint UNIQUE REFERENCES gnre_transmissao_guia,
     usuario bigint,
-    dtinc timestamp NOT NULL DEFAULT now()
+    dtinc timestamp NOT NULL DEFAULT now(),
+    PRIMARY KEY (grupo, empresa, filial, unidade, sequencia)
 );
 
 -- Gera o título a pagar de cada guia com código de barras da transmissão, ao credor e com a conta da UF de coleta do conhecimento do lote

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
-using WS = DrateVio.Virtual.Services.WS.NFSe.Migrate.InvoiCyRecepcao;
 using DrateVio.Virtual.Util;
 using Types = DrateVio.Virtual.Types;
 using BLL = DrateVio.Virtual.BLL;
@@ -22,6 +21,8 @@ using DrateVio.Virtual.BLL.PafEcf.Utilitarios;
 
 namespace DrateVio.Virtual.Services.NFSe
 {
+    using WS = DrateVio.Virtual.Services.WS.NFSe.Migrate.InvoiCyRecepcao;
+
     public class MIGRATE_Consulta
     {
         private AvaConnection conexao;
@@ -408,7 +409,7 @@ namespace DrateVio.Virtual.Services.NFSe
 
             // The series is sent by its Sigla, not by the numeric pSerie, so the series row must
             // exist for this group and company.
-            serieTy = serieBo.AddColumn(Types.Enums.Columns.Serie.Serie_PK).Select(pGrupo, pEmpresa, pSerie);
+            serieTy = serieBo.AddColumn(Types.Enums.Columns.Serie.Sigla).Select(pGrupo, pEmpresa, pSerie);
 
             String ConsultaArq = "<Consulta>";
             ConsultaArq += "<ModeloDocumento>NFSe</ModeloDocumento>";

@@ -31,7 +31,7 @@ namespace DrateVio.Virtual.Services.NFSe
             // Settings are loaded once per instance for the given group, company, branch and unit.
             // Calls with other keys still use these settings.
             configuracao = new Configuracao(pConexao);
-            configuracao.Carregar(pGrupo, pEmpresa, pFilial, pUnidade, Integradora.Jinfonet);
+            configuracao.Carregar(pGrupo, pEmpresa, pFilial, pUnidade, Integradora.Migrate);
         }
 
         //Processa o retorno da consulta das notas de serviço no intervalo informado

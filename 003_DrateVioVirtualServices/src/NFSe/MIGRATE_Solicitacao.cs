@@ -678,13 +678,16 @@ namespace DrateVio.Virtual.Services.NFSe
                                 else if (docEmi.Situacao.SitCodigo == "111")
                                 {
                                     // Code 111 hands the whole result to MIGRATE_Retorno, which
-                                    // queries again. Its first result replaces rNFSe and may be
-                                    // null if it returns nothing.
+                                    // queries again. Its first result replaces rNFSe; when it
+                                    // returns nothing, rNFSe stays unset (Falha).
                                     MIGRATE_Retorno MIGRATErretorno = new MIGRATE_Retorno(conexao, configuracao.Grupo, configuracao.Empresa, configuracao.Filial, configuracao.Unidade);
 
                                     // FirstOrDefault keeps only the first returned result. Later
                                     // ones are dropped.
-                                    rNFSe = MIGRATErretorno.ProcessarRetorno(pGrupo, pEmpresa, pFilial, pUnidade, pNumero, pNumero, pSerie).FirstOrDefault();
+                                    rNFSe = MIGRATErretorno.ProcessarRetorno(pGrupo, pEmpresa, pFilial, pUnidade, pNumero, pNumero, pSerie).FirstOrDefault() ?? rNFSe;
+                                    // A line MIGRATE_Retorno processed (Normal) is a success here, so Emissao commits it.
+                                    if (rNFSe.SituacaoProcessamento == SituacaoProcessamento.Normal)
+                                        rNFSe.SituacaoProcessamento = SituacaoProcessamento.Sucesso;
                                 }
                                 else if (docEmi.Situacao.SitCodigo == "100")
                                 {

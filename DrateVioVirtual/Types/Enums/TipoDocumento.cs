@@ -1,0 +1,11 @@
+namespace DrateVio.Virtual.Types.Enums
+{
+    /// <summary>
+    /// Tipos de documento fiscal
+    /// </summary>
+    public enum TipoDocumento
+    {
+        NotaFiscalServico,
+        NFSe
+    }
+}

@@ -56,22 +56,17 @@ namespace DrateVio.Virtual.BLL
         }
 
         /// <summary>
-        /// Sem pErroNFSe cancela a nota com o motivo e o usuário; com pErroNFSe só marca a NFS-e com erro (situação 2),
-        /// guardando o motivo, o número do RPS e o código e a descrição da situação devolvidos. pEnvio diz se a rejeição
-        /// veio do envio (true) ou da consulta (false).
+        /// Cancela a nota com o motivo e o usuário; com pErroNFSe a NFS-e fica também com erro (situação 2), guardando o motivo,
+        /// o número do RPS e o código da situação devolvidos. pEnvio diz se a rejeição veio do envio (true) ou da consulta (false).
         /// </summary>
         public void Cancelar(int pGrupo, int pEmpresa, int pFilial, int pUnidade, int pDiferenciadorNumero, int pSerie, int pNumero, int pCodigoUsuario, string pMotivo,
             bool pErroNFSe = false, string pNumeroRPS = null, string pNumeroNFSe = null, string pProtocoloEnvio = null, string pProtocolo = null, string pCodVerificacao = null,
             string pCodSituacao = null, string pDescSituacao = null, bool pEnvio = false)
         {
-            if (pErroNFSe)
-                DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao,
-                    "UPDATE notafiscalservico SET situacaonfse = 2, descsituacao = @p7, numerorps = COALESCE(@p8, numerorps), codsituacao = @p9 " + Chave,
-                    pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadorNumero, pSerie, pNumero, pMotivo, pNumeroRPS, pCodSituacao);
-            else
-                DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao,
-                    "UPDATE notafiscalservico SET cancelado = true, motivocancelamento = @p7, usuariocancelamento = @p8, dtcancelamento = now() " + Chave,
-                    pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadorNumero, pSerie, pNumero, pMotivo, pCodigoUsuario);
+            DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao,
+                "UPDATE notafiscalservico SET cancelado = true, motivocancelamento = @p7, usuariocancelamento = @p8, dtcancelamento = now()" +
+                (pErroNFSe ? ", situacaonfse = 2, descsituacao = @p7, numerorps = COALESCE(@p9, numerorps), codsituacao = @p10 " : " ") + Chave,
+                pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadorNumero, pSerie, pNumero, pMotivo, pCodigoUsuario, pNumeroRPS, pCodSituacao);
         }
 
         /// <summary>

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Configuration;
 using System.Configuration.Install;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Devart.Data.PostgreSql;
 using DrateVio.AvaMobile;
 using DrateVio.Virtual.OpenAccess;
@@ -44,6 +46,12 @@ namespace DrateVio.Virtual.Tests
 
         private static AvaConnection Configurar()
         {
+            // Outside the default AppDomain, Mono's System.Web moves ConfigurationManager over to the web configuration
+            // (machine-wide only) when HttpRuntime is first touched, e.g. by a SOAP client: touch it now, keep this domain's.
+            FieldInfo sistema = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            object configuracao = sistema?.GetValue(null);
+            RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
+            sistema?.SetValue(null, configuracao);
             ConnectionStringSettings gravada = ConexaoGravada(Instalar("DbHost=127.0.0.1", "DbPort=" + Porta, "DbName=" + Nome));
             Configuration config = ConfigurationHelper.OpenWebConfigFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
             config.ConnectionStrings.ConnectionStrings.Remove("default");

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="InvoiCy.asmx.cs" Class="DrateVio.Stubs.Servers.InvoiCyRecepcao" %>

@@ -11,15 +11,15 @@ SELECT 'BRA', uf, codigo FROM (VALUES ('RO', 11), ('AC', 12), ('AM', 13), ('RR',
     ('MG', 31), ('ES', 32), ('RJ', 33), ('SP', 35), ('PR', 41), ('SC', 42), ('RS', 43),
     ('MS', 50), ('MT', 51), ('GO', 52), ('DF', 53)) e(uf, codigo);
 
-CREATE TABLE IF NOT EXISTS unidade (
+CREATE TABLE unidade (
     grupo integer NOT NULL,
     empresa integer NOT NULL,
     filial integer NOT NULL,
     unidade integer NOT NULL,
+    uf text,
+    ambientedocumentoeletronico integer NOT NULL DEFAULT 2,  -- 1 produção, 2 homologação
     PRIMARY KEY (grupo, empresa, filial, unidade)
 );
-ALTER TABLE unidade ADD COLUMN IF NOT EXISTS uf text;
-ALTER TABLE unidade ADD COLUMN IF NOT EXISTS ambientedocumentoeletronico integer NOT NULL DEFAULT 2;  -- 1 produção, 2 homologação
 
 -- Endereços dos serviços por país, estado (ou serviço de contingência, como 'SVC-RS'), tipo de documento
 -- (55 NF-e, 57 CT-e, 168 EFD-Reinf) e tipo de serviço (3 consulta de status; EFD-Reinf: 63 recepção de lote, 78 consulta)

@@ -13,16 +13,6 @@ CREATE TABLE pef_configuracao (
     PRIMARY KEY (grupo, empresa)
 );
 
--- CNPJ das filiais/unidades (as "tags da filial" enviadas à administradora)
-CREATE TABLE pef_unidade (
-    grupo integer NOT NULL,
-    empresa integer NOT NULL,
-    filial integer NOT NULL,
-    unidade integer NOT NULL,
-    cnpj text NOT NULL,
-    PRIMARY KEY (grupo, empresa, filial, unidade)
-);
-
 -- Situação da administradora -> situação interna, por versão; tipo V = viagem/contrato, P = parcela
 CREATE TABLE pef_situacao (
     administradora integer NOT NULL,

@@ -14,38 +14,14 @@ namespace DrateVio.Virtual.Tests
 {
     public class AvaMobileTests
     {
-        private static readonly string Porta = Environment.GetEnvironmentVariable("DRATEVIO_HTTP_PORT") ?? "8080";
-        private static readonly Lazy<bool> configurado = new Lazy<bool>(Configurar);
         private readonly global::AvaMobile.AvaMobile servico = new global::AvaMobile.AvaMobile();
         private readonly JavaScriptSerializer json = new JavaScriptSerializer();
         private readonly int g = Guid.NewGuid().GetHashCode() & 0x7fffffff;
 
-        /// <summary>The web root's appSettings in this test domain (as Banco does with the connection), the stand-in on DRATEVIO_HTTP_PORT.</summary>
-        private static bool Configurar()
-        {
-            Banco.Conexao.ToString(); // Banco writes the config file first
-            Configuration web = Abrir(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Web.Config"));
-            Configuration config = Abrir(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            foreach (KeyValueConfigurationElement e in web.AppSettings.Settings)
-            {
-                config.AppSettings.Settings.Remove(e.Key);
-                config.AppSettings.Settings.Add(e.Key, e.Value.Replace("127.0.0.1:8080", "127.0.0.1:" + Porta));
-            }
-            config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-            object sistema = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-            sistema?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(sistema, null);
-            return true;
-        }
-
-        private static Configuration Abrir(string pArquivo) { return OpenAccess.ConfigurationHelper.OpenWebConfigFile(pArquivo); }
-
-        public AvaMobileTests() { Assert.True(configurado.Value); }
-
         private string Recebidas(string pId)
         {
             XmlDocument xml = new XmlDocument();
-            xml.LoadXml(new WebClient().DownloadString("http://127.0.0.1:" + Porta + "/stubs/Fcm.asmx/Recebidas?to=" + pId));
+            xml.LoadXml(new WebClient().DownloadString("http://127.0.0.1:" + Banco.Http + "/stubs/Fcm.asmx/Recebidas?to=" + pId));
             return xml.InnerText;
         }
 

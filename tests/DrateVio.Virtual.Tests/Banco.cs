@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Configuration.Install;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Devart.Data.PostgreSql;
 using DrateVio.AvaMobile;
 using DrateVio.Virtual.OpenAccess;
@@ -21,6 +22,7 @@ namespace DrateVio.Virtual.Tests
     public static class Banco
     {
         public static readonly string Porta = Environment.GetEnvironmentVariable("DRATEVIO_PGPORT") ?? "55432";
+        public static readonly string Http = Environment.GetEnvironmentVariable("DRATEVIO_HTTP_PORT") ?? "8080";
         public static readonly string Nome = Environment.GetEnvironmentVariable("DRATEVIO_DB") ?? "dratevio_test";
         private static readonly Lazy<AvaConnection> conexao = new Lazy<AvaConnection>(Configurar);
 
@@ -46,17 +48,25 @@ namespace DrateVio.Virtual.Tests
             return ConfigurationHelper.OpenWebConfigFile(Path.Combine(pRaiz, "Web.Config")).ConnectionStrings.ConnectionStrings["default"];
         }
 
+        /// <summary>
+        /// This domain's configuration file (App.config) as the web root's Web.Config: the installer's "default" connection,
+        /// and the settings with the stand-ins' port 8080 changed to DRATEVIO_HTTP_PORT.
+        /// </summary>
         private static AvaConnection Configurar()
         {
+            // Mono: the first use of System.Web's HttpRuntime (a SOAP client makes it) moves ConfigurationManager over to
+            // machine.config alone, outside a web host: let it happen now, then read this domain's file again
+            RuntimeHelpers.RunClassConstructor(typeof(System.Web.HttpRuntime).TypeHandle);
             ConnectionStringSettings gravada = ConexaoGravada(Instalar("DbHost=127.0.0.1", "DbPort=" + Porta, "DbName=" + Nome));
             Configuration config = ConfigurationHelper.OpenWebConfigFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
             config.ConnectionStrings.ConnectionStrings.Remove("default");
             config.ConnectionStrings.ConnectionStrings.Add(new ConnectionStringSettings("default", gravada.ConnectionString, gravada.ProviderName));
+            foreach (KeyValueConfigurationElement e in config.AppSettings.Settings)
+                e.Value = e.Value.Replace(":8080/", ":" + Http + "/");
             config.Save();
-            ConfigurationManager.RefreshSection("connectionStrings");
-            // Mono's RefreshSection keeps the configuration it read first: drop it so that the next read sees the file
-            object sistema = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null);
-            sistema?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(sistema, null);
+            // Mono's RefreshSection keeps what it read first: a new configuration system reads the file again
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null,
+                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
             return AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
         }
 

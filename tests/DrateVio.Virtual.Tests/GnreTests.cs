@@ -17,24 +17,10 @@ namespace DrateVio.Virtual.Tests
     {
         private static readonly string Serial;
 
-        /// <summary>Points the GNRE clients at the stand-ins (appSettings) and puts a certificate in the user's store.</summary>
+        /// <summary>Puts a certificate in the user's store.</summary>
         static GnreTests()
         {
             var conexao = Banco.Conexao;
-            Configuration config = ConfigurationHelper.OpenWebConfigFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            foreach (string s in new[] { "GerarDocumentoArrecadacaoWS", "GnreLoteRecepcao", "GnreResultadoLote", "GnreConfigUF" })
-            {
-                config.AppSettings.Settings.Remove(s);
-                config.AppSettings.Settings.Add(s, "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("DRATEVIO_HTTP_PORT") ?? "8080") + "/stubs/" + s + ".asmx");
-            }
-            config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-            FieldInfo campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            object sistema = campo?.GetValue(null);
-            sistema?.GetType().GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(sistema, null);
-            // Mono's first SOAP client outside a web host swaps in System.Web's configuration (machine.config only): keep this one
-            new GnreLoteRecepcao();
-            campo?.SetValue(null, sistema);
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             var achados = store.Certificates.Find(X509FindType.FindBySubjectName, "DrateVio_GNRE", false);

@@ -21,7 +21,7 @@ namespace DrateVio.Virtual.Tests
             Banco.Sql("INSERT INTO pef_configuracao (grupo, empresa, url, cnpjcontratante, pastaxml) VALUES (@p0, 1, @p1, @p2, @p3)",
                 g, Url, g.ToString("00000000000000"), Path.Combine(Path.GetTempPath(), "pef-" + g));
             if (comFilial)
-                Banco.Sql("INSERT INTO pef_unidade VALUES (@p0, 1, 1, 1, @p1)", g, (g + 1L).ToString("00000000000000"));
+                Banco.Sql("INSERT INTO unidade (grupo, empresa, filial, unidade, cnpj) VALUES (@p0, 1, 1, 1, @p1)", g, (g + 1L).ToString("00000000000000"));
             Banco.Sql("INSERT INTO trajeto VALUES (@p0, 1, 1, 'Campinas-Curitiba', 3509502, 4106902, 350)", g);
             Banco.Sql("INSERT INTO pagamentoeletronicofrete (grupo, empresa, sequencia, filial, unidade, contratado, motorista, placa, categoriaveiculo, trajeto, valorfrete, formapagamentovalepedagio) " +
                 "VALUES (@p0, 1, 1, 1, 1, @p1, @p1, 'ABC1D23', '2', 1, 3000, 2)", g, contratado);
@@ -136,7 +136,7 @@ namespace DrateVio.Virtual.Tests
             int g = NovoPEF(false, out contratado);
             var pamcard = new GPSPamcary(Banco.Conexao, g, 1);
             pamcard.InserirContratoFrete(1);
-            Banco.Sql("INSERT INTO pef_unidade VALUES (@p0, 1, 1, 1, '11222333000181')", g);
+            Banco.Sql("INSERT INTO unidade (grupo, empresa, filial, unidade, cnpj) VALUES (@p0, 1, 1, 1, '11222333000181')", g);
             string log = Path.GetTempFileName();
             LogProvider.LogAtual = new LogProvider(log);
             try

@@ -9,17 +9,11 @@ namespace DrateVio.Virtual.Tests
 {
     public class StatusServicoTests
     {
-        private static readonly string Http = Environment.GetEnvironmentVariable("DRATEVIO_HTTP_PORT") ?? "8080";
 
         static StatusServicoTests()
         {
             Banco.Sql("UPDATE estado_parametrodocumentoeletronico SET urlwebservicedocumentoeletronicoproducao = replace(urlwebservicedocumentoeletronicoproducao, ':8080/', @p0), " +
-                "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0)", ":" + Http + "/");
-            // Once System.Web is loaded, Mono reads the settings of a process that is not a web site from no file: the settings
-            // (App.config) are read again from this test domain's configuration file, as the web site reads its Web.config
-            new Services.WS.AvaRisk.Opentech.sgrOpentech().Dispose();
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null,
-                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
+                "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0)", ":" + Banco.Http + "/");
         }
 
         /// <summary>A new unit (grupo fresh) in the state and environment given; returns its grupo.</summary>
@@ -107,7 +101,7 @@ namespace DrateVio.Virtual.Tests
             Services.WS.AvaRisk.Opentech.sgrOpentech ws = new Services.WS.AvaRisk.Opentech.sgrOpentech();
             Assert.Equal("http://203.0.113.10/sgropentech/sgropentech.asmx", ws.Url);
             ws.Url = ConfigurationManager.AppSettings["sgrOpentechUrl"];
-            Assert.Equal("http://localhost:8080/stubs/sgropentech.asmx", ws.Url);
+            Assert.Equal("http://localhost:" + Banco.Http + "/stubs/sgropentech.asmx", ws.Url);
             Assert.False(ws.UseDefaultCredentials);
         }
     }

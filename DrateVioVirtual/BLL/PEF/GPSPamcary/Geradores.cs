@@ -30,7 +30,7 @@ namespace DrateVio.Virtual.BLL.PEF.GPSPamcary
             if (!pTagsFilial)
                 return;
             PgSqlDataReader dr = DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao,
-                "SELECT cnpj FROM pef_unidade WHERE grupo = @p0 AND empresa = @p1 AND filial = @p2 AND unidade = @p3", pGrupo, pEmpresa, pFilial, pUnidade);
+                "SELECT cnpj FROM unidade WHERE grupo = @p0 AND empresa = @p1 AND filial = @p2 AND unidade = @p3", pGrupo, pEmpresa, pFilial, pUnidade);
             if (dr.Read())
             {
                 pRequisicao.Adicionar("viagem.unidade.documento.tipo", 1);

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class AvaAgendamentoTests
     {
         private readonly global::AvaMobile.AvaAgendamento servico = new global::AvaMobile.AvaAgendamento();

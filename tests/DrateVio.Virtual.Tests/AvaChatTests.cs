@@ -4,6 +4,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class AvaChatTests
     {
         private readonly global::AvaMobile.AvaChat servico = new global::AvaMobile.AvaChat();

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class AvaColetaEntregaTests
     {
         private readonly global::AvaMobile.AvaColetaEntrega servico = new global::AvaMobile.AvaColetaEntrega();

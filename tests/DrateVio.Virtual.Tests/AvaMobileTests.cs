@@ -12,6 +12,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class AvaMobileTests
     {
         private readonly global::AvaMobile.AvaMobile servico = new global::AvaMobile.AvaMobile();

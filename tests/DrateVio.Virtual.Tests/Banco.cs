@@ -8,9 +8,7 @@ using System.Runtime.CompilerServices;
 using Devart.Data.PostgreSql;
 using DrateVio.AvaMobile;
 using DrateVio.Virtual.OpenAccess;
-
-// Mono's configuration is swapped while Banco and the SOAP tests set it up: no test may read it meanwhile
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
@@ -89,6 +87,19 @@ namespace DrateVio.Virtual.Tests
             string cpf = (Guid.NewGuid().GetHashCode() & 0x7fffffff).ToString("00000000000");
             Sql("INSERT INTO cadastro (codigo, razaosocial) VALUES (@p0, @p1)", cpf, "Motorista " + cpf);
             return cpf;
+        }
+    }
+
+    /// <summary>
+    /// Every test class is in this collection: Banco configures the test domain before the first test (as the installer
+    /// does before the web services run), and no test reads Mono's configuration while it is set up.
+    /// </summary>
+    [CollectionDefinition("Banco")]
+    public class BancoColecao : ICollectionFixture<BancoColecao.Configuracao>
+    {
+        public class Configuracao
+        {
+            public Configuracao() { Assert.NotNull(Banco.Conexao); }
         }
     }
 }

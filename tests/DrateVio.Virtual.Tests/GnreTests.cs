@@ -13,6 +13,7 @@ using GnreServico = DrateVio.Virtual.Services.Gnre.Gnre;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class GnreTests
     {
         private static readonly string Serial;

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class IntegracaoPrologTests
     {
         private readonly Cadastro cadastro = new Cadastro(Banco.Conexao);

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class JornadaTests
     {
         private readonly global::AvaMobile.AvaJornada servico = new global::AvaMobile.AvaJornada();

@@ -11,6 +11,7 @@ using Xunit;
 namespace DrateVio.Virtual.Tests
 {
     /// <summary>NFS-e through the InvoiCy stand-in (stubs/Servers/InvoiCy.asmx): a fresh group, unit, series and configuration per test.</summary>
+    [Collection("Banco")]
     public class NFSeTests
     {
         private const int E = 1, F = 1, U = 1, D = 0, S = 1;

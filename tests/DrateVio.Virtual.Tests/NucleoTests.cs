@@ -8,6 +8,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class NucleoTests
     {
         [Fact]

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class PEFTests
     {
         private static readonly Random sorteio = new Random();

@@ -15,6 +15,14 @@ namespace DrateVio.Virtual.BLL
             Conexao = pConexao;
         }
 
+        /// <summary>
+        /// Sem conexão: usa a da transação aberta nesta thread, ou a conexão "default" da configuração
+        /// </summary>
+        protected BaseBLL()
+            : this(AvaConnection.EmTransacao ?? AvaConnectionBase.LoadFromConfigOrDefault("DrateVio", "Log"))
+        {
+        }
+
         public void Dispose()
         {
         }

@@ -38,6 +38,21 @@ namespace DrateVio.Virtual.BLL
             return lista.Count > 0 ? lista[0] : new T();
         }
 
+        /// <summary>
+        /// Condições " AND coluna = @pN" dos pares (coluna, valor) com valor informado (nulo ou vazio = qualquer); os valores vão para pValores
+        /// </summary>
+        public static string Filtro(List<object> pValores, params object[] pColunasValores)
+        {
+            string sql = "";
+            for (int i = 0; i < pColunasValores.Length; i += 2)
+                if (!string.IsNullOrEmpty(Convert.ToString(pColunasValores[i + 1])))
+                {
+                    sql += " AND " + pColunasValores[i] + " = @p" + pValores.Count;
+                    pValores.Add(pColunasValores[i + 1]);
+                }
+            return sql;
+        }
+
         public const string ChaveConhecimento = "grupo = @p0 AND empresa = @p1 AND filial = @p2 AND unidade = @p3 AND diferenciadornumero = @p4 AND serie = @p5 AND numero = @p6";
         public const string ChaveLote = "grupo = @p0 AND empresa = @p1 AND uf = @p2 AND tipodocumento = @p3 AND numerolote = @p4";
     }
@@ -97,6 +112,16 @@ namespace DrateVio.Virtual.BLL
         {
             return Linhas.Primeira<Types.Conhecimento>(Conexao, "SELECT * FROM conhecimento WHERE " + Linhas.ChaveConhecimento,
                 pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadorNumero, pSerie, pNumero);
+        }
+
+        /// <summary>
+        /// Último conhecimento (maior número) que atende aos filtros informados (nulo = qualquer); Numero = 0 quando não há
+        /// </summary>
+        public Types.Conhecimento Select(int? Grupo = null, int? Empresa = null, int? Filial = null, int? Unidade = null, int? CodigoCfop = null, int? CodigoNatureza = null, int? CodigoUsuario = null)
+        {
+            List<object> valores = new List<object>();
+            string filtro = Linhas.Filtro(valores, "grupo", Grupo, "empresa", Empresa, "filial", Filial, "unidade", Unidade, "codigocfop", CodigoCfop, "codigonatureza", CodigoNatureza, "codigousuario", CodigoUsuario);
+            return Linhas.Primeira<Types.Conhecimento>(Conexao, "SELECT * FROM conhecimento WHERE true" + filtro + " ORDER BY numero DESC LIMIT 1", valores.ToArray());
         }
     }
 

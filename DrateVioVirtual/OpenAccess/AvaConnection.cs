@@ -11,6 +11,16 @@ namespace DrateVio.Virtual.OpenAccess
     {
         private NpgsqlConnection conexaoTransacao;
         private NpgsqlTransaction transacao;
+        [ThreadStatic]
+        private static AvaConnection emTransacao;
+
+        /// <summary>
+        /// Conexão com transação aberta nesta thread (ou null): as regras de negócio criadas sem conexão entram nela
+        /// </summary>
+        public static AvaConnection EmTransacao
+        {
+            get { return emTransacao; }
+        }
 
         public AvaConnection(string providerName, string connectionString)
         {
@@ -29,6 +39,7 @@ namespace DrateVio.Virtual.OpenAccess
                 throw new InvalidOperationException("Já existe uma transação aberta.");
             conexaoTransacao = Abrir();
             transacao = conexaoTransacao.BeginTransaction();
+            emTransacao = this;
         }
 
         public void CommitTransaction()
@@ -57,6 +68,8 @@ namespace DrateVio.Virtual.OpenAccess
                 conexaoTransacao.Dispose();
                 conexaoTransacao = null;
                 transacao = null;
+                if (emTransacao == this)
+                    emTransacao = null;
             }
         }
 

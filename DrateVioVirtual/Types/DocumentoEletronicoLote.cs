@@ -56,8 +56,9 @@ namespace DrateVio.Virtual.Types
         public int Unidade { get; set; }
         public int DiferenciadorNumero { get; set; }
         public int Serie { get; set; }
-        public long Numero { get; set; }
+        public int Numero { get; set; }
         public DateTime? DtEmissao { get; set; }
+        public int? CodigoUsuario { get; set; }
         public string Remetente { get; set; }
         public string Destinatario { get; set; }
         public string ChaveAcessoCTe { get; set; }

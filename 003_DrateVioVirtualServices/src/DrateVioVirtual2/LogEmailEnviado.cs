@@ -235,7 +235,7 @@ namespace DrateVio.Virtual.Services.DrateVioVirtual2
 
             // When processing succeeds only the first returned item is used. If the list is empty,
             // the method falls through and returns null.
-            if (RetSolicImp.SituacaoProcessamento == Util.Structs.WebRPT.Situacaoprocessamento.Processado)
+            if (RetSolicImp.SituacaoProcessamento == Util.Structs.WebRPT.Situacaoprocessamento.Sucesso)
             {
                 foreach (Util.Structs.WebRPT.RetImpList impList in RetSolicImp.retimplist)
                 {

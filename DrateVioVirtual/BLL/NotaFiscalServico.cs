@@ -15,7 +15,7 @@ namespace DrateVio.Virtual.BLL
         /// <summary>
         /// Usa a conexão "default" da configuração
         /// </summary>
-        public NotaFiscalServico() : base(AvaConnectionBase.LoadFromConfigOrDefault("DrateVio.Virtual", "Log")) { }
+        public NotaFiscalServico() { }
 
         public NotaFiscalServico(AvaConnection pConexao) : base(pConexao) { }
 

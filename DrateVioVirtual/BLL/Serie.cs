@@ -14,7 +14,7 @@ namespace DrateVio.Virtual.BLL
         /// <summary>
         /// Usa a conexão "default" da configuração
         /// </summary>
-        public Serie() : base(AvaConnectionBase.LoadFromConfigOrDefault("DrateVio.Virtual", "Log")) { }
+        public Serie() { }
 
         /// <summary>
         /// Restringe o próximo Select às colunas adicionadas (Serie_PK é a própria chave)

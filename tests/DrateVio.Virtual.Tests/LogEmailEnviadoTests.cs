@@ -9,6 +9,7 @@ using Xunit;
 
 namespace DrateVio.Virtual.Tests
 {
+    [Collection("Banco")]
     public class LogEmailEnviadoTests
     {
         private static RetSolicImp Imprimir(byte[] pRpt, params string[] pArquivos)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Devart.Data.PostgreSql;
 using DrateVio.Virtual.OpenAccess;
 
@@ -38,6 +39,38 @@ namespace DrateVio.Virtual.BLL
             return lista.Count > 0 ? lista[0] : new T();
         }
 
+        /// <summary>
+        /// Primeira linha, ou null quando não há linhas
+        /// </summary>
+        public static T Um<T>(AvaConnection pConexao, string pSql, params object[] pParametros) where T : class, new()
+        {
+            List<T> lista = Ler<T>(pConexao, pSql, pParametros);
+            return lista.Count > 0 ? lista[0] : null;
+        }
+
+        /// <summary>
+        /// Insere o objeto na tabela: cada propriedade na coluna de mesmo nome
+        /// </summary>
+        public static void Inserir(AvaConnection pConexao, string pTabela, object pObjeto)
+        {
+            var propriedades = pObjeto.GetType().GetProperties();
+            DAL.Generico.SelectByQueryString<PgSqlDataReader>(pConexao, "INSERT INTO " + pTabela + " (" + string.Join(", ", Array.ConvertAll(propriedades, p => p.Name.ToLowerInvariant())) +
+                ") VALUES (" + string.Join(", ", propriedades.Select((p, i) => "@p" + i)) + ")", Array.ConvertAll(propriedades, p => p.GetValue(pObjeto)));
+        }
+
+        /// <summary>
+        /// Grava todas as propriedades do objeto na linha da tabela identificada pelas propriedades pChaves
+        /// </summary>
+        public static void Atualizar(AvaConnection pConexao, string pTabela, object pObjeto, params string[] pChaves)
+        {
+            var propriedades = pObjeto.GetType().GetProperties();
+            List<string> campos = new List<string>(), chaves = new List<string>();
+            for (int i = 0; i < propriedades.Length; i++)
+                (pChaves.Contains(propriedades[i].Name) ? chaves : campos).Add(propriedades[i].Name.ToLowerInvariant() + " = @p" + i);
+            DAL.Generico.SelectByQueryString<PgSqlDataReader>(pConexao, "UPDATE " + pTabela + " SET " + string.Join(", ", campos) + " WHERE " + string.Join(" AND ", chaves),
+                Array.ConvertAll(propriedades, p => p.GetValue(pObjeto)));
+        }
+
         public const string ChaveConhecimento = "grupo = @p0 AND empresa = @p1 AND filial = @p2 AND unidade = @p3 AND diferenciadornumero = @p4 AND serie = @p5 AND numero = @p6";
         public const string ChaveLote = "grupo = @p0 AND empresa = @p1 AND uf = @p2 AND tipodocumento = @p3 AND numerolote = @p4";
     }
@@ -55,6 +88,14 @@ namespace DrateVio.Virtual.BLL
         public Types.DocumentoEletronicoLote Select(int pGrupo, int pEmpresa, string pUf, int pTipoDocumento, long pNumeroLote)
         {
             return Linhas.Primeira<Types.DocumentoEletronicoLote>(Conexao, "SELECT * FROM documentoeletronico_lote WHERE " + Linhas.ChaveLote, pGrupo, pEmpresa, pUf, pTipoDocumento, pNumeroLote);
+        }
+
+        /// <summary>
+        /// Lotes de uma declaração da EFD-Reinf, pelo número
+        /// </summary>
+        public List<Types.DocumentoEletronicoLote> SelectByReinf(long pIdDeclaracao)
+        {
+            return Linhas.Ler<Types.DocumentoEletronicoLote>(Conexao, "SELECT * FROM documentoeletronico_lote WHERE idreinfdeclaracao = @p0 ORDER BY numerolote", pIdDeclaracao);
         }
 
         /// <summary>
@@ -80,6 +121,70 @@ namespace DrateVio.Virtual.BLL
         {
             return Linhas.Ler<Types.DocumentoEletronicoLote_Documento>(Conexao, "SELECT * FROM documentoeletronico_lote_documento WHERE " + Linhas.ChaveLote + " ORDER BY sequencia",
                 pGrupo, pEmpresa, pUf, pTipoDocumento, pNumeroLote);
+        }
+
+        public List<Types.DocumentoEletronicoLote_Documento> SelectDocumentos(int pGrupo, int pEmpresa, string pUf, int pTipoDocumento, long pNumeroLote)
+        {
+            return Select(pGrupo, pEmpresa, pUf, pTipoDocumento, pNumeroLote);
+        }
+
+        /// <summary>
+        /// Documento do lote que leva o evento da EFD-Reinf, ou null
+        /// </summary>
+        public Types.DocumentoEletronicoLote_Documento SelectByReinfEvento(int pGrupo, int pEmpresa, string pUf, int pTipoDocumento, long pNumeroLote, long pIdEvento)
+        {
+            return Linhas.Um<Types.DocumentoEletronicoLote_Documento>(Conexao, "SELECT * FROM documentoeletronico_lote_documento WHERE " + Linhas.ChaveLote + " AND numerosequenciadocumento = @p5",
+                pGrupo, pEmpresa, pUf, pTipoDocumento, pNumeroLote, pIdEvento);
+        }
+
+        /// <summary>
+        /// Grava situação e status de resposta do documento
+        /// </summary>
+        public void Update(Types.DocumentoEletronicoLote_Documento pDocumento)
+        {
+            Linhas.Atualizar(Conexao, "documentoeletronico_lote_documento", pDocumento, "Grupo", "Empresa", "Uf", "TipoDocumento", "NumeroLote", "Sequencia");
+        }
+    }
+
+    /// <summary>
+    /// Ocorrências dos lotes
+    /// </summary>
+    public class DocumentoEletronicoLote_Ocorrencia : BaseBLL
+    {
+        public DocumentoEletronicoLote_Ocorrencia(AvaConnection pConexao) : base(pConexao) { }
+
+        public void Insert(Types.DocumentoEletronicoLote_Ocorrencia pOcorrencia)
+        {
+            Linhas.Inserir(Conexao, "documentoeletronico_lote_ocorrencia", pOcorrencia);
+        }
+    }
+
+    /// <summary>
+    /// Ocorrências dos documentos dos lotes
+    /// </summary>
+    public class DocumentoEletronicoLote_Documento_Ocorrencia : BaseBLL
+    {
+        public DocumentoEletronicoLote_Documento_Ocorrencia(AvaConnection pConexao) : base(pConexao) { }
+
+        public void Insert(Types.DocumentoEletronicoLote_Documento_Ocorrencia pOcorrencia)
+        {
+            Linhas.Inserir(Conexao, "documentoeletronico_lote_documento_ocorrencia", pOcorrencia);
+        }
+    }
+
+    /// <summary>
+    /// Dados da software house
+    /// </summary>
+    public class Aboutjetclass : BaseBLL
+    {
+        public Aboutjetclass(AvaConnection pConexao) : base(pConexao) { }
+
+        /// <summary>
+        /// Linha pelo id, ou null
+        /// </summary>
+        public Types.Ixlanor.Aboutjetclass Select(int pId)
+        {
+            return Linhas.Um<Types.Ixlanor.Aboutjetclass>(Conexao, "SELECT * FROM aboutjetclass WHERE id = @p0", pId);
         }
     }
 

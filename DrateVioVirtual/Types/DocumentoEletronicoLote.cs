@@ -31,18 +31,58 @@ namespace DrateVio.Virtual.Types
     public enum DocumentoEletronicoLoteSituacao { Processando_Aguardando_Resposta = 2, Processado = 3, Erro = 5 }
 
     /// <summary>
-    /// Documento (conhecimento) de um lote
+    /// Documento (conhecimento; na EFD-Reinf, o evento) de um lote; Situacao 2 = com erro, 3 = sucesso
     /// </summary>
     public class DocumentoEletronicoLote_Documento
     {
         public int Grupo { get; set; }
         public int Empresa { get; set; }
+        public string Uf { get; set; }
+        public int TipoDocumento { get; set; }
+        public long NumeroLote { get; set; }
+        public int Sequencia { get; set; }
+        public int Situacao { get; set; }
+        public int? CodigoStatusResposta { get; set; }
+        public string DescricaoStatusResposta { get; set; }
         public int? FilialDocumento { get; set; }
         public int? UnidadeDocumento { get; set; }
         public int? DiferenciadorNumeroDocumento { get; set; }
         public int? SerieDocumento { get; set; }
         public long? NumeroSequenciaDocumento { get; set; }
         public string CnpjCpfCodigoEmissorDocumento { get; set; }
+    }
+
+    /// <summary>
+    /// Ocorrência devolvida pelo órgão para um lote
+    /// </summary>
+    public class DocumentoEletronicoLote_Ocorrencia
+    {
+        public int Grupo { get; set; }
+        public int Empresa { get; set; }
+        public string Uf { get; set; }
+        public int TipoDocumento { get; set; }
+        public long NumeroLote { get; set; }
+        public int Sequencia { get; set; }
+        public string CodigoRetorno { get; set; }
+        public string DescricaoRetorno { get; set; }
+        public string InformacoesAdicionais { get; set; }
+        public DateTime DtInc { get; set; }
+    }
+
+    /// <summary>
+    /// Ocorrência devolvida pelo órgão para um documento do lote
+    /// </summary>
+    public class DocumentoEletronicoLote_Documento_Ocorrencia : DocumentoEletronicoLote_Ocorrencia
+    {
+        public int SequenciaDocumento { get; set; }
+    }
+
+    /// <summary>
+    /// Situação do documento para um código de retorno do órgão
+    /// </summary>
+    public class DocumentoEletronicoRetorno
+    {
+        public int? CodigoStatusDocumento { get; set; }
     }
 
     /// <summary>

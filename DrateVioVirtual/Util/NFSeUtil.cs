@@ -1,13 +1,23 @@
 using System.IO;
 using System.Text;
+using System.Xml.Serialization;
 
 namespace DrateVio.Virtual.Util
 {
     /// <summary>
-    /// Gravação de XML em disco
+    /// Gravação e leitura de XML
     /// </summary>
     public static class Xml
     {
+        /// <summary>
+        /// Objeto do tipo T lido do texto XML
+        /// </summary>
+        public static T Deserialize<T>(string pXml)
+        {
+            using (StringReader leitor = new StringReader(pXml))
+                return (T)new XmlSerializer(typeof(T)).Deserialize(leitor);
+        }
+
         /// <summary>
         /// Grava o conteúdo no caminho (UTF-8); com pCriarDiretorio a pasta é criada quando falta
         /// </summary>

@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using DrateVio.Virtual.OpenAccess;
 using DrateVio.Virtual.Types;
 using DrateVio.Virtual.Types.Ixlanor;
+using DrateVio.Virtual.Types.Dratevioi;
 using DrateVio.Virtual.Util;
 using System.Text.RegularExpressions;
 using System.Text;
@@ -363,6 +364,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                     // code, description and situation.
                                     documento.Situacao = documentoRetorno?.CodigoStatusDocumento ?? 2;
                                 }
+                                new BLL.DocumentoEletronicoLote_Documento(conexao).Update(documento);
 
                                 // The lot ends with error, and the R-2099 event is set to 2, so
                                 // the closing is treated as not accepted.
@@ -389,6 +391,8 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                         documentoOcorrencia.DtInc = DateTime.Now;
                                         documentoOcorrencia.Empresa = documento.Empresa;
                                         documentoOcorrencia.Grupo = documento.Grupo;
+                                        documentoOcorrencia.Uf = documento.Uf;
+                                        documentoOcorrencia.TipoDocumento = documento.TipoDocumento;
                                         documentoOcorrencia.InformacoesAdicionais = "Local/Erro/Aviso: " + ocorrencia.localErroAviso + "; Tipo ocorrência: " + ocorrencia.tpOcorr;
                                         documentoOcorrencia.NumeroLote = documento.NumeroLote;
                                         documentoOcorrencia.SequenciaDocumento = documento.Sequencia;
@@ -855,7 +859,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 inclusao.idePeriodo.iniValid = r1000.perinivalid.Trim();
                 if (!string.IsNullOrEmpty(r1000.perFimvalid))
                 {
-                    inclusao.idePeriodo.iniValid = r1000.perFimvalid.Trim();
+                    inclusao.idePeriodo.fimValid = r1000.perFimvalid.Trim();
                 }
                 inclusao.infoCadastro = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriInclusaoInfoCadastro();
                 inclusao.infoCadastro.classTrib = r1000.ClassificacaoTributaria.Trim();
@@ -903,7 +907,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 alterar.idePeriodo.iniValid = r1000.perinivalid.Trim();
                 if (!string.IsNullOrEmpty(r1000?.perFimvalid?.Trim()))
                 {
-                    alterar.idePeriodo.iniValid = r1000.perFimvalid.Trim();
+                    alterar.idePeriodo.fimValid = r1000.perFimvalid.Trim();
                 }
                 alterar.infoCadastro = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastro();
                 alterar.infoCadastro.classTrib = r1000?.ClassificacaoTributaria?.Trim();

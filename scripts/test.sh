@@ -5,6 +5,7 @@ source "$(dirname "$0")/env.sh"
 export DRATEVIO_DB=${DRATEVIO_TEST_DB:-dratevio_test}
 bash "$ROOT/scripts/install.sh"
 bash "$ROOT/scripts/db.sh" fresh
+bash "$ROOT/scripts/certificado.sh"
 cd "$ROOT"
 dotnet build DrateVioVirtual.sln -nologo -v q
 bash "$ROOT/scripts/host.sh"

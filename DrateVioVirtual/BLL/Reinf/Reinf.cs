@@ -16,7 +16,7 @@ namespace DrateVio.Virtual.BLL.Reinf
         /// </summary>
         public Tipos.Reinf_Declaracao SelectByLote(int pGrupo, int pEmpresa, string pUf, int pTipoDocumento, long pNumeroLote)
         {
-            return Linhas.Um<Tipos.Reinf_Declaracao>(Conexao, "SELECT d.* FROM reinf_declaracao d JOIN documentoeletronico_lote USING (idreinfdeclaracao) WHERE " + Linhas.ChaveLote,
+            return Linhas.Um<Tipos.Reinf_Declaracao>(Conexao, "SELECT * FROM reinf_declaracao WHERE idreinfdeclaracao = (SELECT idreinfdeclaracao FROM documentoeletronico_lote WHERE " + Linhas.ChaveLote + ")",
                 pGrupo, pEmpresa, pUf, pTipoDocumento, pNumeroLote);
         }
     }

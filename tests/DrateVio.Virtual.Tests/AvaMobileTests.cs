@@ -1,8 +1,6 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Net;
-using System.Reflection;
 using System.Web.Script.Serialization;
 using System.Xml;
 using DrateVio.Virtual.Types.AvaMobile;

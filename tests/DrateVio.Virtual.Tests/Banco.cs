@@ -5,6 +5,7 @@ using System.Configuration.Install;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
 using Devart.Data.PostgreSql;
 using DrateVio.AvaMobile;
 using DrateVio.Virtual.OpenAccess;
@@ -65,7 +66,21 @@ namespace DrateVio.Virtual.Tests
             // Mono's RefreshSection keeps what it read first: a new configuration system reads the file again
             typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null,
                 Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
-            return AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
+            AvaConnection conexao = AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
+            // the stand-ins' addresses that db/ writes with port 8080
+            DAL.Generico.SelectByQueryString<PgSqlDataReader>(conexao, "UPDATE estado_parametrodocumentoeletronico SET " +
+                "urlwebservicedocumentoeletronicoproducao = replace(urlwebservicedocumentoeletronicoproducao, ':8080/', @p0), " +
+                "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0)", ":" + Http + "/");
+            return conexao;
+        }
+
+        /// <summary>Serial of the certificate with private key that scripts/certificado.sh puts in the user's store.</summary>
+        public static string Certificado()
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            try { return store.Certificates.Find(X509FindType.FindBySubjectName, "DrateVio_Certificado", false)[0].SerialNumber; }
+            finally { store.Close(); }
         }
 
         /// <summary>Runs test SQL (values as @p0, @p1, ...) and returns the buffered reader.</summary>

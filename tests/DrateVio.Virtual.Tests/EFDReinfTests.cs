@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using DrateVio.Virtual.Types.Dratevioi;
 using Xunit;
@@ -11,18 +10,7 @@ namespace DrateVio.Virtual.Tests
     [Collection("Banco")]
     public class EFDReinfTests
     {
-        private static readonly string Serial;
-
-        /// <summary>The certificate with private key that scripts/certificado.sh puts in the store; the stand-ins' port in the URL rows.</summary>
-        static EFDReinfTests()
-        {
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-            Serial = store.Certificates.Find(X509FindType.FindBySubjectName, "DrateVio_Reinf", false)[0].SerialNumber;
-            store.Close();
-            Banco.Sql("UPDATE estado_parametrodocumentoeletronico SET urlwebservicedocumentoeletronicoproducao = replace(urlwebservicedocumentoeletronicoproducao, ':8080/', @p0), " +
-                "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0) WHERE tipodocumento = 168", ":" + Banco.Http + "/");
-        }
+        private static readonly string Serial = Banco.Certificado();
 
         /// <summary>Detail rows per event type, closing the CTE r (e = the new event's id, @p2 = the contributor's CNPJ).</summary>
         private static string Detalhe(string pTipo)

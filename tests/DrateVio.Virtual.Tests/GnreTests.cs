@@ -1,7 +1,4 @@
 using System;
-using System.Configuration;
-using System.Reflection;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -16,23 +13,7 @@ namespace DrateVio.Virtual.Tests
     [Collection("Banco")]
     public class GnreTests
     {
-        private static readonly string Serial;
-
-        /// <summary>Puts a certificate in the user's store.</summary>
-        static GnreTests()
-        {
-            var conexao = Banco.Conexao;
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadWrite);
-            var achados = store.Certificates.Find(X509FindType.FindBySubjectName, "DrateVio_GNRE", false);
-            string pem = System.IO.Path.GetTempFileName();
-            if (achados.Count == 0)
-                System.Diagnostics.Process.Start("openssl", "req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=DrateVio_GNRE -keyout /dev/null -out " + pem).WaitForExit();
-            X509Certificate2 cert = achados.Count > 0 ? achados[0] : new X509Certificate2(pem);
-            store.Add(cert);
-            store.Close();
-            Serial = cert.SerialNumber;
-        }
+        private static readonly string Serial = Banco.Certificado();
 
         /// <summary>A lot (number = group) with one freight bill collected in pUf, its invoice, registrations and GNRE parameters.</summary>
         private static int Lote(string pUf)

@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.Reflection;
 using DrateVio.Virtual.Services.DrateVioVirtual2;
 using DrateVio.Virtual.Types.DrateVioVirtual2;
 using Xunit;
@@ -10,13 +9,6 @@ namespace DrateVio.Virtual.Tests
     [Collection("Banco")]
     public class StatusServicoTests
     {
-
-        static StatusServicoTests()
-        {
-            Banco.Sql("UPDATE estado_parametrodocumentoeletronico SET urlwebservicedocumentoeletronicoproducao = replace(urlwebservicedocumentoeletronicoproducao, ':8080/', @p0), " +
-                "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0)", ":" + Banco.Http + "/");
-        }
-
         /// <summary>A new unit (grupo fresh) in the state and environment given; returns its grupo.</summary>
         private static int Unidade(string pUf, int pAmbiente)
         {

@@ -15,11 +15,11 @@ namespace DrateVio.Virtual.BLL
         public AvaAgendamento(AvaConnection pConexao) : base(pConexao) { }
 
         /// <summary>
-        /// Data enviada pelo aplicativo (dd/MM/yyyy, com hora opcional); texto que não é data lança FormatException
+        /// Data enviada pelo aplicativo; texto que não é data lança FormatException
         /// </summary>
         private static DateTime LerData(string pData)
         {
-            return DateTime.ParseExact(pData ?? "", new[] { "dd/MM/yyyy", "dd/MM/yyyy HH:mm", "dd/MM/yyyy HH:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
+            return Extensoes.LerDataApp(pData) ?? throw new FormatException("Data inválida: " + pData);
         }
 
         /// <summary>

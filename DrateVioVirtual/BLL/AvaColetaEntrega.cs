@@ -30,12 +30,6 @@ namespace DrateVio.Virtual.BLL
             return pValor == DBNull.Value ? null : ((DateTime)pValor).ToString(pFormato, CultureInfo.InvariantCulture);
         }
 
-        private static DateTime? LerData(string pData)
-        {
-            DateTime data;
-            return DateTime.TryParseExact(pData, new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "dd/MM/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out data) ? data : (DateTime?)null;
-        }
-
         /// <summary>
         /// Tipos de ocorrência da empresa usados na coleta/entrega
         /// </summary>
@@ -55,8 +49,8 @@ namespace DrateVio.Virtual.BLL
         {
             Types.AvaMobile.AvaColetaEntrega.InserirOcorrencia o = pOcorrencia;
             RetornoSincronizarOcorrencia ret = new RetornoSincronizarOcorrencia();
-            DateTime? data = LerData(o.pDataOcorrencia);
-            DateTime? emissao = LerData(o.pDtEmissao);
+            DateTime? data = Extensoes.LerDataApp(o.pDataOcorrencia);
+            DateTime? emissao = Extensoes.LerDataApp(o.pDtEmissao);
             object[] chave = { o.pGrupo, o.pEmpresa, o.pFilial, o.pUnidade, o.pDiferenciadornumero, o.pSerie, (long)o.pNumero };
             if (data == null || (!string.IsNullOrEmpty(o.pDtEmissao) && emissao == null))
                 ret.mensagem = "Data inválida.";

@@ -11,12 +11,12 @@ namespace DrateVio.Virtual.BLL
         public Avamobile_Mensagem(AvaConnection pConexao) : base(pConexao) { }
 
         /// <summary>
-        /// Registra a visualização da mensagem pelo motorista (data informada no formato dd/MM/yyyy HH:mm:ss, ou agora)
+        /// Registra a visualização da mensagem pelo motorista (na data informada, ou agora)
         /// </summary>
         public RetornoPadrao MarcaVisualizada(AvaConnection pConexao, Visualizada pVisualizada)
         {
             DateTime data = string.IsNullOrEmpty(pVisualizada.dataVisualizacao) ? DateTime.Now
-                : DateTime.ParseExact(pVisualizada.dataVisualizacao, new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "dd/MM/yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None);
+                : Extensoes.LerDataApp(pVisualizada.dataVisualizacao) ?? throw new FormatException("Data inválida: " + pVisualizada.dataVisualizacao);
             PgSqlDataReader dr = DAL.Generico.SelectByQueryString<PgSqlDataReader>(pConexao,
                 "UPDATE avamobile_mensagem SET dtvisualizacao = @p2 WHERE codigo = @p0 AND motorista = @p1 RETURNING codigo",
                 pVisualizada.codigo, pVisualizada.cpf, data);

@@ -21,18 +21,6 @@ namespace DrateVio.Virtual.BLL
         }
 
         /// <summary>
-        /// Data enviada pelo dispositivo (dd/MM/yyyy HH:mm[:ss] ou yyyy-MM-dd HH:mm:ss); null se inválida
-        /// </summary>
-        private static DateTime? LerData(string pData)
-        {
-            DateTime data;
-            if (DateTime.TryParseExact(pData, new[] { "dd/MM/yyyy HH:mm:ss", "dd/MM/yyyy HH:mm", "yyyy-MM-dd HH:mm:ss" },
-                CultureInfo.InvariantCulture, DateTimeStyles.None, out data))
-                return data;
-            return null;
-        }
-
-        /// <summary>
         /// Login do motorista: encontrado se o CPF é de um motorista, sucesso se a senha confere
         /// </summary>
         public RetornoVerificarLogin VerificarLogin(string pCpf, string pSenha)
@@ -95,7 +83,7 @@ namespace DrateVio.Virtual.BLL
         public RetornoSincronizar sincronizaOcorrencia(int pGrupo, int pEmpresa, int pFilial, int pUnidade, string pVeiculo, string pMotorista,
             string pDataOcorrencia, int pOcorrencia, decimal pLatitude, decimal pLongitude)
         {
-            DateTime? data = LerData(pDataOcorrencia);
+            DateTime? data = Extensoes.LerDataApp(pDataOcorrencia);
             if (data == null)
                 return new RetornoSincronizar { mensagem = "Data da ocorrência inválida: " + pDataOcorrencia };
             if (!Consultar("SELECT 1 FROM ocorrencia WHERE grupo = @p0 AND empresa = @p1 AND codigo = @p2 AND utilizajornada", pGrupo, pEmpresa, pOcorrencia).Read())
@@ -114,7 +102,7 @@ namespace DrateVio.Virtual.BLL
         /// </summary>
         public RetornoSincronizar Sincronizar(string pCpf, string pDtinicio, int pTipoJornada, int pFusoHorario, string pVeiculo, decimal pLatitude, decimal pLongitude)
         {
-            DateTime? data = LerData(pDtinicio);
+            DateTime? data = Extensoes.LerDataApp(pDtinicio);
             if (data == null)
                 return new RetornoSincronizar { mensagem = "Data de início inválida: " + pDtinicio };
             if (pFusoHorario < -12 || pFusoHorario > 14)

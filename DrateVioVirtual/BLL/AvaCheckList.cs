@@ -20,11 +20,6 @@ namespace DrateVio.Virtual.BLL
             checklist = new DAL.IntegracaoProlog.Checklist(pConexao);
         }
 
-        private PgSqlDataReader Sql(string pSql, params object[] pParametros)
-        {
-            return DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao, pSql, pParametros);
-        }
-
         /// <summary>
         /// Abre (ou retoma a aberta hoje) a avaliação de saída do veículo e devolve as questões com as alternativas; grava a posição do aparelho
         /// </summary>

@@ -20,11 +20,6 @@ namespace DrateVio.Virtual.BLL
 
         public AvaColetaEntrega(AvaConnection pConexao) : base(pConexao) { }
 
-        private PgSqlDataReader Sql(string pSql, params object[] pParametros)
-        {
-            return DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao, pSql, pParametros);
-        }
-
         private static string Data(object pValor, string pFormato)
         {
             return pValor == DBNull.Value ? null : ((DateTime)pValor).ToString(pFormato, CultureInfo.InvariantCulture);

@@ -1,4 +1,5 @@
 using System;
+using Devart.Data.PostgreSql;
 using DrateVio.Virtual.OpenAccess;
 
 namespace DrateVio.Virtual.BLL
@@ -21,6 +22,14 @@ namespace DrateVio.Virtual.BLL
         protected BaseBLL()
             : this(AvaConnection.EmTransacao ?? AvaConnectionBase.LoadFromConfigOrDefault("DrateVio", "Log"))
         {
+        }
+
+        /// <summary>
+        /// Executa o SQL na conexão desta regra de negócio (valores como @p0, @p1, ...)
+        /// </summary>
+        protected PgSqlDataReader Sql(string pSql, params object[] pParametros)
+        {
+            return DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao, pSql, pParametros);
         }
 
         public void Dispose()

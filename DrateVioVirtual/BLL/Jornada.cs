@@ -15,17 +15,12 @@ namespace DrateVio.Virtual.BLL
     {
         public Jornada(AvaConnection pConexao) : base(pConexao) { }
 
-        private PgSqlDataReader Consultar(string pSql, params object[] pParametros)
-        {
-            return DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao, pSql, pParametros);
-        }
-
         /// <summary>
         /// Login do motorista: encontrado se o CPF é de um motorista, sucesso se a senha confere
         /// </summary>
         public RetornoVerificarLogin VerificarLogin(string pCpf, string pSenha)
         {
-            PgSqlDataReader dr = Consultar("SELECT m.grupo, m.empresa, m.senha, c.razaosocial FROM motorista m " +
+            PgSqlDataReader dr = Sql("SELECT m.grupo, m.empresa, m.senha, c.razaosocial FROM motorista m " +
                 "JOIN cadastro c ON c.codigo = m.codigo WHERE m.codigo = @p0", pCpf);
             if (!dr.Read())
                 return new RetornoVerificarLogin { mensagem = "Motorista não encontrado." };
@@ -47,7 +42,7 @@ namespace DrateVio.Virtual.BLL
         /// </summary>
         public RetornoRetornarVeiculo BuscarVeiculo(string pPlaca)
         {
-            PgSqlDataReader dr = Consultar("SELECT grupo, empresa, codigo, modelo FROM veiculo WHERE upper(codigo) = @p0 AND ativo ORDER BY grupo, empresa",
+            PgSqlDataReader dr = Sql("SELECT grupo, empresa, codigo, modelo FROM veiculo WHERE upper(codigo) = @p0 AND ativo ORDER BY grupo, empresa",
                 (pPlaca ?? "").Trim().ToUpperInvariant());
             if (!dr.Read())
                 return new RetornoRetornarVeiculo { sucesso = true, mensagem = "Veículo não encontrado." };
@@ -71,7 +66,7 @@ namespace DrateVio.Virtual.BLL
         public RetornoRetornarCadastroOcorrencia buscaOcorrenciaJornada(int pGrupo, int pEmpresa)
         {
             RetornoRetornarCadastroOcorrencia ret = new RetornoRetornarCadastroOcorrencia { sucesso = true, ocorrencias = new List<Ocorrencia>() };
-            PgSqlDataReader dr = Consultar("SELECT codigo, descricao FROM ocorrencia WHERE grupo = @p0 AND empresa = @p1 AND utilizajornada ORDER BY codigo", pGrupo, pEmpresa);
+            PgSqlDataReader dr = Sql("SELECT codigo, descricao FROM ocorrencia WHERE grupo = @p0 AND empresa = @p1 AND utilizajornada ORDER BY codigo", pGrupo, pEmpresa);
             while (dr.Read())
                 ret.ocorrencias.Add(new Ocorrencia { codigo = Convert.ToInt32(dr["codigo"]), descricao = Convert.ToString(dr["descricao"]) });
             return ret;
@@ -86,11 +81,11 @@ namespace DrateVio.Virtual.BLL
             DateTime? data = Extensoes.LerDataApp(pDataOcorrencia);
             if (data == null)
                 return new RetornoSincronizar { mensagem = "Data da ocorrência inválida: " + pDataOcorrencia };
-            if (!Consultar("SELECT 1 FROM ocorrencia WHERE grupo = @p0 AND empresa = @p1 AND codigo = @p2 AND utilizajornada", pGrupo, pEmpresa, pOcorrencia).Read())
+            if (!Sql("SELECT 1 FROM ocorrencia WHERE grupo = @p0 AND empresa = @p1 AND codigo = @p2 AND utilizajornada", pGrupo, pEmpresa, pOcorrencia).Read())
                 return new RetornoSincronizar { mensagem = "Ocorrência " + pOcorrencia + " não é uma ocorrência de jornada." };
-            if (!Consultar("SELECT 1 FROM motorista WHERE codigo = @p0", pMotorista).Read())
+            if (!Sql("SELECT 1 FROM motorista WHERE codigo = @p0", pMotorista).Read())
                 return new RetornoSincronizar { mensagem = "Motorista não encontrado." };
-            Consultar("INSERT INTO jornada_ocorrencia (grupo, empresa, filial, unidade, veiculo, motorista, dtocorrencia, ocorrencia, latitude, longitude) " +
+            Sql("INSERT INTO jornada_ocorrencia (grupo, empresa, filial, unidade, veiculo, motorista, dtocorrencia, ocorrencia, latitude, longitude) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9) ON CONFLICT DO NOTHING",
                 pGrupo, pEmpresa, pFilial, pUnidade, pVeiculo, pMotorista, data.Value, pOcorrencia, pLatitude, pLongitude);
             return new RetornoSincronizar { sucesso = true, mensagem = "Ocorrência sincronizada." };
@@ -107,9 +102,9 @@ namespace DrateVio.Virtual.BLL
                 return new RetornoSincronizar { mensagem = "Data de início inválida: " + pDtinicio };
             if (pFusoHorario < -12 || pFusoHorario > 14)
                 return new RetornoSincronizar { mensagem = "Fuso horário inválido: " + pFusoHorario };
-            if (!Consultar("SELECT 1 FROM motorista WHERE codigo = @p0", pCpf).Read())
+            if (!Sql("SELECT 1 FROM motorista WHERE codigo = @p0", pCpf).Read())
                 return new RetornoSincronizar { mensagem = "Motorista não encontrado." };
-            Consultar("INSERT INTO jornada (motorista, tipojornada, dtinicio, fusohorario, veiculo, latitude, longitude) " +
+            Sql("INSERT INTO jornada (motorista, tipojornada, dtinicio, fusohorario, veiculo, latitude, longitude) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6) ON CONFLICT DO NOTHING",
                 pCpf, pTipoJornada, new DateTimeOffset(data.Value, TimeSpan.FromHours(pFusoHorario)), pFusoHorario, pVeiculo, pLatitude, pLongitude);
             return new RetornoSincronizar { sucesso = true, mensagem = "Jornada sincronizada." };
@@ -121,7 +116,7 @@ namespace DrateVio.Virtual.BLL
         public RetornoVerificarNomenclaturaBotoes VerificarNomenclaturaBotoes(int pGrupo, int pEmpresa)
         {
             RetornoVerificarNomenclaturaBotoes ret = new RetornoVerificarNomenclaturaBotoes { botoes = new List<Botao>() };
-            PgSqlDataReader dr = Consultar("SELECT tipojornada, descricao FROM jornada_botao WHERE grupo = @p0 AND empresa = @p1 ORDER BY tipojornada", pGrupo, pEmpresa);
+            PgSqlDataReader dr = Sql("SELECT tipojornada, descricao FROM jornada_botao WHERE grupo = @p0 AND empresa = @p1 ORDER BY tipojornada", pGrupo, pEmpresa);
             while (dr.Read())
                 ret.botoes.Add(new Botao { tipoJornada = Convert.ToInt32(dr["tipojornada"]), descricao = Convert.ToString(dr["descricao"]) });
             ret.sucesso = ret.botoes.Count > 0;

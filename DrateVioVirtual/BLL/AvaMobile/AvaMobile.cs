@@ -20,11 +20,6 @@ namespace DrateVio.Virtual.BLL.AvaMobile
     {
         public AvaMobile(AvaConnection pConexao) : base(pConexao) { }
 
-        private PgSqlDataReader Sql(string pSql, params object[] pParametros)
-        {
-            return DAL.Generico.SelectByQueryString<PgSqlDataReader>(Conexao, pSql, pParametros);
-        }
-
         /// <summary>
         /// Veículo ativo que o motorista usou por último (saídas/chegadas e jornadas)
         /// </summary>

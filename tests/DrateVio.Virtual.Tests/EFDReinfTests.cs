@@ -111,6 +111,15 @@ namespace DrateVio.Virtual.Tests
         }
 
         [Fact]
+        public void LoteInexistente_Falha()
+        {
+            int g = Declaracao("R-2010");
+            RetornoWSDrateVio r = Lote(g, 99);
+            Assert.False(r.sucesso);
+            Assert.Equal("Não foi possível localizar o lote Nr: 99 do Grupo: " + g + ", Empresa: 1, UF: SP e Tipo documento: 168.", r.mensagem);
+        }
+
+        [Fact]
         public void EventoNaoImplementado_FalhaOLoteSemEnviar()
         {
             int g = Declaracao("R-2010 R-1070");

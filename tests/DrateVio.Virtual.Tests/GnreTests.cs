@@ -103,6 +103,8 @@ namespace DrateVio.Virtual.Tests
         [InlineData("ES", "SELECT @p0", "não homologado para a UF ES")]
         [InlineData("AM", "UPDATE conhecimento SET chaveacessocte = '' WHERE grupo = @p0", "Amazonas exige a chave de acesso")]
         [InlineData("RJ", "UPDATE cadastro SET email = NULL WHERE codigo = '3' || lpad(@p0::text, 13, '0')", "não possui e-mail")]
+        [InlineData("MG", "UPDATE conhecimento SET destinatario = NULL WHERE grupo = @p0", "dados do destinatário")]
+        [InlineData("AC", "UPDATE conhecimento SET remetente = NULL WHERE grupo = @p0", "dados do rementete")]
         public void Recusas(string pUf, string pSql, string pMensagem)
         {
             int g = Lote(pUf);

@@ -12,13 +12,17 @@ namespace DrateVio.Virtual.Tests
     [Collection("Banco")]
     public class LogEmailEnviadoTests
     {
-        private static RetSolicImp Imprimir(byte[] pRpt, params string[] pArquivos)
+        private static Rpt Relatorio(byte[] pRpt, params string[] pArquivos)
         {
             var itens = new List<ImpItem>();
             foreach (string a in pArquivos)
                 itens.Add(new ImpItem { NomePDF = a, ParamList = new List<Param> { new Param { Nome = "Numero", Value = "123" } } });
-            return new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { new Rpt { Nome = "dacte.rpt", arquivoRPT = pRpt,
-                conexaoBD = new ConexaoBD { Servidor = "127.0.0.1", Porta = Banco.Porta, Banco = Banco.Nome, Usuario = "postgres" }, ImpList = itens } } });
+            return new Rpt { Nome = "dacte.rpt", arquivoRPT = pRpt, conexaoBD = new ConexaoBD { Servidor = "127.0.0.1", Porta = Banco.Porta, Banco = Banco.Nome, Usuario = "postgres" }, ImpList = itens };
+        }
+
+        private static RetSolicImp Imprimir(byte[] pRpt, params string[] pArquivos)
+        {
+            return new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { Relatorio(pRpt, pArquivos) } });
         }
 
         [Fact]
@@ -35,6 +39,19 @@ namespace DrateVio.Virtual.Tests
             Assert.Equal(Situacaoprocessamento.Falha, r.SituacaoProcessamento);
             Assert.StartsWith("Erro ao gravar RPT em disco", r.MensagemResposta);
             Assert.Contains("Missing parameter values: Serie", Imprimir(Encoding.UTF8.GetBytes("{?Numero} {?Serie}"), "a.pdf").MensagemResposta);
+        }
+
+        [Fact]
+        public void SolicitarRPT_DoisRelatorios_GeraOsDoisERemoveAPasta()
+        {
+            string temp = Path.Combine(DrateVio.Helpers.Ambiente.AppDirectory.FullName, "TempRPT");
+            Directory.CreateDirectory(temp);
+            int pastas = Directory.GetDirectories(temp).Length;
+            byte[] rpt = Encoding.UTF8.GetBytes("DACTE nº {?Numero}");
+            RetSolicImp r = new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { Relatorio(rpt, "a.txt"), Relatorio(rpt, "b.txt") } });
+            Assert.Equal(Situacaoprocessamento.Sucesso, r.SituacaoProcessamento);
+            Assert.Equal("a.txt b.txt", r.retimplist[0].NomeArquivoGerado + " " + r.retimplist[1].NomeArquivoGerado);
+            Assert.Equal(pastas, Directory.GetDirectories(temp).Length);
         }
 
         /// <summary>A document 1/1/1/1 (CFOP, natureza, usuário 1) of the type, numbered above the others, its form and an e-mail log row; returns (sequencia, chave, numero).</summary>

@@ -74,7 +74,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 //Lê os dados do lote a ser processado
                 DocumentoEletronicoLote lote = new BLL.DocumentoEletronicoLote(conexao).Select(grupo, empresa, uf, tipoDocumento, numeroLote);
                 // A missing lot throws and comes back as an error return with the lot keys.
-                if (lote == null)
+                if (lote == null || lote.NumeroLote == 0)
                 {
                     throw new Exception(string.Format("Não foi possível localizar o lote Nr: {0} do Grupo: {1}, Empresa: {2}, UF: {3} e Tipo documento: {4}.", numeroLote, grupo, empresa, uf, tipoDocumento));
                 }

@@ -467,21 +467,27 @@ namespace DrateVio.Virtual.Services.WebRPT
                     {
                         ExcluirTempArquivo(_tempPath);
                         ExcluirTempArquivo(_tempArq);
-                        if (string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"])))
-                        {
-                            ExcluirTempFolder(Path.Combine(tempRPTFolder, _tempFolder));
-                        }
-                        else
-                        {
-                            ExcluirTempFolder(Path.Combine(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"]),
-                                      _tempFolder));
-
-                        }
                     }
                     catch { }
 
                 }//finally
             }//foreach
+
+            //exclui a pasta temporaria depois de todos os RPTs
+            try
+            {
+                if (string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"])))
+                {
+                    ExcluirTempFolder(Path.Combine(tempRPTFolder, _tempFolder));
+                }
+                else
+                {
+                    ExcluirTempFolder(Path.Combine(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"]),
+                              _tempFolder));
+
+                }
+            }
+            catch { }
 
 
             try

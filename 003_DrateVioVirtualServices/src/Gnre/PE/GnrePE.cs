@@ -359,7 +359,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     // the c34–c38 recipient fields.
                     if (configUfReceita.exigeContribuinteDestinatario == 0 && cadastroRemetente == null) {
                         cadastroRemetente = new Virtual.BLL.Cadastro(conexao).Select(conhecimento.Destinatario);
-                        if (cadastroRemetente == null)
+                        if (cadastroRemetente == null || cadastroRemetente.Codigo == null)
                             throw new Exception("Não foi possível obter os dados do destinatário com o código " + conhecimento.Destinatario);
 
                         gnreTransmissao.c34_tipoIdentificacaoDestinatario = TIdentificacao.Item1; //E9 - Evento NF-e está utilizando este padrão desde o inicio
@@ -898,7 +898,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
             if (Remetente == null)
                 this.Remetente = new DrateVio.Virtual.BLL.Cadastro(conexao).Select(this.Conhecimento.Remetente);
 
-            if (this.Remetente == null)
+            if (this.Remetente == null || this.Remetente.Codigo == null)
                 throw new Exception("Não foi possível obter os dados do rementete com o código " + this.Conhecimento.Remetente);
         }
 

@@ -18,7 +18,6 @@ CREATE TABLE jornada_ocorrencia (
     ocorrencia integer NOT NULL,
     latitude numeric,
     longitude numeric,
-    dtsincronizacao timestamp NOT NULL DEFAULT now(),
     FOREIGN KEY (grupo, empresa, ocorrencia) REFERENCES ocorrencia,
     UNIQUE (motorista, dtocorrencia, ocorrencia)
 );
@@ -33,7 +32,6 @@ CREATE TABLE jornada (
     veiculo text,
     latitude numeric,
     longitude numeric,
-    dtsincronizacao timestamp NOT NULL DEFAULT now(),
     UNIQUE (motorista, tipojornada, dtinicio)
 );
 

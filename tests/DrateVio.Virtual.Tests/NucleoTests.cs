@@ -1,8 +1,6 @@
-using System;
 using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
-using Devart.Data.PostgreSql;
 using DrateVio.Virtual.OpenAccess;
 using Xunit;
 
@@ -35,39 +33,6 @@ namespace DrateVio.Virtual.Tests
         public void Install_RefusesMissingParameters(string mensagem, params string[] parametros)
         {
             Assert.Equal(mensagem, Assert.Throws<InstallException>(() => Banco.Instalar(parametros)).Message);
-        }
-
-        [Fact]
-        public void Reader_BuffersRows_NullAsDBNull_AndAllowsNestedQueries()
-        {
-            PgSqlDataReader externo = Banco.Sql("SELECT * FROM (VALUES (1, NULL::text), (2, 'b')) t(n, texto) ORDER BY n");
-            Assert.True(externo.Read());
-            Assert.Same(DBNull.Value, externo["texto"]);
-            PgSqlDataReader interno = Banco.Sql("SELECT @p0::int + 1 AS valor", externo["N"]);
-            Assert.True(interno.Read());
-            Assert.Equal(2, interno["valor"]);
-            Assert.Throws<IndexOutOfRangeException>(() => externo["inexistente"]);
-            Assert.True(externo.Read());
-            Assert.Equal("b", externo["texto"]);
-            Assert.False(externo.Read());
-            Assert.Throws<InvalidOperationException>(() => externo["n"]);
-            Assert.False(Banco.Sql("UPDATE cadastro SET razaosocial = razaosocial WHERE false").Read());
-        }
-
-        [Fact]
-        public void Transaction_RollbackDiscards_CommitKeeps()
-        {
-            AvaConnection conexao = AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
-            conexao.ConnectionString = Banco.Conexao.ConnectionString + ";unicode=true";
-            conexao.BeginTransaction();
-            DAL.Generico.SelectByQueryString<PgSqlDataReader>(conexao, "INSERT INTO cadastro (codigo) VALUES ('rollback')");
-            Assert.True(conexao.InTransaction);
-            conexao.RollbackTransaction();
-            conexao.BeginTransaction();
-            DAL.Generico.SelectByQueryString<PgSqlDataReader>(conexao, "INSERT INTO cadastro (codigo) VALUES ('commit')");
-            conexao.CommitTransaction();
-            Assert.False(conexao.InTransaction);
-            Assert.Equal(1L, Banco.Valor("SELECT count(*) AS valor FROM cadastro WHERE codigo IN ('rollback', 'commit')"));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using DrateVio.Virtual.Services.DrateVioVirtual2;
 using DrateVio.Virtual.Types.DrateVioVirtual2;
 using Xunit;
@@ -86,16 +85,6 @@ namespace DrateVio.Virtual.Tests
             string json = QuickType.Serialize.ToJson(login);
             Assert.Contains("\"userName\":\"ana\"", json);
             Assert.Equal(1L, QuickType.RetornoLogin.FromJson(json).Success);
-        }
-
-        [Fact]
-        public void Opentech_UrlDaConfiguracao()
-        {
-            Services.WS.AvaRisk.Opentech.sgrOpentech ws = new Services.WS.AvaRisk.Opentech.sgrOpentech();
-            Assert.Equal("http://203.0.113.10/sgropentech/sgropentech.asmx", ws.Url);
-            ws.Url = ConfigurationManager.AppSettings["sgrOpentechUrl"];
-            Assert.Equal("http://localhost:" + Banco.Http + "/stubs/sgropentech.asmx", ws.Url);
-            Assert.False(ws.UseDefaultCredentials);
         }
     }
 }

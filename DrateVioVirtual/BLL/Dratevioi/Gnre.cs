@@ -63,20 +63,28 @@ namespace DrateVio.Virtual.BLL.Dratevioi
     }
 
     /// <summary>
+    /// Tabelas da GNRE cuja chave id vem da sequência da tabela de mesmo nome da classe
+    /// </summary>
+    public abstract class Gnre_Sequenciada : BaseBLL
+    {
+        protected Gnre_Sequenciada(AvaConnection pConexao) : base(pConexao) { }
+
+        public long GeraSequencia()
+        {
+            return Linhas.Ler<Sequencia>(Conexao, "SELECT nextval(pg_get_serial_sequence(@p0, 'id')) AS valor", GetType().Name.ToLowerInvariant())[0].Valor;
+        }
+    }
+
+    /// <summary>
     /// Transmissões de lotes de GNRE
     /// </summary>
-    public class Gnre_Transmissao : BaseBLL
+    public class Gnre_Transmissao : Gnre_Sequenciada
     {
         public Gnre_Transmissao(AvaConnection pConexao) : base(pConexao) { }
 
         public List<Types.Dratevioi.Gnre_Transmissao> SelectByLote(int pGrupo, int pEmpresa, string pUf, int pTipoDocumento, long pNumeroLote)
         {
             return Linhas.Ler<Types.Dratevioi.Gnre_Transmissao>(Conexao, "SELECT * FROM gnre_transmissao WHERE " + Linhas.ChaveLote + " ORDER BY id", pGrupo, pEmpresa, pUf, pTipoDocumento, pNumeroLote);
-        }
-
-        public long GeraSequencia()
-        {
-            return Convert.ToInt64(Linhas.Ler<Sequencia>(Conexao, "SELECT nextval('gnre_transmissao_id_seq') AS valor")[0].Valor);
         }
 
         public void Insert(Types.Dratevioi.Gnre_Transmissao t, long pUsuario, int pGrupo, int pEmpresa, int pFilial, int pUnidade)
@@ -106,14 +114,9 @@ namespace DrateVio.Virtual.BLL.Dratevioi
     /// <summary>
     /// Guias das transmissões
     /// </summary>
-    public class Gnre_Transmissao_Guia : BaseBLL
+    public class Gnre_Transmissao_Guia : Gnre_Sequenciada
     {
         public Gnre_Transmissao_Guia(AvaConnection pConexao) : base(pConexao) { }
-
-        public long GeraSequencia()
-        {
-            return Convert.ToInt64(Linhas.Ler<Sequencia>(Conexao, "SELECT nextval('gnre_transmissao_guia_id_seq') AS valor")[0].Valor);
-        }
 
         public void Insert(Types.Dratevioi.Gnre_Transmissao_Guia g, long pUsuario, int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
@@ -126,14 +129,9 @@ namespace DrateVio.Virtual.BLL.Dratevioi
     /// <summary>
     /// Mensagens de erro das transmissões
     /// </summary>
-    public class Gnre_Transmissao_Retorno : BaseBLL
+    public class Gnre_Transmissao_Retorno : Gnre_Sequenciada
     {
         public Gnre_Transmissao_Retorno(AvaConnection pConexao) : base(pConexao) { }
-
-        public long GeraSequencia()
-        {
-            return Convert.ToInt64(Linhas.Ler<Sequencia>(Conexao, "SELECT nextval('gnre_transmissao_retorno_id_seq') AS valor")[0].Valor);
-        }
 
         /// <summary>
         /// Grava a mensagem; sem id (0), toma o próximo da sequência, e sem data de inclusão, a atual

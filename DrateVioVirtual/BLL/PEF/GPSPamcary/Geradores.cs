@@ -156,7 +156,7 @@ namespace DrateVio.Virtual.BLL.PEF.GPSPamcary
 
         public RequisicaoPamcard GerarEncerramento(int pGrupo, int pEmpresa, long pSequenciaPEF, bool pTagsFilial)
         {
-            return Identificacao(pGrupo, pEmpresa, pSequenciaPEF, pTagsFilial);
+            return GerarConsulta(pGrupo, pEmpresa, pSequenciaPEF, pTagsFilial);
         }
     }
 
@@ -176,15 +176,12 @@ namespace DrateVio.Virtual.BLL.PEF.GPSPamcary
 
         public RequisicaoPamcard GerarAlteracaoViagem(int pGrupo, int pEmpresa, long pSequenciaPEF, bool pTagsFilial)
         {
-            TiposPEF.PEF pef = PEF.ContratoFrete.CarregarDadosGenericos(Conexao, pGrupo, pEmpresa, pSequenciaPEF);
-            RequisicaoPamcard req = Identificacao(pef, pTagsFilial);
-            AdicionarPartes(req, pef);
-            return req;
+            return new ContratoFrete(Conexao).GerarAlteracao(pGrupo, pEmpresa, pSequenciaPEF, pTagsFilial);
         }
 
         public RequisicaoPamcard GerarConsultaViagem(int pGrupo, int pEmpresa, long pSequenciaPEF, bool pTagsFilial)
         {
-            return Identificacao(pGrupo, pEmpresa, pSequenciaPEF, pTagsFilial);
+            return new ContratoFrete(Conexao).GerarConsulta(pGrupo, pEmpresa, pSequenciaPEF, pTagsFilial);
         }
     }
 

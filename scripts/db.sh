@@ -9,7 +9,10 @@ if [ ! -f "$DRATEVIO_PGDATA/PG_VERSION" ]; then
     mkdir -p "$DRATEVIO_PGDATA" && chown postgres "$DRATEVIO_PGDATA"
     as_pg "$PGBIN/initdb" -D "$DRATEVIO_PGDATA" -A trust -U postgres -E UTF8 --locale=C.UTF-8 >/dev/null
 fi
-if ! as_pg "$PGBIN/pg_ctl" -D "$DRATEVIO_PGDATA" status >/dev/null 2>&1; then
+if ! "$PGBIN/pg_isready" -q -h 127.0.0.1 -p "$DRATEVIO_PGPORT"; then
+    # a server that does not answer may still be going away, or be gone and have left its pid file behind
+    for i in $(seq 20); do as_pg "$PGBIN/pg_ctl" -D "$DRATEVIO_PGDATA" status >/dev/null 2>&1 || break; sleep 0.5; done
+    rm -f "$DRATEVIO_PGDATA/postmaster.pid" "/tmp/.s.PGSQL.$DRATEVIO_PGPORT.lock"
     as_pg "$PGBIN/pg_ctl" -D "$DRATEVIO_PGDATA" -l "$DRATEVIO_PGDATA/server.log" -w \
         -o "-p $DRATEVIO_PGPORT -k /tmp -c listen_addresses=127.0.0.1 -c datestyle='iso, dmy'" start >/dev/null
 fi

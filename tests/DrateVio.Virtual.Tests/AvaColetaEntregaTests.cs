@@ -36,6 +36,13 @@ namespace DrateVio.Virtual.Tests
             RetornoRetornarCadastroOcorrencia ret = json.Deserialize<RetornoRetornarCadastroOcorrencia>(servico.RetornarCadastroOcorrencia(g, 1));
             Assert.True(ret.sucesso);
             Assert.Equal("Entregue", Assert.Single(ret.ocorrencias).descricao);
+
+            // a database failure: the app gets the message, the trace log the details
+            string log = Banco.SemTabela("ocorrencia", () => ret = json.Deserialize<RetornoRetornarCadastroOcorrencia>(servico.RetornarCadastroOcorrencia(g, 1)));
+            Assert.False(ret.sucesso);
+            Assert.Contains("ocorrencia", ret.mensagem);
+            Assert.DoesNotContain("StackTrace", ret.mensagem);
+            Assert.Contains("StackTrace", log);
         }
 
         [Fact]

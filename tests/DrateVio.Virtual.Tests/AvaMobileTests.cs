@@ -102,6 +102,9 @@ namespace DrateVio.Virtual.Tests
             RetornoOrdens ret = json.Deserialize<RetornoOrdens>(new global::AvaMobile.AvaOrdemCompra().buscaOrdensPendentes(cpf));
             Ordem ordem = Assert.Single(ret.ordens);
             Assert.True(ret.sucesso && ordem.descricao == "Diesel" && ordem.valor == 850.5m);
+            string log = Banco.SemTabela("ordemcompra", () => ret = json.Deserialize<RetornoOrdens>(new global::AvaMobile.AvaOrdemCompra().buscaOrdensPendentes(cpf)));
+            Assert.False(ret.sucesso);
+            Assert.Contains("ordemcompra", log);
         }
     }
 }

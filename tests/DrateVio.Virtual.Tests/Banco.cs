@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Configuration;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -94,6 +95,19 @@ namespace DrateVio.Virtual.Tests
             PgSqlDataReader dr = Sql(pSql, pParametros);
             dr.Read();
             return dr["valor"];
+        }
+
+        /// <summary>Runs pAcao while the table is renamed away (a database failure); returns what the services wrote to the trace log.</summary>
+        public static string SemTabela(string pTabela, Action pAcao)
+        {
+            StringWriter log = new StringWriter();
+            TextWriterTraceListener ouvinte = new TextWriterTraceListener(log);
+            Trace.Listeners.Add(ouvinte);
+            Sql("ALTER TABLE " + pTabela + " RENAME TO " + pTabela + "_fora");
+            try { pAcao(); }
+            finally { Sql("ALTER TABLE " + pTabela + "_fora RENAME TO " + pTabela); Trace.Listeners.Remove(ouvinte); }
+            ouvinte.Flush();
+            return log.ToString();
         }
 
         /// <summary>A CPF no other test uses, registered as a person.</summary>

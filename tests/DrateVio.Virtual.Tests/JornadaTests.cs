@@ -73,6 +73,9 @@ namespace DrateVio.Virtual.Tests
                 "FROM jornada_ocorrencia WHERE motorista = @p0 AND ocorrencia = 5 AND veiculo = 'ABC1D23' AND filial = 2", cpf));
             Assert.False(Json<RetornoSincronizar>(servico.sincronizaOcorrencia(grupo, 1, 2, 3, "ABC1D23", cpf, "01/02/2026 10:30:00", 6, 0, 0)).sucesso);
             Assert.StartsWith("Data da ocorrência inválida", Json<RetornoSincronizar>(servico.sincronizaOcorrencia(grupo, 1, 2, 3, "ABC1D23", cpf, "31/02/2026 10:30", 5, 0, 0)).mensagem);
+            string mensagem = null;
+            Banco.SemTabela("jornada_ocorrencia", () => mensagem = Json<RetornoSincronizar>(servico.sincronizaOcorrencia(grupo, 1, 2, 3, "ABC1D23", cpf, "02/02/2026 10:30:00", 5, 0, 0)).mensagem);
+            Assert.True(mensagem.Contains("jornada_ocorrencia") && !mensagem.Contains("StackTrace"), mensagem);
         }
 
         [Fact]

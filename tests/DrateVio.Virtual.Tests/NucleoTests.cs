@@ -19,7 +19,10 @@ namespace DrateVio.Virtual.Tests
             Assert.DoesNotContain("Host", gravada.ConnectionString);
             string texto = new Util.Krypto().ConnectionStringDecrypt(gravada.ConnectionString);
             Assert.Equal("Host=127.0.0.1;Port=" + Banco.Porta + ";User Id=postgres;Password=;Database=" + Banco.Nome + ";Pooling=false", texto);
-            Assert.Equal("777", Process.Start(new ProcessStartInfo("stat", "-c %a " + raiz) { RedirectStandardOutput = true, UseShellExecute = false }).StandardOutput.ReadToEnd().Trim());
+            Assert.Equal("755", Process.Start(new ProcessStartInfo("stat", "-c %a " + raiz) { RedirectStandardOutput = true, UseShellExecute = false }).StandardOutput.ReadToEnd().Trim());
+
+            gravada = Banco.ConexaoGravada(Banco.Instalar("DbHost=h", "DbPort=5432", "DbName=x", "DbUser=avamobile", "DbPassword=segredo"));
+            Assert.Contains("User Id=avamobile;Password=segredo;", new Util.Krypto().ConnectionStringDecrypt(gravada.ConnectionString));
 
             AvaConnection conexao = Banco.Conexao;
             Assert.Equal("Devart.Data.PostgreSql", conexao.ProviderName);

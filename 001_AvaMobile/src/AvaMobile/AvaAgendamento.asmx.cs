@@ -49,6 +49,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return null;
             }
@@ -73,6 +74,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new RetornoSincronizarStatus { encontrado = false, status = 5 };
             }
@@ -97,6 +99,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return null;
             }
@@ -121,6 +124,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new RetornoSincronizarStatus { encontrado = false, status = 5 };
             }
@@ -151,6 +155,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return null;
             }
@@ -175,8 +180,9 @@ namespace AvaMobile
                     return pAgendamento.agendamentoFolgaCentral(pGrupo, pEmpresa, pCpf);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError(ex.ToString());
                 return null;
             }
         }

@@ -49,6 +49,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new RetornoBuscaMensagem { sucesso = false };
             }
@@ -72,6 +73,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new RetornoBuscaGrupo { sucesso = false };
             }
@@ -94,6 +96,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new RetornoPadrao { sucesso = false };
             }
@@ -120,12 +123,13 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 RetornoPadrao retorno = new RetornoPadrao();
 
                 retorno.sucesso = false;
-                retorno.mensagem = erro;
+                retorno.mensagem = Message;
 
                 return serializer.Serialize(retorno);
             }

@@ -58,6 +58,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoAdicionarAvaliacaoQuestao { sucesso = false });
             }
@@ -91,6 +92,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoAdicionarAvaliacaoResposta { sucesso = false });
             }
@@ -122,6 +124,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoBuscaQuestionarioVeiculo { sucesso = false });
             }
@@ -149,6 +152,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoEnviaRespostaAvaliacao { sucesso = false });
             }
@@ -175,6 +179,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoEnviaRespostaAvaliacao { sucesso = false });
             }
@@ -203,6 +208,7 @@ namespace AvaMobile
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
                 string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
                 string erro = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace);
+                System.Diagnostics.Trace.TraceError(erro);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoEnviaRespostaAvaliacao { sucesso = false });
             }

@@ -62,8 +62,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarCadastroOcorrencia() { sucesso = false, mensagem = Logerrorgeral });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarCadastroOcorrencia() { sucesso = false, mensagem = mensagem });
 
             }
         }
@@ -92,8 +93,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoSincronizarOcorrencia() { sucesso = false, mensagem = Logerrorgeral });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoSincronizarOcorrencia() { sucesso = false, mensagem = mensagem });
             }
         }
 
@@ -115,8 +117,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarDocumentosComposicaoManifesto() { sucesso = false, mensagem = Logerrorgeral });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarDocumentosComposicaoManifesto() { sucesso = false, mensagem = mensagem });
             }
         }
 
@@ -137,6 +140,7 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
                 return null;
             }
 
@@ -156,8 +160,8 @@ namespace AvaMobile
             }
             catch (Exception caught)
             {
-
-                return "";
+                System.Diagnostics.Trace.TraceError(caught.ToString());
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoSaidaChegadaVeiculo() { sucesso = false, mensagem = caught.Message });
             }
         }
 

@@ -60,8 +60,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
                 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarCadastroOcorrencia() { sucesso = false, mensagem = Logerrorgeral });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarCadastroOcorrencia() { sucesso = false, mensagem = mensagem });
                 
             }
         }
@@ -85,8 +86,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
                 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarCadastroOcorrencia() { sucesso = false, mensagem = Logerrorgeral });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaColetaEntrega.RetornoRetornarCadastroOcorrencia() { sucesso = false, mensagem = mensagem });
             }
         }
 
@@ -111,8 +113,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoSincronizar() { sucesso = false, mensagem = Logerrorgeral });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoSincronizar() { sucesso = false, mensagem = mensagem });
             }
         }
 
@@ -135,6 +138,7 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoVerificarNomenclaturaBotoes() { sucesso = false });
             }

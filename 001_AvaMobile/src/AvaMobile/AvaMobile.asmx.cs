@@ -63,8 +63,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoVerificarLogin() { sucesso = false, mensagem = Logerrorgeral, encontrado = false });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoVerificarLogin() { sucesso = false, mensagem = mensagem, encontrado = false });
             }
         }
 
@@ -85,6 +86,7 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
                 return null;
             }
@@ -110,8 +112,9 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
                 
-                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoRetornarVeiculo() { sucesso = false, mensagem = Logerrorgeral, encontrado = false });
+                return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaJornada.RetornoRetornarVeiculo() { sucesso = false, mensagem = mensagem, encontrado = false });
 
             }
         }
@@ -130,7 +133,7 @@ namespace AvaMobile
             }
             catch (Exception caught)
             {
-
+                System.Diagnostics.Trace.TraceError(caught.ToString());
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.retornoSugerirVeiculo() { encontrado = false });
                 
             }
@@ -187,6 +190,7 @@ namespace AvaMobile
             }
             catch (Exception caught)
             {
+                System.Diagnostics.Trace.TraceError(caught.ToString());
             }
         }
 
@@ -203,6 +207,7 @@ namespace AvaMobile
             }
             catch (Exception caught)
             {
+                System.Diagnostics.Trace.TraceError(caught.ToString());
             }
         }
 

@@ -60,6 +60,7 @@ namespace AvaMobile
                 string stackTrace = caught.StackTrace == null ? "" : caught.StackTrace.ToString();
 
                 string Logerrorgeral = string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", mensagem, innerException, stackTrace);
+                System.Diagnostics.Trace.TraceError(Logerrorgeral);
 
                 return new JavaScriptSerializer().Serialize(new DrateVio.Virtual.Types.AvaMobile.AvaCheckList.RetornoBuscaQuestionarioVeiculo() { sucesso = false });
             }

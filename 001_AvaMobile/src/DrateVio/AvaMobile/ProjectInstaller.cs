@@ -45,7 +45,7 @@ namespace DrateVio.AvaMobile
         {
             base.Install(stateSaver);
 
-            // Parâmetros informados na instalação
+            // Parâmetros informados na instalação (DbUser e DbPassword opcionais: postgres, sem senha)
             bool testarConexao = false;
             string servidor = Context.Parameters["DbHost"];
             string porta = Context.Parameters["DbPort"];
@@ -67,8 +67,8 @@ namespace DrateVio.AvaMobile
             DrateVio.Virtual.Util.ConnectionString conexao = new DrateVio.Virtual.Util.ConnectionString(providerName);
             conexao.Servidor = servidor;
             conexao.Porta = Convert.ToInt32(porta);
-            conexao.Usuario = "postgres";
-            conexao.Senha = "";
+            conexao.Usuario = string.IsNullOrEmpty(Context.Parameters["DbUser"]) ? "postgres" : Context.Parameters["DbUser"];
+            conexao.Senha = Context.Parameters["DbPassword"] ?? "";
             conexao.ParametrosAdicionais = "Pooling=false";
 
             // Abre o Web.Config do diretório de instalação
@@ -90,7 +90,7 @@ namespace DrateVio.AvaMobile
 
             // Define as permissões do diretório
             DrateVio.Virtual.Util.SecurityHelper.RemoveAll(diretorio);
-            DrateVio.Virtual.Util.SecurityHelper.SetDirectorySecurityForEveryone(diretorio, FileSystemRights.FullControl);
+            DrateVio.Virtual.Util.SecurityHelper.SetDirectorySecurityForEveryone(diretorio, FileSystemRights.ReadAndExecute);
         }
 
         /// <summary>

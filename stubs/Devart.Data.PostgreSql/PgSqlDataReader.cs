@@ -1,13 +1,14 @@
 // Stand-in for Devart's dotConnect for PostgreSQL reader (outside code that can't be had here).
 // Like Devart's default FetchAll, every row is read when the query runs, so readers can be
-// nested on one connection and left open; NULL comes back as DBNull.Value.
+// nested on one connection and left open; NULL comes back as DBNull.Value. Dispose is there as on
+// Devart's reader, with nothing to release here.
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
 
 namespace Devart.Data.PostgreSql
 {
-    public class PgSqlDataReader
+    public class PgSqlDataReader : IDisposable
     {
         private readonly List<object[]> rows = new List<object[]>();
         private readonly Dictionary<string, int> columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -45,5 +46,7 @@ namespace Devart.Data.PostgreSql
                 return rows[position][index];
             }
         }
+
+        public void Dispose() { }
     }
 }

@@ -61,14 +61,16 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.AppendFormat(" E'{0}',  ", Escapar(dataMedida));
             SQL.AppendFormat(" E'{0}')  ", Escapar(colaborador));
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            // If several rows come back, the last row's values win. With no rows, sucesso stays
-            // false, sequenciaRegistro keeps its default and mensagem stays unset.
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = Convert.ToBoolean(dr["sucesso"]);
-                RETORNO.sequenciaRegistro = Convert.ToInt32(dr["sequencia"]);
-                RETORNO.mensagem = Convert.ToString(dr["mensagem"]);
+                // If several rows come back, the last row's values win. With no rows, sucesso stays
+                // false, sequenciaRegistro keeps its default and mensagem stays unset.
+                while (dr.Read())
+                {
+                    RETORNO.sucesso = Convert.ToBoolean(dr["sucesso"]);
+                    RETORNO.sequenciaRegistro = Convert.ToInt32(dr["sequencia"]);
+                    RETORNO.mensagem = Convert.ToString(dr["mensagem"]);
+                }
             }
 
             return RETORNO;
@@ -104,41 +106,43 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.AppendFormat(" {0}  ", limit);
             SQL.AppendFormat(" )   ");
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = true;
-
-                AfericoesFiltro.AfericaoFiltro AFERICAOFILTRO = new AfericoesFiltro.AfericaoFiltro();
-
-                AFERICAOFILTRO.codigoAfericao = Convert.ToInt32(dr["codigoafericao"]);
-                AFERICAOFILTRO.dataRealizacao = Convert.ToString(dr["datarealizacao"]);
-                AFERICAOFILTRO.placa = Convert.ToString(dr["veiculo"]);
-
-                // A null or non-numeric odometer reading becomes 0, so one bad row does not abort
-                // the whole listing.
-                try
+                while (dr.Read())
                 {
-                    AFERICAOFILTRO.odometro = Convert.ToInt32(dr["kmveiculo"]);
+                    RETORNO.sucesso = true;
+
+                    AfericoesFiltro.AfericaoFiltro AFERICAOFILTRO = new AfericoesFiltro.AfericaoFiltro();
+
+                    AFERICAOFILTRO.codigoAfericao = Convert.ToInt32(dr["codigoafericao"]);
+                    AFERICAOFILTRO.dataRealizacao = Convert.ToString(dr["datarealizacao"]);
+                    AFERICAOFILTRO.placa = Convert.ToString(dr["veiculo"]);
+
+                    // A null or non-numeric odometer reading becomes 0, so one bad row does not abort
+                    // the whole listing.
+                    try
+                    {
+                        AFERICAOFILTRO.odometro = Convert.ToInt32(dr["kmveiculo"]);
+                    }
+                    catch
+                    {
+                        AFERICAOFILTRO.odometro = 0;
+                    }
+
+                    DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo TIPOVEICULO = new DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo();
+                    TIPOVEICULO.codigo = Convert.ToString(dr["tipoveiculo"]);
+                    TIPOVEICULO.nome = Convert.ToString(dr["tipoveiculodescricao"]);
+
+                    AfericoesFiltro.Colaborador COLABORADOR = new AfericoesFiltro.Colaborador();
+                    COLABORADOR.cpf = Convert.ToString(dr["cpfcolaborador"]);
+                    COLABORADOR.nome = Convert.ToString(dr["nomecolaborador"]);
+
+                    AFERICAOFILTRO.colaborador = COLABORADOR;
+                    AFERICAOFILTRO.tipoVeiculo = TIPOVEICULO;
+
+                    AFERICOESFILTRO.Add(AFERICAOFILTRO);
+
                 }
-                catch
-                {
-                    AFERICAOFILTRO.odometro = 0;
-                }
-
-                DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo TIPOVEICULO = new DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo();
-                TIPOVEICULO.codigo = Convert.ToString(dr["tipoveiculo"]);
-                TIPOVEICULO.nome = Convert.ToString(dr["tipoveiculodescricao"]);
-
-                AfericoesFiltro.Colaborador COLABORADOR = new AfericoesFiltro.Colaborador();
-                COLABORADOR.cpf = Convert.ToString(dr["cpfcolaborador"]);
-                COLABORADOR.nome = Convert.ToString(dr["nomecolaborador"]);
-
-                AFERICAOFILTRO.colaborador = COLABORADOR;
-                AFERICAOFILTRO.tipoVeiculo = TIPOVEICULO;
-
-                AFERICOESFILTRO.Add(AFERICAOFILTRO);
-
             }
 
             // Even when there are no rows the list is assigned, so callers get an empty list
@@ -167,83 +171,85 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.AppendFormat(" {0}, ", 1);
             SQL.AppendFormat(" {0})  ", codigo);
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            // This instance is added below even if no row is read. An unknown code therefore still
-            // yields one empty inspection holding an empty tire list, with sucesso false.
-            AfericoesFiltro.AfericaoFiltro AFERICAOFILTRO = new AfericoesFiltro.AfericaoFiltro();
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = true;
-
-                // A new inspection is built for every row, so the header that survives comes from
-                // the last row. The tires from all rows are collected in the shared list.
-                AFERICAOFILTRO = new AfericoesFiltro.AfericaoFiltro();
-
-                AFERICAOFILTRO.codigoAfericao = Convert.ToInt32(dr["codigoafericao"]);
-                AFERICAOFILTRO.dataRealizacao = Convert.ToString(dr["datarealizacao"]);
-                AFERICAOFILTRO.placa = Convert.ToString(dr["veiculo"]);
-
-                try
+                // This instance is added below even if no row is read. An unknown code therefore still
+                // yields one empty inspection holding an empty tire list, with sucesso false.
+                AfericoesFiltro.AfericaoFiltro AFERICAOFILTRO = new AfericoesFiltro.AfericaoFiltro();
+                while (dr.Read())
                 {
-                    AFERICAOFILTRO.odometro = Convert.ToInt32(dr["kmveiculo"]);
+                    RETORNO.sucesso = true;
+
+                    // A new inspection is built for every row, so the header that survives comes from
+                    // the last row. The tires from all rows are collected in the shared list.
+                    AFERICAOFILTRO = new AfericoesFiltro.AfericaoFiltro();
+
+                    AFERICAOFILTRO.codigoAfericao = Convert.ToInt32(dr["codigoafericao"]);
+                    AFERICAOFILTRO.dataRealizacao = Convert.ToString(dr["datarealizacao"]);
+                    AFERICAOFILTRO.placa = Convert.ToString(dr["veiculo"]);
+
+                    try
+                    {
+                        AFERICAOFILTRO.odometro = Convert.ToInt32(dr["kmveiculo"]);
+                    }
+                    catch
+                    {
+                        AFERICAOFILTRO.odometro = 0;
+                    }
+
+                    DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo TIPOVEICULO = new DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo();
+                    TIPOVEICULO.codigo = Convert.ToString(dr["tipoveiculo"]);
+                    TIPOVEICULO.nome = Convert.ToString(dr["tipoveiculodescricao"]);
+                    AFERICAOFILTRO.tipoVeiculo = TIPOVEICULO;
+
+                    AfericoesFiltro.Colaborador COLABORADOR = new AfericoesFiltro.Colaborador();
+                    COLABORADOR.cpf = Convert.ToString(dr["cpfcolaborador"]);
+                    COLABORADOR.nome = Convert.ToString(dr["nomecolaborador"]);
+                    AFERICAOFILTRO.colaborador = COLABORADOR;
+
+                    AfericoesFiltro.PneuFiltro PNEUFILTRO = new AfericoesFiltro.PneuFiltro();
+                    PNEUFILTRO.numeroFogo = Convert.ToString(dr["numerofogopneu"]);
+                    PNEUFILTRO.posicao = Convert.ToString(dr["posicaopneu"]);
+
+                    // Pressure and recommended pressure have no fallback. A null value in either one
+                    // throws and ends the whole call.
+                    PNEUFILTRO.pressao = Convert.ToInt32(dr["calibragem"]);
+                    PNEUFILTRO.pressaoRecomendada = Convert.ToInt32(dr["pressaomodelopneu"]);
+
+                    // A tread depth that cannot be read keeps the property's default instead of
+                    // failing the row. Each of the four groove values is guarded on its own.
+                    try
+                    {
+                        PNEUFILTRO.trianguloPrimeiroSulco = Convert.ToDouble(dr["sulcomm1"]);
+                    }
+                    catch { }
+                    try
+                    {
+                        PNEUFILTRO.trianguloSegundoSulco = Convert.ToDouble(dr["sulcomm2"]);
+                    }
+                    catch { }
+
+                    try
+                    {
+                        PNEUFILTRO.trianguloTerceiroSulco = Convert.ToDouble(dr["sulcomm3"]);
+                    }
+                    catch { }
+
+                    try
+                    {
+                        PNEUFILTRO.trianguloQuartoSulco = Convert.ToDouble(dr["sulcomm4"]);
+                    }
+                    catch { }
+
+                    PNEUSFILTRO.Add(PNEUFILTRO);
+
                 }
-                catch
-                {
-                    AFERICAOFILTRO.odometro = 0;
-                }
 
-                DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo TIPOVEICULO = new DrateVio.Virtual.Types.IntegracaoProlog.Cadastro.TiposVeiculo.TipoVeiculo();
-                TIPOVEICULO.codigo = Convert.ToString(dr["tipoveiculo"]);
-                TIPOVEICULO.nome = Convert.ToString(dr["tipoveiculodescricao"]);
-                AFERICAOFILTRO.tipoVeiculo = TIPOVEICULO;
-
-                AfericoesFiltro.Colaborador COLABORADOR = new AfericoesFiltro.Colaborador();
-                COLABORADOR.cpf = Convert.ToString(dr["cpfcolaborador"]);
-                COLABORADOR.nome = Convert.ToString(dr["nomecolaborador"]);
-                AFERICAOFILTRO.colaborador = COLABORADOR;
-
-                AfericoesFiltro.PneuFiltro PNEUFILTRO = new AfericoesFiltro.PneuFiltro();
-                PNEUFILTRO.numeroFogo = Convert.ToString(dr["numerofogopneu"]);
-                PNEUFILTRO.posicao = Convert.ToString(dr["posicaopneu"]);
-
-                // Pressure and recommended pressure have no fallback. A null value in either one
-                // throws and ends the whole call.
-                PNEUFILTRO.pressao = Convert.ToInt32(dr["calibragem"]);
-                PNEUFILTRO.pressaoRecomendada = Convert.ToInt32(dr["pressaomodelopneu"]);
-
-                // A tread depth that cannot be read keeps the property's default instead of
-                // failing the row. Each of the four groove values is guarded on its own.
-                try
-                {
-                    PNEUFILTRO.trianguloPrimeiroSulco = Convert.ToDouble(dr["sulcomm1"]);
-                }
-                catch { }
-                try
-                {
-                    PNEUFILTRO.trianguloSegundoSulco = Convert.ToDouble(dr["sulcomm2"]);
-                }
-                catch { }
-
-                try
-                {
-                    PNEUFILTRO.trianguloTerceiroSulco = Convert.ToDouble(dr["sulcomm3"]);
-                }
-                catch { }
-
-                try
-                {
-                    PNEUFILTRO.trianguloQuartoSulco = Convert.ToDouble(dr["sulcomm4"]);
-                }
-                catch { }
-
-                PNEUSFILTRO.Add(PNEUFILTRO);
-
+                // The tires gathered from every row are attached to the single inspection returned.
+                AFERICAOFILTRO.pneus = PNEUSFILTRO;
+                AFERICOESFILTRO.Add(AFERICAOFILTRO);
+                RETORNO.afericoes = AFERICOESFILTRO;
             }
-
-            // The tires gathered from every row are attached to the single inspection returned.
-            AFERICAOFILTRO.pneus = PNEUSFILTRO;
-            AFERICOESFILTRO.Add(AFERICAOFILTRO);
-            RETORNO.afericoes = AFERICOESFILTRO;
             return RETORNO;
         }
 
@@ -269,11 +275,13 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", med.triangulo1QuartoSulco);
             SQL.AppendFormat(" {0})  ", med.calibragem);
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            // The returned rows are read through but not mapped, so none of their values reach the
-            // result.
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
+                // The returned rows are read through but not mapped, so none of their values reach the
+                // result.
+                while (dr.Read())
+                {
+                }
             }
 
             return RETORNO;

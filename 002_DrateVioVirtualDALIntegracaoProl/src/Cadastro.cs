@@ -47,18 +47,20 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.Append("        * ");
             SQL.Append("        FROM cyrotra.fnc_listar_tipoveiculo() ");
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = true;
+                while (dr.Read())
+                {
+                    RETORNO.sucesso = true;
 
-                TiposVeiculo.TipoVeiculo t = new TiposVeiculo.TipoVeiculo();
-                // The code is kept as text. It is the value later passed as tipoVeiculo to
-                // buscarVeiculosTipo.
-                t.codigo = Convert.ToString(dr["codigo"]);
-                t.nome = Convert.ToString(dr["descricao"]);
+                    TiposVeiculo.TipoVeiculo t = new TiposVeiculo.TipoVeiculo();
+                    // The code is kept as text. It is the value later passed as tipoVeiculo to
+                    // buscarVeiculosTipo.
+                    t.codigo = Convert.ToString(dr["codigo"]);
+                    t.nome = Convert.ToString(dr["descricao"]);
 
-                tiposVeiculo.Add(t);
+                    tiposVeiculo.Add(t);
+                }
             }
 
             RETORNO.tiposVeiculo = tiposVeiculo;
@@ -86,16 +88,18 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.Append("        FROM cyrotra.fnc_listar_veiculos( ");
             SQL.AppendFormat(" E'{0}') ", Escapar(tipoVeiculo));
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            // Only the plate column is read. The result is a plain list of plate strings in the
-            // order the function returns them.
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = true;
+                // Only the plate column is read. The result is a plain list of plate strings in the
+                // order the function returns them.
+                while (dr.Read())
+                {
+                    RETORNO.sucesso = true;
 
-                String placa = Convert.ToString(dr["placa"]);
+                    String placa = Convert.ToString(dr["placa"]);
 
-                veiculos.Add(placa);
+                    veiculos.Add(placa);
+                }
             }
 
             RETORNO.veiculos = veiculos;
@@ -125,29 +129,31 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.AppendFormat(" E'{0}', ", Escapar(codigo));
             SQL.AppendFormat(" E'{0}') ", Escapar(placa));
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = true;
+                while (dr.Read())
+                {
+                    RETORNO.sucesso = true;
 
-                Veiculo veiculo = new Veiculo();
-                veiculo.placa = Convert.ToString(dr["veiculo"]);
-                // Marcador and quantidadePneu have no fallback, unlike the odometer in Afericao. A
-                // null in either one throws.
-                veiculo.marcador = Convert.ToInt32(dr["marcador"]);
-                veiculo.dtUltimaAfericao = Convert.ToString(dr["dtultimaafericao"]);
-                veiculo.modelo = Convert.ToString(dr["modelo"]);
-                veiculo.quantidadePneu = Convert.ToInt32(dr["quantidadepneu"]);
+                    Veiculo veiculo = new Veiculo();
+                    veiculo.placa = Convert.ToString(dr["veiculo"]);
+                    // Marcador and quantidadePneu have no fallback, unlike the odometer in Afericao. A
+                    // null in either one throws.
+                    veiculo.marcador = Convert.ToInt32(dr["marcador"]);
+                    veiculo.dtUltimaAfericao = Convert.ToString(dr["dtultimaafericao"]);
+                    veiculo.modelo = Convert.ToString(dr["modelo"]);
+                    veiculo.quantidadePneu = Convert.ToInt32(dr["quantidadepneu"]);
 
-                TiposVeiculo.TipoVeiculo t = new TiposVeiculo.TipoVeiculo();
-                t.codigo = Convert.ToString(dr["tipoveiculo"]);
-                t.nome = Convert.ToString(dr["tipoveiculodescricao"]);
+                    TiposVeiculo.TipoVeiculo t = new TiposVeiculo.TipoVeiculo();
+                    t.codigo = Convert.ToString(dr["tipoveiculo"]);
+                    t.nome = Convert.ToString(dr["tipoveiculodescricao"]);
 
-                veiculo.tipoVeiculo = t;
+                    veiculo.tipoVeiculo = t;
 
-                // Rows are appended to ListaVeiculos, which must already be created by the
-                // VeiculosAtivos constructor.
-                RETORNO.ListaVeiculos.Add(veiculo);
+                    // Rows are appended to ListaVeiculos, which must already be created by the
+                    // VeiculosAtivos constructor.
+                    RETORNO.ListaVeiculos.Add(veiculo);
+                }
             }
 
             return RETORNO;
@@ -171,25 +177,27 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.Append("        FROM fnc_integracaoprolog_cadastro_pneus( ");
             SQL.AppendFormat(" E'{0}') ", Escapar(veiculo));
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                RETORNO.sucesso = true;
+                while (dr.Read())
+                {
+                    RETORNO.sucesso = true;
 
-                Pneu pneu = new Pneu();
-                pneu.numeroFogo = Convert.ToString(dr["numerofogo"]);
-                pneu.posicao = Convert.ToString(dr["posicao"]);
-                // All four groove depths, the tire life and the pressure are required. A null in
-                // any of them throws, whereas the inspection query tolerates missing depths.
-                pneu.sulco1 = Convert.ToDouble(dr["sulco1"]);
-                pneu.sulco2 = Convert.ToDouble(dr["sulco2"]);
-                pneu.sulco3 = Convert.ToDouble(dr["sulco3"]);
-                pneu.sulco4 = Convert.ToDouble(dr["sulco4"]);
-                pneu.vidaPneu = Convert.ToInt32(dr["vidapneu"]);
-                pneu.pressaoRecomendada = Convert.ToInt32(dr["pressao"]);
+                    Pneu pneu = new Pneu();
+                    pneu.numeroFogo = Convert.ToString(dr["numerofogo"]);
+                    pneu.posicao = Convert.ToString(dr["posicao"]);
+                    // All four groove depths, the tire life and the pressure are required. A null in
+                    // any of them throws, whereas the inspection query tolerates missing depths.
+                    pneu.sulco1 = Convert.ToDouble(dr["sulco1"]);
+                    pneu.sulco2 = Convert.ToDouble(dr["sulco2"]);
+                    pneu.sulco3 = Convert.ToDouble(dr["sulco3"]);
+                    pneu.sulco4 = Convert.ToDouble(dr["sulco4"]);
+                    pneu.vidaPneu = Convert.ToInt32(dr["vidapneu"]);
+                    pneu.pressaoRecomendada = Convert.ToInt32(dr["pressao"]);
 
-                // Pneus must already be created by the PneusVeiculo constructor.
-                RETORNO.Pneus.Add(pneu);
+                    // Pneus must already be created by the PneusVeiculo constructor.
+                    RETORNO.Pneus.Add(pneu);
+                }
             }
 
             return RETORNO;
@@ -220,12 +228,14 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             // therefore be one the server accepts for dtnascimento.
             SQL.AppendFormat(" AND cadastro.dtnascimento = E'{0}' ", Escapar(dataNascimento));
 
-            var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString());
-            // If several users match, the last one read is returned.
-            while (dr.Read())
+            using (var dr = Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(AvaConection, SQL.ToString()))
             {
-                codigo = Convert.ToInt32(dr["codigousuario"]);
-                RETORNO.sucesso = true;
+                // If several users match, the last one read is returned.
+                while (dr.Read())
+                {
+                    codigo = Convert.ToInt32(dr["codigousuario"]);
+                    RETORNO.sucesso = true;
+                }
             }
 
             RETORNO.codigo = codigo;

@@ -63,15 +63,31 @@ namespace DrateVio.Virtual.Tests
             foreach (KeyValueConfigurationElement e in config.AppSettings.Settings)
                 e.Value = e.Value.Replace(":8080/", ":" + Http + "/");
             config.Save();
-            // Mono's RefreshSection keeps what it read first: a new configuration system reads the file again
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null,
-                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
+            Reler();
             AvaConnection conexao = AvaConnectionBase.LoadFromConfigOrDefault("AvaMobile", @"AvaMobile\Log");
             // the stand-ins' addresses that db/ writes with port 8080
             DAL.Generico.SelectByQueryString<PgSqlDataReader>(conexao, "UPDATE estado_parametrodocumentoeletronico SET " +
                 "urlwebservicedocumentoeletronicoproducao = replace(urlwebservicedocumentoeletronicoproducao, ':8080/', @p0), " +
                 "urlwebservicedocumentoeletronicohomologacao = replace(urlwebservicedocumentoeletronicohomologacao, ':8080/', @p0)", ":" + Http + "/");
             return conexao;
+        }
+
+        /// <summary>Sets a setting of this domain's configuration file (null removes it).</summary>
+        public static void Ajuste(string pChave, string pValor)
+        {
+            Configuration config = ConfigurationHelper.OpenWebConfigFile(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.AppSettings.Settings.Remove(pChave);
+            if (pValor != null)
+                config.AppSettings.Settings.Add(pChave, pValor);
+            config.Save();
+            Reler();
+        }
+
+        // Mono's RefreshSection keeps what it read first: a new configuration system reads the file again
+        private static void Reler()
+        {
+            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null,
+                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
         }
 
         /// <summary>Serial of the certificate with private key that scripts/certificado.sh puts in the user's store.</summary>

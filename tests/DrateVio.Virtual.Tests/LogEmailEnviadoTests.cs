@@ -34,6 +34,9 @@ namespace DrateVio.Virtual.Tests
             Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(r.retimplist[0].ArquivoGerado));
             Assert.Contains("(DACTE n\xba 123) '", Encoding.GetEncoding(1252).GetString(r.retimplist[0].ArquivoGerado));
             Assert.Equal("DACTE nº 123", Encoding.UTF8.GetString(r.retimplist[1].ArquivoGerado).Trim());
+            Rpt formulario = Relatorio(Encoding.UTF8.GetBytes("DACTE nº {?Numero}"), "c.txt");
+            formulario.Nome = "Formularios/dacte.rpt";
+            Assert.Equal(Situacaoprocessamento.Sucesso, new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { formulario } }).SituacaoProcessamento);
 
             r = Imprimir(null, "a.pdf");
             Assert.Equal(Situacaoprocessamento.Falha, r.SituacaoProcessamento);
@@ -51,7 +54,34 @@ namespace DrateVio.Virtual.Tests
             RetSolicImp r = new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { Relatorio(rpt, "a.txt"), Relatorio(rpt, "b.txt") } });
             Assert.Equal(Situacaoprocessamento.Sucesso, r.SituacaoProcessamento);
             Assert.Equal("a.txt b.txt", r.retimplist[0].NomeArquivoGerado + " " + r.retimplist[1].NomeArquivoGerado);
+            // the first fails, the second is generated: the request failed
+            r = new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { Relatorio(null, "a.txt"), Relatorio(rpt, "b.txt") } });
+            Assert.Equal(Situacaoprocessamento.Falha, r.SituacaoProcessamento);
+            Assert.StartsWith("Erro ao gravar RPT em disco", r.MensagemResposta);
             Assert.Equal(pastas, Directory.GetDirectories(temp).Length);
+        }
+
+        [Fact]
+        public void SolicitarRPT_PastaConfiguradaERptNoCaminho()
+        {
+            string pasta = Path.Combine(Path.GetTempPath(), "dratevio-rpt-" + Guid.NewGuid().ToString("N")), arquivo = Path.Combine(pasta, "dacte.rpt");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(arquivo, "DACTE nº {?Numero}");
+            Rpt rpt = Relatorio(null, "a.pdf");
+            rpt.caminhoRPT = arquivo;
+            Banco.Ajuste("caminhogerartemporario", pasta);
+            Banco.Ajuste("utilizarcaminhorpt", "true");
+            try
+            {
+                Assert.Equal(Situacaoprocessamento.Sucesso, new ImpRPT().SolicitarRPT(new SolicImp { Versao = "1.00", RptList = new List<Rpt> { rpt } }).SituacaoProcessamento);
+                // the form read from its own path stays, the request's folder is gone
+                Assert.Equal(new[] { arquivo }, Directory.GetFileSystemEntries(pasta));
+            }
+            finally
+            {
+                Banco.Ajuste("caminhogerartemporario", null);
+                Banco.Ajuste("utilizarcaminhorpt", null);
+            }
         }
 
         /// <summary>A document 1/1/1/1 (CFOP, natureza, usuário 1) of the type, numbered above the others, its form and an e-mail log row; returns (sequencia, chave, numero).</summary>

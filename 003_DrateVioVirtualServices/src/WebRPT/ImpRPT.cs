@@ -56,7 +56,7 @@ namespace DrateVio.Virtual.Services.WebRPT
         {
             if (!string.IsNullOrEmpty(pFolder) && Directory.Exists(pFolder))
             {
-                Directory.Delete(pFolder);
+                Directory.Delete(pFolder, true);
             }
 
         }
@@ -99,7 +99,14 @@ namespace DrateVio.Virtual.Services.WebRPT
             {
                 CreateTempFolder(tempRPTFolder);
                 _tempFolder = System.Guid.NewGuid().ToString();
-                CreateTempFolder(Path.Combine(tempRPTFolder, _tempFolder));
+                if (string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"])))
+                {
+                    CreateTempFolder(Path.Combine(tempRPTFolder, _tempFolder));
+                }
+                else
+                {
+                    CreateTempFolder(Path.Combine(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"]), _tempFolder));
+                }
 
             }
             catch (Exception erroCreate)
@@ -117,7 +124,7 @@ namespace DrateVio.Virtual.Services.WebRPT
                 _retorno.MensagemResposta = _mensagem;
                 _retorno.SituacaoProcessamento = Situacaoprocessamento.Falha;
 
-                
+                return _retorno;
 
             }
 
@@ -190,7 +197,7 @@ namespace DrateVio.Virtual.Services.WebRPT
                             //caso as configurações estaja invalidas não sobrescreve o arquvo no file system
                             if (!Convert.ToBoolean(ConfigurationManager.AppSettings["utilizarcaminhorpt"]))
                             {
-                                string _nomeRPT = rptItem.Nome.ToUpper().Replace(".RPT", string.Format("_{0}.RPT", System.DateTime.Now.ToString("ssfff")));
+                                string _nomeRPT = Path.GetFileName(rptItem.Nome).ToUpper().Replace(".RPT", string.Format("_{0}.RPT", System.DateTime.Now.ToString("ssfff")));
 
                                 if (string.IsNullOrEmpty(Convert.ToString(ConfigurationManager.AppSettings["caminhogerartemporario"])))
                                 {
@@ -405,7 +412,7 @@ namespace DrateVio.Virtual.Services.WebRPT
                             byte[] _arquivo = File.ReadAllBytes(_tempArq);
                             _retList.Add(new RetImpList() { NomeArquivoGerado = ImpItemItem.NomePDF, ArquivoGerado = _arquivo, QuantidadeRegistro = _tempQtd});
 
-                            if (_retorno.SituacaoProcessamento != Situacaoprocessamento.Sucesso)
+                            if (_retorno.SituacaoProcessamento != Situacaoprocessamento.Sucesso && _mensagem == "")
                             {
                                 _retorno.SituacaoProcessamento = Situacaoprocessamento.Sucesso;
                                 _retorno.MensagemResposta = "Arquivo(s) gerado(s) com sucesso";
@@ -465,7 +472,8 @@ namespace DrateVio.Virtual.Services.WebRPT
                     //exclui os arquivos em disco para n deixar rastros
                     try
                     {
-                        ExcluirTempArquivo(_tempPath);
+                        if (!Convert.ToBoolean(ConfigurationManager.AppSettings["utilizarcaminhorpt"]))
+                            ExcluirTempArquivo(_tempPath);
                         ExcluirTempArquivo(_tempArq);
                     }
                     catch { }

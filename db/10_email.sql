@@ -46,7 +46,8 @@ CREATE TABLE logemailenviado (
 );
 
 CREATE TABLE logemailenviado_anexo (
-    sequencia bigserial PRIMARY KEY,
+    sequencia integer NOT NULL REFERENCES logemailenviado,
     nomearquivo text NOT NULL,
-    conteudoarquivo bytea NOT NULL
+    conteudoarquivo bytea NOT NULL,
+    PRIMARY KEY (sequencia, nomearquivo)
 );

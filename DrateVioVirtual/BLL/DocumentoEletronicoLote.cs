@@ -222,10 +222,10 @@ namespace DrateVio.Virtual.BLL
         /// <summary>
         /// Último conhecimento (maior número) que atende aos filtros informados (nulo = qualquer); Numero = 0 quando não há
         /// </summary>
-        public Types.Conhecimento Select(int? Grupo = null, int? Empresa = null, int? Filial = null, int? Unidade = null, int? CodigoCfop = null, int? CodigoNatureza = null, int? CodigoUsuario = null)
+        public Types.Conhecimento Select(int? Grupo = null, int? Empresa = null, int? Filial = null, int? Unidade = null, int? CodigoCfop = null, int? CodigoNatureza = null, int? CodigoUsuario = null, string ChaveAcessoCTe = null)
         {
             List<object> valores = new List<object>();
-            string filtro = Linhas.Filtro(valores, "grupo", Grupo, "empresa", Empresa, "filial", Filial, "unidade", Unidade, "codigocfop", CodigoCfop, "codigonatureza", CodigoNatureza, "codigousuario", CodigoUsuario);
+            string filtro = Linhas.Filtro(valores, "grupo", Grupo, "empresa", Empresa, "filial", Filial, "unidade", Unidade, "codigocfop", CodigoCfop, "codigonatureza", CodigoNatureza, "codigousuario", CodigoUsuario, "chaveacessocte", ChaveAcessoCTe);
             return Linhas.Primeira<Types.Conhecimento>(Conexao, "SELECT * FROM conhecimento WHERE true" + filtro + " ORDER BY numero DESC LIMIT 1", valores.ToArray());
         }
     }

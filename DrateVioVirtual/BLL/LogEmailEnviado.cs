@@ -18,9 +18,12 @@ namespace DrateVio.Virtual.BLL
             return Linhas.Primeira<Types.LogEmailEnviado>(Conexao, "SELECT sequencia, tipodocumento, identificadordocumento FROM logemailenviado WHERE sequencia = @p0", pSequencia);
         }
 
-        public void Delete(int pSequencia)
+        /// <summary>
+        /// Exclui os anexos do registro
+        /// </summary>
+        public void DeleteAnexos(int pSequencia)
         {
-            DAL.Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(Conexao, "DELETE FROM logemailenviado WHERE sequencia = @p0", pSequencia);
+            DAL.Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(Conexao, "DELETE FROM logemailenviado_anexo WHERE sequencia = @p0", pSequencia);
         }
     }
 
@@ -32,12 +35,12 @@ namespace DrateVio.Virtual.BLL
         public LogEmailEnviado_Anexo() { }
 
         /// <summary>
-        /// Grava o anexo; a sequência é gerada pelo banco e volta em pAnexo.Sequencia
+        /// Grava o anexo do registro pAnexo.Sequencia
         /// </summary>
         public void Insert(Types.LogEmailEnviado_Anexo pAnexo)
         {
-            pAnexo.Sequencia = Linhas.Ler<Types.LogEmailEnviado_Anexo>(Conexao, "INSERT INTO logemailenviado_anexo (nomearquivo, conteudoarquivo) VALUES (@p0, @p1) RETURNING *",
-                pAnexo.NomeArquivo, pAnexo.ConteudoArquivo)[0].Sequencia;
+            DAL.Generico.SelectByQueryString<Devart.Data.PostgreSql.PgSqlDataReader>(Conexao, "INSERT INTO logemailenviado_anexo (sequencia, nomearquivo, conteudoarquivo) VALUES (@p0, @p1, @p2)",
+                pAnexo.Sequencia, pAnexo.NomeArquivo, pAnexo.ConteudoArquivo);
         }
     }
 
@@ -51,10 +54,10 @@ namespace DrateVio.Virtual.BLL
         /// <summary>
         /// Última nota (maior número) que atende aos filtros informados (nulo ou vazio = qualquer); Numero = 0 quando não há
         /// </summary>
-        public Types.NotaFiscalSaida Select(int? Grupo = null, int? Empresa = null, int? Filial = null, int? Unidade = null, string NomeDestinatario = null, int? CodigoCfop = null, int? CodigoNatureza = null, int? CodigoUsuario = null)
+        public Types.NotaFiscalSaida Select(int? Grupo = null, int? Empresa = null, int? Filial = null, int? Unidade = null, string NomeDestinatario = null, int? CodigoCfop = null, int? CodigoNatureza = null, int? CodigoUsuario = null, string ChaveAcessoNFe = null)
         {
             List<object> valores = new List<object>();
-            string filtro = Linhas.Filtro(valores, "grupo", Grupo, "empresa", Empresa, "filial", Filial, "unidade", Unidade, "nomedestinatario", NomeDestinatario, "codigocfop", CodigoCfop, "codigonatureza", CodigoNatureza, "codigousuario", CodigoUsuario);
+            string filtro = Linhas.Filtro(valores, "grupo", Grupo, "empresa", Empresa, "filial", Filial, "unidade", Unidade, "nomedestinatario", NomeDestinatario, "codigocfop", CodigoCfop, "codigonatureza", CodigoNatureza, "codigousuario", CodigoUsuario, "chaveacessonfe", ChaveAcessoNFe);
             return Linhas.Primeira<Types.NotaFiscalSaida>(Conexao, "SELECT * FROM notafiscalsaida WHERE true" + filtro + " ORDER BY numero DESC LIMIT 1", valores.ToArray());
         }
     }

@@ -105,14 +105,18 @@ namespace DrateVio.Virtual.Tests
         public void GerarAnexo_XmlEPdf(int pTipo, string pSufixo, string pPrefixo)
         {
             var d = Documento(pTipo);
+            Documento(pTipo); // a later document: the log row's own is printed
             Assert.Null(new Services.DrateVioVirtual2.LogEmailEnviado(Banco.Conexao, "").GerarAnexo(d.Item1));
-            Assert.Equal(0L, Banco.Valor("SELECT count(*) AS valor FROM logemailenviado WHERE sequencia = @p0", d.Item1));
+            Assert.Equal(1L, Banco.Valor("SELECT count(*) AS valor FROM logemailenviado WHERE sequencia = @p0", d.Item1));
             Assert.Equal("<doc chave=\"" + d.Item2 + "\">ç</doc>", Encoding.UTF8.GetString((byte[])Banco.Valor(
-                "SELECT conteudoarquivo AS valor FROM logemailenviado_anexo WHERE nomearquivo = @p0", d.Item2 + "-" + pSufixo + ".xml")));
-            string pdf = Encoding.GetEncoding(1252).GetString((byte[])Banco.Valor("SELECT conteudoarquivo AS valor FROM logemailenviado_anexo WHERE nomearquivo = @p0",
-                pPrefixo + "_" + d.Item3 + "-" + d.Item2 + ".pdf"));
+                "SELECT conteudoarquivo AS valor FROM logemailenviado_anexo WHERE sequencia = @p0 AND nomearquivo = @p1", d.Item1, d.Item2 + "-" + pSufixo + ".xml")));
+            string pdf = Encoding.GetEncoding(1252).GetString((byte[])Banco.Valor("SELECT conteudoarquivo AS valor FROM logemailenviado_anexo WHERE sequencia = @p0 AND nomearquivo = @p1",
+                d.Item1, pPrefixo + "_" + d.Item3 + "-" + d.Item2 + ".pdf"));
             Assert.StartsWith("%PDF-", pdf);
             Assert.Contains("(Documento " + d.Item3 + " série 1) '", pdf);
+            // generated again, they replace the first ones
+            new Services.DrateVioVirtual2.LogEmailEnviado(Banco.Conexao, "").GerarAnexo(d.Item1);
+            Assert.Equal(2L, Banco.Valor("SELECT count(*) AS valor FROM logemailenviado_anexo WHERE sequencia = @p0", d.Item1));
         }
 
         [Fact]

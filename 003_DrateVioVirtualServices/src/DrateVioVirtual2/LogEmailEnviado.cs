@@ -56,17 +56,15 @@ namespace DrateVio.Virtual.Services.DrateVioVirtual2
                         case Types.Enums.TipoDocumento.Conhecimento:
                             using (DrateVio.Virtual.BLL.Conhecimento Conhecimento_Bll = new BLL.Conhecimento(this.Conexao))
                             {
-                                // The document is selected with fixed key values of 1, not with
-                                // values taken from the log record.
-                                documento = Conhecimento_Bll.Select(Grupo: 1, Empresa: 1, Filial: 1, Unidade: 1, CodigoCfop: 1, CodigoNatureza: 1, CodigoUsuario: 1);
+                                // The document is selected by the access key the log record holds.
+                                documento = Conhecimento_Bll.Select(ChaveAcessoCTe: Logemailenviado_Types.IdentificadorDocumento);
                             }
                             break;
                         case Types.Enums.TipoDocumento.NotaFiscal:
                             using (DrateVio.Virtual.BLL.NotaFiscalSaida NotaFiscal_Bll = new BLL.NotaFiscalSaida(this.Conexao))
                             {
-                                // Same fixed keys as the freight bill branch, plus an empty
-                                // recipient name.
-                                documento = NotaFiscal_Bll.Select(Grupo: 1, Empresa: 1, Filial: 1, Unidade: 1, NomeDestinatario: "", CodigoCfop: 1, CodigoNatureza: 1, CodigoUsuario: 1);
+                                // Same as the freight bill branch: the log record's access key.
+                                documento = NotaFiscal_Bll.Select(ChaveAcessoNFe: Logemailenviado_Types.IdentificadorDocumento);
                             }
                             break;
                         default:
@@ -105,24 +103,23 @@ namespace DrateVio.Virtual.Services.DrateVioVirtual2
                     {
                         Logemailenviado_Bll.Conexao.BeginTransaction();
 
-                        // The log row is deleted first and the attachments are inserted after it.
-                        // If any step throws, the rollback undoes all of them together.
-                        Logemailenviado_Bll.Delete(pSequencia);
+                        // The record's earlier attachments are deleted first and the new ones inserted
+                        // after them. If any step throws, the rollback undoes all of them together.
+                        Logemailenviado_Bll.DeleteAnexos(pSequencia);
 
                         // This BLL is built without the connection, so whether its inserts join
                         // the transaction above depends on BaseBLL.
                         using (DrateVio.Virtual.BLL.LogEmailEnviado_Anexo Logemailenviado_Anexo_Bll = new DrateVio.Virtual.BLL.LogEmailEnviado_Anexo())
                         {
                             DrateVio.Virtual.Types.LogEmailEnviado_Anexo Logemailenviado_Anexo_Types_xml = new DrateVio.Virtual.Types.LogEmailEnviado_Anexo();
-                            // Sequencia is left at its default for both attachments, so the insert
-                            // assigns it.
-                            Logemailenviado_Anexo_Types_xml.Sequencia = default(Int64);
+                            // Both attachments carry the log record's Sequencia, which links them to it.
+                            Logemailenviado_Anexo_Types_xml.Sequencia = pSequencia;
                             Logemailenviado_Anexo_Types_xml.NomeArquivo = nomeArquivoXml;
                             Logemailenviado_Anexo_Types_xml.ConteudoArquivo = arquivoXml;
                             Logemailenviado_Anexo_Bll.Insert(Logemailenviado_Anexo_Types_xml);
 
                             DrateVio.Virtual.Types.LogEmailEnviado_Anexo Logemailenviado_Anexo_Types_dacte = new DrateVio.Virtual.Types.LogEmailEnviado_Anexo();
-                            Logemailenviado_Anexo_Types_dacte.Sequencia = default(Int64);
+                            Logemailenviado_Anexo_Types_dacte.Sequencia = pSequencia;
                             Logemailenviado_Anexo_Types_dacte.NomeArquivo = dacteFIle.NomeArquivoGerado;
                             Logemailenviado_Anexo_Types_dacte.ConteudoArquivo = dacteFIle.ArquivoGerado;
                             Logemailenviado_Anexo_Bll.Insert(Logemailenviado_Anexo_Types_dacte);
@@ -199,6 +196,7 @@ namespace DrateVio.Virtual.Services.DrateVioVirtual2
                     aParamLst.Add(new Util.Structs.WebRPT.Param { Nome = "Cnpjcpfcodigoemissor", Value = Convert.ToString(notaFiscalSaida_Type.CnpjCpfCodigoEmissor) });
                     break;
             }
+            unidadeParametro_Bll.Dispose();
 
             List<Util.Structs.WebRPT.ImpItem> aImpItem = new List<Util.Structs.WebRPT.ImpItem>();
             // Example PDF name: "CT-e_123-<key>.pdf" for a freight bill numbered 123.

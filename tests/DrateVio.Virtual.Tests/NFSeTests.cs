@@ -116,6 +116,24 @@ namespace DrateVio.Virtual.Tests
         }
 
         [Fact]
+        public void ReplyNotSaved_RollsBack()
+        {
+            Nota(1);
+            Nota(2);
+            MIGRATE_Solicitacao s = new MIGRATE_Solicitacao(conexao, g, E, F, U);
+            Emitir(1);
+            // a file where the reply's folder should be: the reply can't be saved
+            Directory.Delete(Path.Combine(pasta, "RetornoCancelamento"), true);
+            File.WriteAllText(Path.Combine(pasta, "RetornoCancelamento"), "");
+            Assert.StartsWith("Ocorreu um erro ao tentar gravar o xml de Retorno", s.Cancelamento(g, E, F, U, D, S, 1, "x", Ler(1), 7).Mensagem);
+            Assert.False(conexao.InTransaction);
+            Directory.Delete(Path.Combine(pasta, "RetornoEnvio"), true);
+            File.WriteAllText(Path.Combine(pasta, "RetornoEnvio"), "");
+            Assert.StartsWith("Ocorreu um erro ao tentar gravar o xml de Retorno", s.Emissao(g, E, F, U, D, S, 2, Ler(2)).Mensagem);
+            Assert.False(conexao.InTransaction);
+        }
+
+        [Fact]
         public void ProcessaRetornoNFSeEnvio_OtherCodes()
         {
             Nota(1);

@@ -145,9 +145,11 @@ namespace DrateVio.Virtual.Services.NFSe
                     #endregion
 
                     // FileMode.Create overwrites an existing DANFSe file of the same name.
-                    FileStream stream = new FileStream(caminho_arquivo, FileMode.Create);
-                    stream.Write(dadosPDF, 0, dadosPDF.Length);
-                    stream.Close();
+                    using (FileStream stream = new FileStream(caminho_arquivo, FileMode.Create))
+                    {
+                        stream.Write(dadosPDF, 0, dadosPDF.Length);
+                        stream.Close();
+                    }
                     retorno.CaminhoDANFSe = caminho_arquivo;
                     retorno.Mensagem = "Arquivo PDF Gerado Com Sucesso.";
                     retorno.SituacaoProcessamento = Types.NFSe.Enums.SituacaoProcessamento.Aprovado;
@@ -324,9 +326,11 @@ namespace DrateVio.Virtual.Services.NFSe
                     try
                     {
 
-                        FileStream stream = new FileStream(caminho_arquivo, FileMode.Create);
-                        stream.Write(dadosXML, 0, dadosXML.Length);
-                        stream.Close();
+                        using (FileStream stream = new FileStream(caminho_arquivo, FileMode.Create))
+                        {
+                            stream.Write(dadosXML, 0, dadosXML.Length);
+                            stream.Close();
+                        }
 
                         // The decoded bytes are written to disk and read back with ReadAllText,
                         // which detects the encoding from a byte order mark and otherwise reads as

@@ -162,7 +162,7 @@ namespace DrateVio.Virtual.Services.NFSe
 
 
             // The transaction opens only around the transmission and the status update. Every path
-            // from here ends in a commit or a rollback, apart from the reply-save failure below.
+            // from here ends in a commit or a rollback.
             conexao.BeginTransaction();
 
             #region Transmissão do aquivo para o Web Service
@@ -208,13 +208,14 @@ namespace DrateVio.Virtual.Services.NFSe
                                                                                              pSerie.ToString().LPad(3, '0'),
                                                                                              pNumero.ToString().LPad(10, '0'))), true);
 
-                // If the reply cannot be saved, the method returns here with the transaction still
-                // open.
+                // If the reply cannot be saved, the transaction is rolled back and the method returns.
                 DrateVio.Virtual.BLL.NotaFiscalServico_ArquivoNFSe.GravarArquivoRetorno(conexao, pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadorNumero,
                                                                                        pSerie, pNumero, formatoRetornoXML, (int)TipoArquivoNFSe.Solicitacao);
             }
             catch (Exception ex)
             {
+                conexao.RollbackTransaction();
+
                 rNFSe.SituacaoProcessamento = SituacaoProcessamento.Falha;
                 rNFSe.Mensagem = string.Format("Ocorreu um erro ao tentar gravar o xml de Retorno:\r\n{0}\t{1}", ex.Message, ex.InnerException);
                 return rNFSe;
@@ -393,6 +394,8 @@ namespace DrateVio.Virtual.Services.NFSe
             }
             catch (Exception ex)
             {
+                conexao.RollbackTransaction();
+
                 rNFSe.SituacaoProcessamento = SituacaoProcessamento.Falha;
                 rNFSe.Mensagem = string.Format("Ocorreu um erro ao tentar gravar o xml de Retorno:\r\n{0}\t{1}", ex.Message, ex.InnerException);
                 return rNFSe;

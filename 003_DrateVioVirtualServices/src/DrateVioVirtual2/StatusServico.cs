@@ -43,34 +43,38 @@ namespace DrateVio.Virtual.Services.DrateVioVirtual2
                             ret = Cte_ConsultaStatusServico_Ser.Consultar(pGrupo, pEmpresa, pFilial, pUnidade, pServicoVirtualContingencia);
 
                             // Convert.ToBoolean returns false for a missing setting, but throws on
-                            // text that is not a boolean. That exception is caught below and
-                            // reported as a failed query.
-                            Boolean logarUtilizacaoServicosSefaz = Convert.ToBoolean(ConfigurationManager.AppSettings["LogarUtilizacaoServicosSefaz"]);
-
-                            if (ret.Sucesso)
+                            // text that is not a boolean. That exception, like a failed log write, is
+                            // ignored: the query's result stands.
+                            try
                             {
-                                // Only successful freight bill queries are logged. Invoice queries
-                                // are never logged here.
-                                if (logarUtilizacaoServicosSefaz)
+                                Boolean logarUtilizacaoServicosSefaz = Convert.ToBoolean(ConfigurationManager.AppSettings["LogarUtilizacaoServicosSefaz"]);
+
+                                if (ret.Sucesso)
                                 {
-                                    // StackFrame(1) records the caller of Consultar as the method
-                                    // in the log, not Consultar itself.
-                                    String metodo = new StackFrame(1).GetMethod().ToString();
+                                    // Only successful freight bill queries are logged. Invoice queries
+                                    // are never logged here.
+                                    if (logarUtilizacaoServicosSefaz)
+                                    {
+                                        // StackFrame(1) records the caller of Consultar as the method
+                                        // in the log, not Consultar itself.
+                                        String metodo = new StackFrame(1).GetMethod().ToString();
 
-                                    StringBuilder solicitacao = new StringBuilder();
-                                    // The parameter values are formatted first and then passed as
-                                    // the format string to AppendFormat. A value containing braces
-                                    // would make AppendFormat throw.
-                                    solicitacao.AppendFormat(String.Format("Tipo Documento: {0} ", pTipoDocumento));
-                                    solicitacao.AppendFormat(String.Format("Grupo: {0} ", pGrupo));
-                                    solicitacao.AppendFormat(String.Format("Empresa: {0} ", pEmpresa));
-                                    solicitacao.AppendFormat(String.Format("Filial: {0} ", pFilial));
-                                    solicitacao.AppendFormat(String.Format("Unidade: {0} ", pUnidade));
+                                        StringBuilder solicitacao = new StringBuilder();
+                                        // The parameter values are formatted first and then passed as
+                                        // the format string to AppendFormat. A value containing braces
+                                        // would make AppendFormat throw.
+                                        solicitacao.AppendFormat(String.Format("Tipo Documento: {0} ", pTipoDocumento));
+                                        solicitacao.AppendFormat(String.Format("Grupo: {0} ", pGrupo));
+                                        solicitacao.AppendFormat(String.Format("Empresa: {0} ", pEmpresa));
+                                        solicitacao.AppendFormat(String.Format("Filial: {0} ", pFilial));
+                                        solicitacao.AppendFormat(String.Format("Unidade: {0} ", pUnidade));
 
-                                    String descricao = "Consultar Status Servico";
-                                    DrateVio.Virtual.BLL.LogSistema.GeraLogConsultas(this.Conexao, 1, metodo, solicitacao.ToString(), descricao);
+                                        String descricao = "Consultar Status Servico";
+                                        DrateVio.Virtual.BLL.LogSistema.GeraLogConsultas(this.Conexao, 1, metodo, solicitacao.ToString(), descricao);
+                                    }
                                 }
                             }
+                            catch { }
                         }
                         break;
 

@@ -46,8 +46,7 @@ CREATE TABLE logemailenviado (
 );
 
 CREATE TABLE logemailenviado_anexo (
-    sequencia integer NOT NULL REFERENCES logemailenviado,
+    sequencia bigserial PRIMARY KEY,
     nomearquivo text NOT NULL,
-    conteudoarquivo bytea NOT NULL,
-    PRIMARY KEY (sequencia, nomearquivo)
+    conteudoarquivo bytea NOT NULL
 );

@@ -67,6 +67,27 @@ namespace DrateVio.Virtual.Tests
         }
 
         [Fact]
+        public void AdministradoraInacessivel_InclusoesFalhamSemEsperarOConsole()
+        {
+            string contratado;
+            int g = NovoPEF(true, out contratado);
+            Banco.Sql("UPDATE pef_configuracao SET url = 'http://127.0.0.1:1/' WHERE grupo = @p0", g);
+            var pamcard = new GPSPamcary(Banco.Conexao, g, 1);
+            TextReader console = Console.In;
+            Console.SetIn(new StreamReader(new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.In))); // a server's console: open, nobody types
+            try
+            {
+                var inclusoes = System.Threading.Tasks.Task.Run(() => new[] { pamcard.InserirContratoFrete(1), pamcard.InserirViagem(1) });
+                Assert.True(inclusoes.Wait(TimeSpan.FromSeconds(20)), "a inclusão esperou o console");
+                Assert.All(inclusoes.Result, r => Assert.Equal(SituacaoEnvio.Falha + "/1", r.SituacaoEnvio + "/" + r.CodigoSituacaoDrateVio));
+            }
+            finally
+            {
+                Console.SetIn(console);
+            }
+        }
+
+        [Fact]
         public void Viagem_InsertsUpdatesAndCancels()
         {
             string contratado;

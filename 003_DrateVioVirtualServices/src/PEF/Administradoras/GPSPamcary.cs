@@ -855,6 +855,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                         retorno.CodigoSituacaoDrateVio = retornoAdministradora.CodigoSituacaoDrateVio;
                         retorno.MensagemCompleta = "Viagem já havia sido cadastrada. As informações do PEF foram sincronizadas.";
 
+                        contratoFrete.Dispose();
                         return retorno;
                     }
                 }
@@ -871,13 +872,10 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                 retorno.MensagemCompleta = ex.Message;
                 Console.WriteLine("Situacao Dratevio:");
                 Console.WriteLine(retorno.MensagemCompleta);
-                // Console.Read blocks until input arrives on standard input.
-                Console.Read();
                 avaConnection.WriteLineLog(ex.Message, TipoMensagemLog.Erro);
                 avaConnection.WriteLineLog(ex.StackTrace, TipoMensagemLog.Erro);
             }
 
-            // Skipped on the early success return above, so the generator is then not disposed.
             contratoFrete.Dispose();
 
             return retorno;
@@ -923,6 +921,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                         retorno.CodigoSituacaoDrateVio = retornoAdministradora.CodigoSituacaoDrateVio;
                         retorno.MensagemCompleta = "Viagem já havia sido cadastrada. As informações do PEF foram sincronizadas.";
 
+                        contratoFrete.Dispose();
                         return retorno;
                     }
                 }
@@ -938,7 +937,6 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                 retorno.MensagemCompleta = ex.Message;
                 Console.WriteLine("Situacao Dratevio:");
                 Console.WriteLine(retorno.MensagemCompleta);
-                Console.Read();
                 avaConnection.WriteLineLog(ex.Message, TipoMensagemLog.Erro);
                 avaConnection.WriteLineLog(ex.StackTrace, TipoMensagemLog.Erro);
             }

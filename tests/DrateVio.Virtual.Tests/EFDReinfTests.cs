@@ -78,6 +78,7 @@ namespace DrateVio.Virtual.Tests
         public void ProcessaDeclaracaoReinf_DepoisConsultaRetornoFechamento_GravaOsTotais()
         {
             int g = Declaracao("R-2010 R-2020 R-2060", "R-2099");
+            Banco.Sql(@"UPDATE reinf_declaracao_evento SET nrinsccontribuinte = regexp_replace(nrinsccontribuinte, '(\d{2})(\d{3})(\d{3})(\d{4})', '\1.\2.\3/\4-') WHERE idreinfdeclaracao = @p0", g);
             Assert.True(new Reinf(Banco.Conexao).ProcessaDeclaracaoReinf(g, 7).sucesso);
             Assert.Equal("3,2/3,3,3,1/", Estado(g));
             RetornoWSDrateVio r = new Reinf(Banco.Conexao).ConsultaRetornoFechamento(g, 7);
@@ -88,6 +89,16 @@ namespace DrateVio.Virtual.Tests
                 (SELECT tpinsctomador || ' ' || nrinsctomador || ' ' || vlrtotalbaseret || ' ' || vlrtotalretprinc FROM reinf_declaracao_evento_r2099_sumario_rprest WHERE idreinfdeclaracaoeventor2099 = s.id),
                 (SELECT crcprb || ' ' || vlrcrcprb FROM reinf_declaracao_evento_r2099_sumario_rcprb WHERE idreinfdeclaracaoeventor2099 = s.id)) AS valor
                 FROM (SELECT idreinfdeclaracaoeventor2099 AS id FROM reinf_declaracao_evento_r2099 JOIN reinf_declaracao_evento USING (idreinfdeclaracaoevento) WHERE idreinfdeclaracao = @p0) s", g));
+        }
+
+        [Fact]
+        public void ProcessaDeclaracaoReinf_LoteComFalhaSeguidoDeLoteAceito_Falha()
+        {
+            int g = Declaracao("R-2010 R-1070", "R-2020");
+            RetornoWSDrateVio r = new Reinf(Banco.Conexao).ProcessaDeclaracaoReinf(g, 7);
+            Assert.False(r.sucesso);
+            Assert.Equal("Evento R-1070 não implementado.", r.mensagem);
+            Assert.Equal("1,3/0,0,3/", Estado(g));
         }
 
         [Fact]

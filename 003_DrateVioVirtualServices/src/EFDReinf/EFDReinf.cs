@@ -229,10 +229,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
                     foreach (DocumentoEletronicoLote lote in lotesProcessar)
                     {
                         conexao.WriteLineLog(string.Format("*** Inicio do Processamento do Lote {0} da Declaracao {1}", lote.NumeroLote, idDeclaracao), TipoMensagemLog.CarregaXML);
-                        // retorno is overwritten on each pass, so the caller sees only the result
-                        // of the last lot. An earlier lot's error is lost unless a later lot also
-                        // fails.
-                        retorno = ProcessaLoteReinf(lote.Grupo, lote.Empresa, lote.Uf, lote.TipoDocumento, lote.NumeroLote, codigoUsuario);
+                        // A failed lot's result is kept, so a later lot's success does not hide it
+                        // from the caller.
+                        RetornoWSDrateVio retornoLote = ProcessaLoteReinf(lote.Grupo, lote.Empresa, lote.Uf, lote.TipoDocumento, lote.NumeroLote, codigoUsuario);
+                        if (retorno.sucesso)
+                            retorno = retornoLote;
                         conexao.WriteLineLog(string.Format("*** Fim do Processamento do Lote {0} da Declaracao {1}", lote.NumeroLote, idDeclaracao), TipoMensagemLog.CarregaXML);
                     }
                 }
@@ -320,12 +321,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                 throw new Exception(String.Format("Não foi possível obter a URL do serviço para o estado {0}, Tipo de Documento {1} e Tipo de Serviço {2}", documento.Uf, 168, 78));
                             }
 
-                            // Unlike the event builders, the registration number is not stripped
-                            // of non-digits before taking the first 8 characters. For example
-                            // "12345678000199" gives "12345678", but a formatted
-                            // "12.345.678/0001-99" would give "12.345.6". The receipt is trimmed
-                            // because stored values may carry padding.
-                            RetornoTotalizadorContribuinte.Reinf conRetornoReinf = ConvertNode<RetornoTotalizadorContribuinte.Reinf>(wsEFDReinf.ConsultaInformacoesConsolidadas(byte.Parse(eventoEntrega.Tpinsc), eventoEntrega.nrinscContribuinte.Substring(0, 8), eventoEntrega.nrReciboEvento.Trim()));
+                            // As in the event builders, the registration number is stripped of
+                            // non-digits before taking the first 8, so "12.345.678/0001-99" gives
+                            // "12345678". The receipt is trimmed because stored values may carry
+                            // padding.
+                            RetornoTotalizadorContribuinte.Reinf conRetornoReinf = ConvertNode<RetornoTotalizadorContribuinte.Reinf>(wsEFDReinf.ConsultaInformacoesConsolidadas(byte.Parse(eventoEntrega.Tpinsc), Regex.Replace(eventoEntrega.nrinscContribuinte.Trim(), "[^0-9]", "").Substring(0, 8), eventoEntrega.nrReciboEvento.Trim()));
 
                             // Any return code other than 0 is treated as a rejection. int.Parse
                             // throws on a non-numeric code, which rolls the transaction back.
@@ -930,9 +930,8 @@ namespace DrateVio.Virtual.Services.EFDReinf
 
                 List<EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse> ListaSofthouse = new List<EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse>();
                 EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse softhouse = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse();
-                // For alteration, the software house CNPJ is only trimmed, so any punctuation
-                // stored in it is sent as is.
-                softhouse.cnpjSoftHouse = aboutDrateVioShreiNF?.CnpjsoftwarehouSereiNF?.Trim();
+                // As for inclusion, the software house CNPJ is reduced to digits only.
+                softhouse.cnpjSoftHouse = Regex.Replace(aboutDrateVioShreiNF.CnpjsoftwarehouSereiNF.Trim(), "[^0-9]", "");
                 softhouse.nmRazao = aboutDrateVioShreiNF?.RazaoSocialshreiNF?.Trim();
                 softhouse.nmCont = aboutDrateVioShreiNF?.NomeContatoshreiNF?.Trim();
                 softhouse.telefone = aboutDrateVioShreiNF?.TelefoneContatoshreiNF?.Trim();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -46,7 +47,7 @@ namespace DrateVio.Virtual.Tests
         {
             return Banco.Valor(@"SELECT concat_ws('/', t.situacao, l.situacao, (SELECT count(*) FROM gnre_transmissao_guia WHERE idtransmissao = t.id AND codigobarras <> ''),
                 (SELECT COALESCE(sum(valor), 0) FROM contaapagar a JOIN gnre_transmissao_guia g ON g.id = a.idgnretransmissaoguia WHERE g.idtransmissao = t.id),
-                (SELECT count(*) FROM gnre_transmissao_retorno WHERE idtransmissao = t.id)) AS valor FROM documentoeletronico_lote l LEFT JOIN gnre_transmissao t USING (grupo) WHERE l.grupo = @p0", pLote);
+                (SELECT count(*) FROM gnre_transmissao_retorno WHERE idtransmissao = t.id)) AS valor FROM documentoeletronico_lote l LEFT JOIN gnre_transmissao t USING (grupo) WHERE l.grupo = @p0 ORDER BY t.id DESC", pLote);
         }
 
         [Fact]
@@ -59,6 +60,46 @@ namespace DrateVio.Virtual.Tests
             Thread.Sleep(1100);
             r = Processar(g, "RJ");
             Assert.True(r.sucesso, r.mensagem);
+            Assert.Equal("3/3/1/150.50/0", Estado(g));
+        }
+
+        /// <summary>A lot whose earlier transmission ended in error.</summary>
+        private static int LoteComErro(string pUf)
+        {
+            int g = Lote(pUf);
+            Banco.Sql("INSERT INTO gnre_transmissao (grupo, empresa, uf, tipodocumento, numerolote, situacao, idsessao) VALUES (@p0, 1, @p1, 9, @p0, 2, '0'); UPDATE documentoeletronico_lote SET situacao = 5 WHERE grupo = @p0", g, pUf);
+            return g;
+        }
+
+        [Fact]
+        public void LoteRJ_ComErroEDuasNotas_ReenviadoEPagoUmaVez()
+        {
+            int g = LoteComErro("RJ");
+            Banco.Sql("INSERT INTO conhecimento_notafiscal (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, cnpjcpfcodigoemissor, numeronotafiscal, serienotafiscal, dtemissao) " +
+                "SELECT grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, cnpjcpfcodigoemissor, 124, serienotafiscal, dtemissao FROM conhecimento_notafiscal WHERE grupo = @p0", g);
+            Assert.True(Processar(g, "RJ").sucesso);
+            Thread.Sleep(1100);
+            RetornoWSDrateVio r = Processar(g, "RJ");
+            Assert.True(r.sucesso, r.mensagem);
+            Assert.Equal("3/3/1/150.50/0", Estado(g));
+            Assert.StartsWith("85800000015050", (string)Banco.Valor("SELECT g.codigobarras AS valor FROM gnre_transmissao_guia g JOIN gnre_transmissao t ON t.id = g.idtransmissao WHERE t.grupo = @p0", g));
+        }
+
+        [Fact]
+        public void LotePortal_ComErroForaDoPtBR_ReenviadoEProcessado()
+        {
+            int g = LoteComErro("MG");
+            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try
+            {
+                RetornoWSDrateVio r = Processar(g, "MG");
+                Assert.True(r.sucesso, r.mensagem);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = cultura;
+            }
             Assert.Equal("3/3/1/150.50/0", Estado(g));
         }
 

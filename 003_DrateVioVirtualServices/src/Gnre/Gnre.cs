@@ -174,9 +174,9 @@ namespace DrateVio.Virtual.Services.Gnre
                         , cte.Grupo, cte.Empresa, cte.UfColeta));
                 }
 
-                // Switches on the collection state rather than on the state parameter, while the
-                // default message reports pUF. The two can differ, because the lot is selected by
-                // pUF and the settings above come from UfColeta.
+                // Switches on the collection state rather than on the state parameter, and the
+                // default message reports that state. The two can differ, because the lot is
+                // selected by pUF and the settings above come from UfColeta.
                 switch (cte.UfColeta)
                 {
                     // RJ has its own handler; every other listed state shares the PE handler.
@@ -214,7 +214,7 @@ namespace DrateVio.Virtual.Services.Gnre
 
                     default:
                         throw new NotImplementedException(String.Format("Método \"{0}\"{1}{2}",
-                            "ProcessarGnre", " não homologado para a UF ", pUF));
+                            "ProcessarGnre", " não homologado para a UF ", cte.UfColeta));
                 }
             }
             catch (Exception ex)

@@ -39,9 +39,11 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                 if (!this.Configuracao.Carregado)
                     this.Configuracao.Carregar(conhecimento.Grupo, conhecimento.Empresa);
 
-                var gnreTransmissao_list = new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).SelectByLote(documentoEletronicoLote.Grupo, documentoEletronicoLote.Empresa, documentoEletronicoLote.Uf, documentoEletronicoLote.TipoDocumento, documentoEletronicoLote.NumeroLote);
-                // The lot lookup must give at most one transmission, because its idsessao is the
-                // receipt used for the query. Two rows would leave it unclear which receipt to
+                // A transmission that ended in Situacao 2 (error) is left out: the lot is then sent
+                // again with a new transmission.
+                var gnreTransmissao_list = new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).SelectByLote(documentoEletronicoLote.Grupo, documentoEletronicoLote.Empresa, documentoEletronicoLote.Uf, documentoEletronicoLote.TipoDocumento, documentoEletronicoLote.NumeroLote).Where(t => t.Situacao != 2).ToList();
+                // The lot lookup must give at most one other transmission, because its idsessao is
+                // the receipt used for the query. Two rows would leave it unclear which receipt to
                 // poll.
                 if (gnreTransmissao_list.Count > 1)
                     throw new Exception($"Há mais de uma GNRE vinculada ao lote {documentoEletronicoLote.NumeroLote}. Contate o administrador do sistema.");
@@ -159,8 +161,8 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     }
                 } else {
                     // Any other code moves the transmission to 2 and the lot to 5 and commits, yet
-                    // the call reports failure. Since 2 is not 1 or 5, the next ProcessarLote
-                    // sends the lot again instead of querying.
+                    // the call reports failure. The next ProcessarLote leaves that transmission out
+                    // and sends the lot again instead of querying.
                     if (!conexao.InTransaction)
                         conexao.BeginTransaction();
                     try {
@@ -261,17 +263,16 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                 guia.iDTransmissao = gnre_transmissao.id;
                 var nvl_atu_monetaria = linha.Substring(948, 15);
                 // Each amount has 15 digits with two implied decimals, and a comma is inserted
-                // before the last two. For example, "000000000123456" becomes "0000000001234,56".
-                // decimal.Parse uses the current culture, so this gives 1234.56 only where the
-                // comma is the decimal separator.
+                // before the last two. For example, "000000000123456" becomes "0000000001234,56",
+                // read with the pt-BR culture as 1234.56.
                 nvl_atu_monetaria = nvl_atu_monetaria.Substring(0, 13) + "," + nvl_atu_monetaria.Substring(13, 2);
-                guia.Valormora = decimal.Parse(nvl_atu_monetaria);
+                guia.Valormora = decimal.Parse(nvl_atu_monetaria, new System.Globalization.CultureInfo("pt-BR"));
                 var vlr_multa = linha.Substring(963, 15);
                 vlr_multa = vlr_multa.Substring(0, 13) + "," + vlr_multa.Substring(13, 2);
-                guia.ValorMulta = decimal.Parse(vlr_multa);
+                guia.ValorMulta = decimal.Parse(vlr_multa, new System.Globalization.CultureInfo("pt-BR"));
                 var vlr_principal = linha.Substring(918, 15);
                 vlr_principal = vlr_principal.Substring(0, 13) + "," + vlr_principal.Substring(13, 2);
-                guia.ValorprIncipal = decimal.Parse(vlr_principal);
+                guia.ValorprIncipal = decimal.Parse(vlr_principal, new System.Globalization.CultureInfo("pt-BR"));
                 // The lot number must be present, because .Value throws on null.
                 guia.NumeroControle = (int)gnre_transmissao.NumeroLote.Value;
                 // A missing component counts as 0 in the total. For example, principal 100.00,
@@ -341,7 +342,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                 configUfReceita = config.receitas.Where(r => r.codigo == "100030").FirstOrDefault();
                 if (configUfReceita != null) {
                     if (configUfReceita.exigeDetalhamentoReceita.Value == 0)
-                        configUfReceita.detalhamentosReceita = ProcessaDetalhamentoReceita(uf);
+                        gnreTransmissao.c25_detalhamentoReceita = ProcessaDetalhamentoReceita(uf)?.FirstOrDefault()?.codigo;
 
                     if (configUfReceita.exigeCamposAdicionais.Value == 0) {
                         foreach (var campoAdicional in configUfReceita.camposAdicionais) {
@@ -372,7 +373,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
                         gnreTransmissao.c37_razaoSocialDestinatario = cadastroRemetente.RazaoSocial.Trim(); ;
 
-                        cidade_IBGE = new Virtual.BLL.Cidade_IBGE(conexao).Select("BRA", conhecimento.UfColeta, cadastroRemetente.Cidade.Trim());
+                        cidade_IBGE = new Virtual.BLL.Cidade_IBGE(conexao).Select("BRA", cadastroRemetente.Uf, cadastroRemetente.Cidade.Trim());
                         if (cidade_IBGE != null && cidade_IBGE.CodigoIBGE != null)
                             gnreTransmissao.c38_municipioDestinatario = cidade_IBGE.CodigoIBGE.Value.ToString().Substring(2, 5);
 

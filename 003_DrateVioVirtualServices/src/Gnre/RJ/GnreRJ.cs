@@ -57,9 +57,11 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                     Configuracao.Carregar(conhecimento.Grupo, conhecimento.Empresa);
                 }
 
-                var gnre_TransmissaoList = new Gnre_Transmissao_BLL(conexao).SelectByLote(documentoEletronicoLote.Grupo, documentoEletronicoLote.Empresa, documentoEletronicoLote.Uf, documentoEletronicoLote.TipoDocumento, documentoEletronicoLote.NumeroLote);
-                // A batch may own at most one transmission. With two or more, the code cannot tell
-                // which session id to query, so it stops.
+                // A transmission that ended in Erro is left out: the batch is then sent again with a
+                // new transmission.
+                var gnre_TransmissaoList = new Gnre_Transmissao_BLL(conexao).SelectByLote(documentoEletronicoLote.Grupo, documentoEletronicoLote.Empresa, documentoEletronicoLote.Uf, documentoEletronicoLote.TipoDocumento, documentoEletronicoLote.NumeroLote).Where(t => t.Situacao != (int)GnreTransmissaoSituacao.Erro).ToList();
+                // A batch may own at most one other transmission. With two or more, the code cannot
+                // tell which session id to query, so it stops.
                 if (gnre_TransmissaoList.Count > 1)
                 {
                     throw new Exception(String.Format("Há mais de uma GNRE vinculada ao lote {0}. Contate o administrador do sistema.", documentoEletronicoLote.NumeroLote));
@@ -76,8 +78,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                 }
 
                 // Only a transmission that is in processing or already sent is queried. No
-                // transmission, or one in any other state, including Erro and Processada, leads to
-                // a new send.
+                // transmission, or one in any other state, such as Processada, leads to a new send.
                 if (gnre_Transmissao != null && (gnre_Transmissao.Situacao == (int)GnreTransmissaoSituacao.EmProcessamento || gnre_Transmissao.Situacao == (int)GnreTransmissaoSituacao.Enviada))
                 {
                     retorno = ConsultarDados(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Transmissao, gnre_Parametrizacao, gnre_Parametrizacao_Grupo_Empresa);
@@ -133,16 +134,15 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                         documentoEletronicoLote.DtResposta = DateTime.Now;
                         new DocumentoEletronicoLote_BLL(conexao).Update(documentoEletronicoLote);
 
-                        // Each returned document becomes one guide. Only its first payment item
-                        // supplies the control number and amounts. With no items, the guide is
-                        // stored without them.
+                        // Each returned document becomes one guide. Its first payment item
+                        // supplies the control number, and the amounts are the sums over its
+                        // items. With no items, the guide is stored without them.
                         foreach (var documentosRetorno in consultaDadosWebService.DocsRetorno)
                         {
                             var gnreRetorno = new Gnre_Transmissao_Guia();
                             gnreRetorno.CodigoBarras = documentosRetorno.ListaCodigoBarra;
-                            // DateTime.Parse uses the current culture, so the returned payment
-                            // date is read according to the server's regional settings.
-                            gnreRetorno.DTPagamento = DateTime.Parse(documentosRetorno.DataPagamento);
+                            // The service returns the payment date day first, as it was sent.
+                            gnreRetorno.DTPagamento = DateTime.Parse(documentosRetorno.DataPagamento, new System.Globalization.CultureInfo("pt-BR"));
                             gnreRetorno.iDTransmissao = gnre_transmissao.id;
                             gnreRetorno.Mensagem = documentosRetorno.MsgInsercao;
                             gnreRetorno.NossoNumeroSEFAZ = documentosRetorno.NossoNumeroSEFAZ;
@@ -153,10 +153,10 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                                 // This parses the control number sent as the batch number in
                                 // GeraItemDocumento.
                                 gnreRetorno.NumeroControle = int.Parse(itemPagamentoRetorno.NumControleContribuinte);
-                                gnreRetorno.Valormora = (decimal?)itemPagamentoRetorno.ValorICMSMora;
-                                gnreRetorno.ValorMulta = (decimal?)itemPagamentoRetorno.ValorICMSMulta;
-                                gnreRetorno.ValorprIncipal = (decimal?)itemPagamentoRetorno.ValorICMSPrincipal;
-                                gnreRetorno.ValorTotal = (decimal?)itemPagamentoRetorno.ValorICMSTotal;
+                                gnreRetorno.Valormora = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSMora);
+                                gnreRetorno.ValorMulta = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSMulta);
+                                gnreRetorno.ValorprIncipal = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSPrincipal);
+                                gnreRetorno.ValorTotal = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSTotal);
                             }
 
                             gnreRetorno.id = new Gnre_Transmissao_Guia_BLL(conexao).GeraSequencia();
@@ -216,14 +216,13 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                         documentoEletronicoLote.DtResposta = DateTime.Now;
                         new DocumentoEletronicoLote_BLL(conexao).Update(documentoEletronicoLote);
 
-                        // One error row is written per reported failure. Each row repeats the
-                        // overall return code and message rather than data from the individual
-                        // failure.
+                        // One error row is written per reported failure, with the overall return
+                        // code and the failure's own message.
                         foreach (var falha in consultaDadosWebService.ListaFalha)
                         {
                             var gnreRetorno = new Gnre_Transmissao_Retorno();
                             gnreRetorno.CodigoMensagem = consultaDadosWebService.Retorno.CodigoRetorno.Value;
-                            gnreRetorno.DescricaoMensagem = consultaDadosWebService.Retorno.MensagemRetorno;
+                            gnreRetorno.DescricaoMensagem = falha.Mensagem;
                             gnreRetorno.DtInc = DateTime.Now;
                             gnreRetorno.DtRetorno = DateTime.Now;
                             gnreRetorno.iDTransmissao = gnre_transmissao.id;
@@ -340,9 +339,12 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                 throw new Exception(String.Format("O conhecimento {0} do lote {1} não possui nenhuma nota fiscal vinculada.", conhecimento.Numero, documentoEletronicoLote.NumeroLote));
             }
             var itensPagamento = new List<ItemPagamento>();
+            // The bill's ICMS is shared among the items; the last one takes the cents the rounding leaves.
+            decimal valorICMS = conhecimento.ValorICMSOutraUF.Value, parcelaICMS = Math.Round(valorICMS / notasFiscaisConhecimento.Count, 2);
             foreach (var conhecimento_NotaFiscal in notasFiscaisConhecimento)
             {
-                var itemItemPagamento = GeraItemDocumento(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Parametrizacao, dataVencimento, cadastroParticipante, conhecimento_NotaFiscal);
+                var itemItemPagamento = GeraItemDocumento(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Parametrizacao, dataVencimento, cadastroParticipante, conhecimento_NotaFiscal,
+                    itensPagamento.Count == notasFiscaisConhecimento.Count - 1 ? valorICMS - parcelaICMS * itensPagamento.Count : parcelaICMS);
                 itensPagamento.Add(itemItemPagamento);
             }
             documento.ItensPagamentos = itensPagamento.ToArray();
@@ -350,7 +352,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
             return documento;
         }
 
-        private ItemPagamento GeraItemDocumento(DocumentoEletronicoLote documentoEletronicoLote, DocumentoEletronicoLote_Documento documentoEletronicoLote_Documento, Conhecimento conhecimento, Gnre_Parametrizacao gnre_Parametrizacao, DateTime dataVencimento, Cadastro cadastroParticipante, Conhecimento_NotaFiscal conhecimento_NotaFiscal)
+        private ItemPagamento GeraItemDocumento(DocumentoEletronicoLote documentoEletronicoLote, DocumentoEletronicoLote_Documento documentoEletronicoLote_Documento, Conhecimento conhecimento, Gnre_Parametrizacao gnre_Parametrizacao, DateTime dataVencimento, Cadastro cadastroParticipante, Conhecimento_NotaFiscal conhecimento_NotaFiscal, decimal valorICMS)
         {
             var itemPagamento = new ItemPagamento();
             // A missing postal code is sent as 0.
@@ -388,11 +390,10 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
             itemPagamento.TipoId = (documentoEletronicoLote_Documento.CnpjCpfCodigoEmissorDocumento.Length > 11 ? (int)GnreItemPagamentoRJTipoIdContribuinte.CNPJ : (int)GnreItemPagamentoRJTipoIdContribuinte.CPF);
             itemPagamento.TipoPeriodoApuracao = "M";
             itemPagamento.UfContribuinte = cadastroParticipante.Uf;
-            // Principal and total are both the other-state ICMS of the freight bill, so no
-            // interest or fine is ever declared. The same amount is sent on every item, once for
-            // each linked invoice.
-            itemPagamento.ValorICMSPrincipal = (double?)conhecimento.ValorICMSOutraUF;
-            itemPagamento.ValorTotal = (double?)conhecimento.ValorICMSOutraUF;
+            // Principal and total are both the item's share of the other-state ICMS of the
+            // freight bill, so no interest or fine is ever declared.
+            itemPagamento.ValorICMSPrincipal = (double?)valorICMS;
+            itemPagamento.ValorTotal = (double?)valorICMS;
             // The batch number is sent as the taxpayer control number and comes back in the query,
             // where it is parsed with int.Parse. Batch numbers beyond the int range would fail on
             // that return path.

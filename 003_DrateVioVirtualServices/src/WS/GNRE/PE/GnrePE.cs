@@ -47,6 +47,7 @@ namespace DrateVio.Virtual.Services.WS.GNRE.PE.ENVIO
     {
         public TUf c01_UfFavorecida;
         public string c02_receita;
+        public string c25_detalhamentoReceita;
         public string c26_produto;
         public TIdentificacao c27_tipoIdentificacaoEmitente;
         [XmlIgnore] public bool c27_tipoIdentificacaoEmitenteSpecified;

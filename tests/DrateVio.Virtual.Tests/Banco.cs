@@ -126,6 +126,15 @@ namespace DrateVio.Virtual.Tests
             return log.ToString();
         }
 
+        /// <summary>Runs pAcao under the invariant culture, as on a server outside pt-BR.</summary>
+        public static void ForaDoPtBR(Action pAcao)
+        {
+            System.Globalization.CultureInfo cultura = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            try { pAcao(); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = cultura; }
+        }
+
         /// <summary>A CPF no other test uses, registered as a person.</summary>
         public static string NovoCadastro()
         {

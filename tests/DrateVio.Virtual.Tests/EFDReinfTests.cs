@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.Threading;
 using DrateVio.Virtual.Types.Dratevioi;
 using Xunit;
 using Reinf = DrateVio.Virtual.Services.EFDReinf.EFDReinf;
@@ -153,16 +151,7 @@ namespace DrateVio.Virtual.Tests
         public void Valores_SaemNoFormatoDaCultura_ForaDoPtBRSaoRecusados()
         {
             int g = Declaracao("R-2010");
-            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            try
-            {
-                Assert.True(Lote(g).sucesso);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = cultura;
-            }
+            Banco.ForaDoPtBR(() => Assert.True(Lote(g).sucesso));
             Assert.Equal("3/2/MS1020", Estado(g));
         }
     }

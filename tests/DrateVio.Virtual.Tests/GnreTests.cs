@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
@@ -89,17 +88,7 @@ namespace DrateVio.Virtual.Tests
         public void LotePortal_ComErroForaDoPtBR_ReenviadoEProcessado()
         {
             int g = LoteComErro("MG");
-            CultureInfo cultura = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            try
-            {
-                RetornoWSDrateVio r = Processar(g, "MG");
-                Assert.True(r.sucesso, r.mensagem);
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = cultura;
-            }
+            Banco.ForaDoPtBR(() => { RetornoWSDrateVio r = Processar(g, "MG"); Assert.True(r.sucesso, r.mensagem); });
             Assert.Equal("3/3/1/150.50/0", Estado(g));
         }
 

@@ -167,7 +167,6 @@ namespace AvaMobile
             try
             {
                 AvaConnection connect = this.GetConnection();
-                JavaScriptSerializer j = new JavaScriptSerializer();
                 using (DrateVio.Virtual.BLL.AvaCheckList checkList = new DrateVio.Virtual.BLL.AvaCheckList(connect))
                 {
                     return new JavaScriptSerializer().Serialize(checkList.finalizarAvaliacao(grupo, empresa, avaliacao, usuario, odometro));

@@ -12,7 +12,6 @@ using DrateVio.Virtual.BLL.AvaMobile;
 using System.Web.Script.Serialization;
 using System.Web.Script.Services;
 using DrateVio.Virtual.OpenAccess;
-using DrateVio.Virtual.BLL.AvaMobile;
 
 
 namespace AvaMobile

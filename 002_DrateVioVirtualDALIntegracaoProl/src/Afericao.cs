@@ -268,7 +268,7 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             SQL.Append("SELECT ");
             SQL.Append("        * ");
             SQL.Append("        FROM fnc_integracaoprolog_afericao_incluirmedida( ");
-            SQL.AppendFormat(" E'{0}', ", Escapar(Convert.ToString(med.numeroFogoPneu)));
+            SQL.AppendFormat(" E'{0}', ", Escapar(med.numeroFogoPneu));
             SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0}, ", med.triangulo1PrimeiroSulco);
             SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", med.triangulo1SegundoSulco);
             SQL.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, " {0},  ", med.triangulo1TerceiroSulco);

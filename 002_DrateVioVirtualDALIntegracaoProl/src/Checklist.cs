@@ -171,7 +171,7 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             bool sucesso = false;
             List<FarolChecklist.FarolDia> ft = new List<FarolChecklist.FarolDia>();
             List<FarolChecklist.FarolDia.VeiculoChecklist> vlc = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
-            List<FarolChecklist.FarolDia.VeiculoChecklist> vlc2 = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
+            List<FarolChecklist.FarolDia.VeiculoChecklist> veiculosLidos = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
 
             PgSqlDataReader dr = Generico.SelectByQueryString<PgSqlDataReader>(this.AvaConection, sb.ToString());
             while (dr.Read())
@@ -183,34 +183,34 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                 vl.placa = Convert.ToString(dr["veiculo"]);
                 vl.descItemCritico = Convert.ToString(dr["itenscriticos"]);
                 vl.descAvaliacoes = Convert.ToString(dr["checklists"]);
-                vlc2.Add(vl);
+                veiculosLidos.Add(vl);
 
             }
 
 
-            if (vlc2.Count > 0)
+            if (veiculosLidos.Count > 0)
             {
-                String data = vlc2[0].data;
+                String data = veiculosLidos[0].data;
                 int i = 0;
 
-                foreach (FarolChecklist.FarolDia.VeiculoChecklist VErr in vlc2)
+                foreach (FarolChecklist.FarolDia.VeiculoChecklist veiculoLido in veiculosLidos)
                 {
                     FarolChecklist.FarolDia.VeiculoChecklist vl = new FarolChecklist.FarolDia.VeiculoChecklist();
-                    if (!data.Equals(VErr.data))
+                    if (!data.Equals(veiculoLido.data))
                     {
                         FarolChecklist.FarolDia ftt = new FarolChecklist.FarolDia();
                         ftt.data = data;
                         ftt.veiculosChecklist = vlc;
                         ft.Add(ftt);
-                        data = vlc2[i].data;
+                        data = veiculosLidos[i].data;
                         vlc = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
 
                     }
 
-                    vl.placa = VErr.placa;
+                    vl.placa = veiculoLido.placa;
 
                     List<FarolChecklist.FarolDia.ItemCritico> itCritico = new List<FarolChecklist.FarolDia.ItemCritico>();
-                    foreach (String CritStr in VErr.descItemCritico.Split('|'))
+                    foreach (String CritStr in veiculoLido.descItemCritico.Split('|'))
                     {
                         String[] spl = CritStr.Split(',');
                         if (spl.Length > 0 && spl[0] != null && !spl[0].Trim().Equals(""))
@@ -222,9 +222,9 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                         }
                     }
                     List<FarolChecklist.FarolDia.Avaliacao> ava = new List<FarolChecklist.FarolDia.Avaliacao>();
-                    foreach (String AVav in VErr.descAvaliacoes.Split('|'))
+                    foreach (String AvalStr in veiculoLido.descAvaliacoes.Split('|'))
                     {
-                        String[] spl = AVav.Split(';');
+                        String[] spl = AvalStr.Split(';');
                         if (spl.Length > 0 && spl[0] != null && !spl[0].Trim().Equals(""))
                         {
                             FarolChecklist.FarolDia.Avaliacao avaliacao = new FarolChecklist.FarolDia.Avaliacao();

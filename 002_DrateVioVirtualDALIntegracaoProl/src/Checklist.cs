@@ -272,14 +272,14 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             while (dr.Read())
             {
                 ret.cnpjCpfCodigo = Convert.ToString(dr["cnpjcpfcodigo"]);
-                int ret2 = 0;
-                if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2))
+                int vinculo = 0;
+                if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out vinculo))
                 {
                     ret.vinculo = null;
                 }
                 else
                 {
-                    ret.vinculo = ret2;
+                    ret.vinculo = vinculo;
                 }
 
             }
@@ -538,10 +538,10 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             int ret = 0; // variavel utilizada para realizar a conversão aonde aplica técnicas para identificação dos nulos
             if (!Int32.TryParse(dr3["obrigatorioobservacaoresposta"].ToString(), out ret)) { resp.obrigatorioObservacao = null; } else { resp.obrigatorioObservacao = ret; }
             if (!Int32.TryParse(dr3["codigoresposta"].ToString(), out ret)) { resp.codigoResposta = null; } else { resp.codigoResposta = ret; }
-            int? ret2 = null;
-            if (!Int32.TryParse(dr3["codigorespostapadrao"].ToString(), out ret)) { ret2 = null; } else { ret2 = ret; }
+            int? codigoRespostaPadrao = null;
+            if (!Int32.TryParse(dr3["codigorespostapadrao"].ToString(), out ret)) { codigoRespostaPadrao = null; } else { codigoRespostaPadrao = ret; }
             resp.padrao = false;
-            if (resp.codigoResposta == ret2)
+            if (resp.codigoResposta == codigoRespostaPadrao)
             {
                 resp.padrao = true;
             }
@@ -595,19 +595,19 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                 else
                 {
                     ret.sucesso = true;
-                    int ret2 = 0; 
+                    int valor = 0; 
                     AvaliacaoResposta avalR = new AvaliacaoResposta();
                     avalR.descricao = avalR.descricao = Convert.ToString(dr["respostadescricao"]);
                     avalR.sequenciaQuestao = Convert.ToInt32(dr["sequenciaquestao"]);
-                    if (!Int32.TryParse(dr["obrigatorioobservacaoresposta"].ToString(), out ret2)) { avalR.obrigatorioObservacao = null; } else { avalR.obrigatorioObservacao = ret2; }
+                    if (!Int32.TryParse(dr["obrigatorioobservacaoresposta"].ToString(), out valor)) { avalR.obrigatorioObservacao = null; } else { avalR.obrigatorioObservacao = valor; }
                     avalR.codigoAvaliacao = Convert.ToInt32(dr["codigoavaliacao"]);
-                    if (!Int32.TryParse(dr["codigoresposta"].ToString(), out ret2)) { avalR.codigoResposta = null; } else { avalR.codigoResposta = ret2; }
+                    if (!Int32.TryParse(dr["codigoresposta"].ToString(), out valor)) { avalR.codigoResposta = null; } else { avalR.codigoResposta = valor; }
                     avalR.empresa = Convert.ToInt32(dr["empresa"]);
                     avalR.grupo = Convert.ToInt32(dr["grupo"]);
-                    int? ret3 = null;
-                    if (!Int32.TryParse(dr["respostapadrao"].ToString(), out ret2)) { ret3 = null; } else { ret3 = ret2; }
+                    int? codigoRespostaPadrao = null;
+                    if (!Int32.TryParse(dr["respostapadrao"].ToString(), out valor)) { codigoRespostaPadrao = null; } else { codigoRespostaPadrao = valor; }
                     avalR.padrao = false;
-                    if (avalR.codigoResposta == ret3)
+                    if (avalR.codigoResposta == codigoRespostaPadrao)
                     {
                         avalR.padrao = true;
                     }
@@ -647,8 +647,8 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                     Veiculo v1 = new Veiculo();
                     v1.placa = Convert.ToString(dr["veiculo"]);
                     veiculos.Add(v1);
-                    int ret2 = 0;
-                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = ret2; }
+                    int vinculo = 0;
+                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out vinculo)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = vinculo; }
                     quest.codigoQuestionario = Convert.ToInt32(dr["codigoquestionario"]);
                     quest.cliente = Convert.ToString(dr["cnpjcpfcodigo"]);
                     quest.descricao = Convert.ToString(dr["questionariodescricao"]);
@@ -667,8 +667,8 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                     v1.placa = Convert.ToString(dr["veiculo"]);
                     veiculos.Add(v1);
                     marcador = Convert.ToInt32(dr["codigoquestionario"]);
-                    int ret2 = 0;
-                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = ret2; }
+                    int vinculo = 0;
+                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out vinculo)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = vinculo; }
                     quest.codigoQuestionario = marcador;
                     quest.cliente = Convert.ToString(dr["cnpjcpfcodigo"]);
                     quest.descricao = Convert.ToString(dr["questionariodescricao"]);

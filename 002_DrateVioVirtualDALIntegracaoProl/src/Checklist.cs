@@ -171,7 +171,7 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             bool sucesso = false;
             List<FarolChecklist.FarolDia> ft = new List<FarolChecklist.FarolDia>();
             List<FarolChecklist.FarolDia.VeiculoChecklist> vlc = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
-            List<FarolChecklist.FarolDia.VeiculoChecklist> vlc2 = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
+            List<FarolChecklist.FarolDia.VeiculoChecklist> veiculosLidos = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
 
             PgSqlDataReader dr = Generico.SelectByQueryString<PgSqlDataReader>(this.AvaConection, sb.ToString());
             while (dr.Read())
@@ -183,34 +183,34 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                 vl.placa = Convert.ToString(dr["veiculo"]);
                 vl.descItemCritico = Convert.ToString(dr["itenscriticos"]);
                 vl.descAvaliacoes = Convert.ToString(dr["checklists"]);
-                vlc2.Add(vl);
+                veiculosLidos.Add(vl);
 
             }
 
 
-            if (vlc2.Count > 0)
+            if (veiculosLidos.Count > 0)
             {
-                String data = vlc2[0].data;
+                String data = veiculosLidos[0].data;
                 int i = 0;
 
-                foreach (FarolChecklist.FarolDia.VeiculoChecklist VErr in vlc2)
+                foreach (FarolChecklist.FarolDia.VeiculoChecklist veiculoLido in veiculosLidos)
                 {
                     FarolChecklist.FarolDia.VeiculoChecklist vl = new FarolChecklist.FarolDia.VeiculoChecklist();
-                    if (!data.Equals(VErr.data))
+                    if (!data.Equals(veiculoLido.data))
                     {
                         FarolChecklist.FarolDia ftt = new FarolChecklist.FarolDia();
                         ftt.data = data;
                         ftt.veiculosChecklist = vlc;
                         ft.Add(ftt);
-                        data = vlc2[i].data;
+                        data = veiculosLidos[i].data;
                         vlc = new List<FarolChecklist.FarolDia.VeiculoChecklist>();
 
                     }
 
-                    vl.placa = VErr.placa;
+                    vl.placa = veiculoLido.placa;
 
                     List<FarolChecklist.FarolDia.ItemCritico> itCritico = new List<FarolChecklist.FarolDia.ItemCritico>();
-                    foreach (String CritStr in VErr.descItemCritico.Split('|'))
+                    foreach (String CritStr in veiculoLido.descItemCritico.Split('|'))
                     {
                         String[] spl = CritStr.Split(',');
                         if (spl.Length > 0 && spl[0] != null && !spl[0].Trim().Equals(""))
@@ -222,9 +222,9 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                         }
                     }
                     List<FarolChecklist.FarolDia.Avaliacao> ava = new List<FarolChecklist.FarolDia.Avaliacao>();
-                    foreach (String AVav in VErr.descAvaliacoes.Split('|'))
+                    foreach (String AvalStr in veiculoLido.descAvaliacoes.Split('|'))
                     {
-                        String[] spl = AVav.Split(';');
+                        String[] spl = AvalStr.Split(';');
                         if (spl.Length > 0 && spl[0] != null && !spl[0].Trim().Equals(""))
                         {
                             FarolChecklist.FarolDia.Avaliacao avaliacao = new FarolChecklist.FarolDia.Avaliacao();
@@ -272,14 +272,14 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             while (dr.Read())
             {
                 ret.cnpjCpfCodigo = Convert.ToString(dr["cnpjcpfcodigo"]);
-                int ret2 = 0;
-                if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2))
+                int vinculo = 0;
+                if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out vinculo))
                 {
                     ret.vinculo = null;
                 }
                 else
                 {
-                    ret.vinculo = ret2;
+                    ret.vinculo = vinculo;
                 }
 
             }
@@ -538,10 +538,10 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
             int ret = 0; // variavel utilizada para realizar a conversão aonde aplica técnicas para identificação dos nulos
             if (!Int32.TryParse(dr3["obrigatorioobservacaoresposta"].ToString(), out ret)) { resp.obrigatorioObservacao = null; } else { resp.obrigatorioObservacao = ret; }
             if (!Int32.TryParse(dr3["codigoresposta"].ToString(), out ret)) { resp.codigoResposta = null; } else { resp.codigoResposta = ret; }
-            int? ret2 = null;
-            if (!Int32.TryParse(dr3["codigorespostapadrao"].ToString(), out ret)) { ret2 = null; } else { ret2 = ret; }
+            int? codigoRespostaPadrao = null;
+            if (!Int32.TryParse(dr3["codigorespostapadrao"].ToString(), out ret)) { codigoRespostaPadrao = null; } else { codigoRespostaPadrao = ret; }
             resp.padrao = false;
-            if (resp.codigoResposta == ret2)
+            if (resp.codigoResposta == codigoRespostaPadrao)
             {
                 resp.padrao = true;
             }
@@ -595,19 +595,19 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                 else
                 {
                     ret.sucesso = true;
-                    int ret2 = 0; 
+                    int valor = 0; 
                     AvaliacaoResposta avalR = new AvaliacaoResposta();
                     avalR.descricao = avalR.descricao = Convert.ToString(dr["respostadescricao"]);
                     avalR.sequenciaQuestao = Convert.ToInt32(dr["sequenciaquestao"]);
-                    if (!Int32.TryParse(dr["obrigatorioobservacaoresposta"].ToString(), out ret2)) { avalR.obrigatorioObservacao = null; } else { avalR.obrigatorioObservacao = ret2; }
+                    if (!Int32.TryParse(dr["obrigatorioobservacaoresposta"].ToString(), out valor)) { avalR.obrigatorioObservacao = null; } else { avalR.obrigatorioObservacao = valor; }
                     avalR.codigoAvaliacao = Convert.ToInt32(dr["codigoavaliacao"]);
-                    if (!Int32.TryParse(dr["codigoresposta"].ToString(), out ret2)) { avalR.codigoResposta = null; } else { avalR.codigoResposta = ret2; }
+                    if (!Int32.TryParse(dr["codigoresposta"].ToString(), out valor)) { avalR.codigoResposta = null; } else { avalR.codigoResposta = valor; }
                     avalR.empresa = Convert.ToInt32(dr["empresa"]);
                     avalR.grupo = Convert.ToInt32(dr["grupo"]);
-                    int? ret3 = null;
-                    if (!Int32.TryParse(dr["respostapadrao"].ToString(), out ret2)) { ret3 = null; } else { ret3 = ret2; }
+                    int? codigoRespostaPadrao = null;
+                    if (!Int32.TryParse(dr["respostapadrao"].ToString(), out valor)) { codigoRespostaPadrao = null; } else { codigoRespostaPadrao = valor; }
                     avalR.padrao = false;
-                    if (avalR.codigoResposta == ret3)
+                    if (avalR.codigoResposta == codigoRespostaPadrao)
                     {
                         avalR.padrao = true;
                     }
@@ -647,8 +647,8 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                     Veiculo v1 = new Veiculo();
                     v1.placa = Convert.ToString(dr["veiculo"]);
                     veiculos.Add(v1);
-                    int ret2 = 0;
-                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = ret2; }
+                    int vinculo = 0;
+                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out vinculo)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = vinculo; }
                     quest.codigoQuestionario = Convert.ToInt32(dr["codigoquestionario"]);
                     quest.cliente = Convert.ToString(dr["cnpjcpfcodigo"]);
                     quest.descricao = Convert.ToString(dr["questionariodescricao"]);
@@ -667,8 +667,8 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                     v1.placa = Convert.ToString(dr["veiculo"]);
                     veiculos.Add(v1);
                     marcador = Convert.ToInt32(dr["codigoquestionario"]);
-                    int ret2 = 0;
-                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out ret2)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = ret2; }
+                    int vinculo = 0;
+                    if (!Int32.TryParse(dr["vinculocnpjcpfcodigo"].ToString(), out vinculo)) { quest.vinculoCliente = null; } else { quest.vinculoCliente = vinculo; }
                     quest.codigoQuestionario = marcador;
                     quest.cliente = Convert.ToString(dr["cnpjcpfcodigo"]);
                     quest.descricao = Convert.ToString(dr["questionariodescricao"]);

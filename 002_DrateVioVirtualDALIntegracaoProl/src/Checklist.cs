@@ -597,7 +597,7 @@ namespace DrateVio.Virtual.DAL.IntegracaoProlog
                     ret.sucesso = true;
                     int valor = 0; 
                     AvaliacaoResposta avalR = new AvaliacaoResposta();
-                    avalR.descricao = avalR.descricao = Convert.ToString(dr["respostadescricao"]);
+                    avalR.descricao = Convert.ToString(dr["respostadescricao"]);
                     avalR.sequenciaQuestao = Convert.ToInt32(dr["sequenciaquestao"]);
                     if (!Int32.TryParse(dr["obrigatorioobservacaoresposta"].ToString(), out valor)) { avalR.obrigatorioObservacao = null; } else { avalR.obrigatorioObservacao = valor; }
                     avalR.codigoAvaliacao = Convert.ToInt32(dr["codigoavaliacao"]);

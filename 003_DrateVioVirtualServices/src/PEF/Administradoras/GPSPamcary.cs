@@ -260,7 +260,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                     });
                     // The administrator status is converted with ToString before the lookup, so
                     // the mapping is keyed by its text.
-                    retorno.CodigoSituacaoDrateVio = (int) PEFBLL.ContratoFrete.ObterSituacaoInterna(avaConnection, retornogpspamary.StatusViagemConsultada.ToString(), Types.PEF.Enums.Adiministradora.GPSPamcary, pamcard.Configuracao.Versao);
+                    retorno.CodigoSituacaoDrateVio = PEFBLL.ContratoFrete.ObterSituacaoInterna(avaConnection, retornogpspamary.StatusViagemConsultada.ToString(), Types.PEF.Enums.Adiministradora.GPSPamcary, pamcard.Configuracao.Versao);
                     retorno.CodigoSituacaoAdministradora = retornogpspamary.StatusViagemConsultada;
                     retorno.NumeroCIOT = retornogpspamary.NumeroCIOT;
                     retorno.IdViagemAdministradora = retornogpspamary.IdViagemAdministradora;
@@ -320,7 +320,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                         retorno.MensagemCompleta += x.Descricao;
 
                     });
-                    retorno.CodigoSituacaoDrateVio = (int)PEFBLL.ContratoFrete.ObterSituacaoInterna(avaConnection, retornogpspamary.StatusViagemConsultada.ToString(), Types.PEF.Enums.Adiministradora.GPSPamcary, pamcard.Configuracao.Versao);
+                    retorno.CodigoSituacaoDrateVio = PEFBLL.ContratoFrete.ObterSituacaoInterna(avaConnection, retornogpspamary.StatusViagemConsultada.ToString(), Types.PEF.Enums.Adiministradora.GPSPamcary, pamcard.Configuracao.Versao);
                     retorno.CodigoSituacaoAdministradora = retornogpspamary.StatusViagemConsultada;
                     retorno.NumeroCIOT = retornogpspamary.NumeroCIOT;
                     retorno.IdViagemAdministradora = retornogpspamary.IdViagemAdministradora;
@@ -646,7 +646,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                     retornogpspamary.Mensagens.ForEach(x => {
                         retorno.MensagemCompleta += x.Descricao;
                     });
-                    retorno.CodigoSituacaoDrateVio = (int)PEFBLL.Parcela.ObterSituacaoInterna(avaConnection, retornogpspamary.StatusParcelaConsultada, Types.PEF.Enums.Adiministradora.GPSPamcary, pamcard.Configuracao.Versao);
+                    retorno.CodigoSituacaoDrateVio = PEFBLL.Parcela.ObterSituacaoInterna(avaConnection, retornogpspamary.StatusParcelaConsultada, Types.PEF.Enums.Adiministradora.GPSPamcary, pamcard.Configuracao.Versao);
                     retorno.CodigoSituacaoAdministradora = retornogpspamary.StatusParcelaConsultada;
                     retorno.NumeroCIOT = retornogpspamary.NumeroCIOT;
                     retorno.SituacaoEnvio = SituacaoEnvio.Sucesso;
@@ -827,7 +827,7 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
                     // administrator is parsed with a dot as the decimal separator, e.g. "123.45".
                     if (pef.formapagamentovalepedagio == 2)
                     {
-                        PEFBLL.ContratoFrete.AtualizarValorPedagio(avaConnection, pef.Grupo, pef.Empresa, (long)pef.SequenciaPEF, Convert.ToDecimal(retornogpspamary.PedagioValor, System.Globalization.CultureInfo.InvariantCulture));
+                        PEFBLL.ContratoFrete.AtualizarValorPedagio(avaConnection, pef.Grupo, pef.Empresa, pef.SequenciaPEF, Convert.ToDecimal(retornogpspamary.PedagioValor, System.Globalization.CultureInfo.InvariantCulture));
                     }
 
                     retornogpspamary.Mensagens.ForEach(x => {

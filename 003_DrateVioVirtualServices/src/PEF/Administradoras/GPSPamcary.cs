@@ -1130,10 +1130,10 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
             var roterizacao = new GPS.Pedagio(avaConnection);
             try
             {
-                var insertTag = roterizacao.GerarIncluirRota(pGrupo, pEmpresa, pFilial, pUnidade, pTrajeto);
+                var insertRoute = roterizacao.GerarIncluirRota(pGrupo, pEmpresa, pFilial, pUnidade, pTrajeto);
                 using (var pamcard = new Pamcard(avaConnection, TipoIntegracao.PEF, pGrupo, pEmpresa, pFilial, pUnidade, 1))
                 {
-                    var retornoPamcard = pamcard.TransmiteArquivoPEF(pGrupo, pEmpresa, insertTag, DRATEVIOPEFTypes.GPSPamcary.Enums.Context.InsertRoute, true);
+                    var retornoPamcard = pamcard.TransmiteArquivoPEF(pGrupo, pEmpresa, insertRoute, DRATEVIOPEFTypes.GPSPamcary.Enums.Context.InsertRoute, true);
 
                     pamcard.SaveXmlPEF(DRATEVIOPEFTypes.GPSPamcary.Enums.Context.InsertRoute, "InsertRoute" + Convert.ToString(pTrajeto), retornoPamcard.ArquivoEnvio, retornoPamcard.ArquivoRetorno);
 

@@ -1281,7 +1281,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
             ptrbReinf.evtCPRB.infoCPRB.ideEstab.vlrRecBrutaTotal = r2060.vlrRecbrutATotal.GetValueOrDefault().ToString("#0.00");
 
             // The activity list is iterated directly, so a null list throws here.
-            List<Reinf_Declaracao_Evento_Atividade_Economica> ListaAtividadeEconomica = new BLL.Reinf.ReiNF_DeclaRacao_Evento_Atividade_Economica(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            List<Reinf_Declaracao_Evento_Atividade_Economica> ListaAtividadeEconomica = new BLL.Reinf.Reinf_Declaracao_Evento_Atividade_Economica(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
             List<EvtInfoCPRB.ReinfEvtCPRBInfoCPRBIdeEstabTipoCod> ListaRetAtividade = new List<EvtInfoCPRB.ReinfEvtCPRBInfoCPRBIdeEstabTipoCod>();
             foreach (Reinf_Declaracao_Evento_Atividade_Economica atividadeEconomica in ListaAtividadeEconomica)
             {

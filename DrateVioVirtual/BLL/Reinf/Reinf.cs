@@ -132,9 +132,9 @@ namespace DrateVio.Virtual.BLL.Reinf
     /// <summary>
     /// Atividades econômicas dos eventos R-2060
     /// </summary>
-    public class ReiNF_DeclaRacao_Evento_Atividade_Economica : Reinf_Detalhe<Tipos.Reinf_Declaracao_Evento_Atividade_Economica>
+    public class Reinf_Declaracao_Evento_Atividade_Economica : Reinf_Detalhe<Tipos.Reinf_Declaracao_Evento_Atividade_Economica>
     {
-        public ReiNF_DeclaRacao_Evento_Atividade_Economica(AvaConnection pConexao) : base(pConexao, "reinf_declaracao_evento_atividade_economica") { }
+        public Reinf_Declaracao_Evento_Atividade_Economica(AvaConnection pConexao) : base(pConexao, "reinf_declaracao_evento_atividade_economica") { }
 
         public new List<Tipos.Reinf_Declaracao_Evento_Atividade_Economica> SelectByEvento(long pIdEvento)
         {

@@ -1348,24 +1348,24 @@ namespace DrateVio.Virtual.Services.EFDReinf
         {
             // R-2098 needs no detail row: the period, environment and contributor from the event
             // are all it carries.
-            EvtReabreEvPer.Reinf reinfreAbreEvPer = new EvtReabreEvPer.Reinf();
-            reinfreAbreEvPer.evtReabreEvPer = new EvtReabreEvPer.ReinfEvtReabreEvPer();
-            reinfreAbreEvPer.evtReabreEvPer.id = evento.idEvento;
-            reinfreAbreEvPer.evtReabreEvPer.ideEvento = new EvtReabreEvPer.ReinfEvtReabreEvPerIdeEvento();
-            reinfreAbreEvPer.evtReabreEvPer.ideEvento.perApur = evento.perapur.Trim();
-            reinfreAbreEvPer.evtReabreEvPer.ideEvento.tpAmb = (uint)evento.TipoAmbiente;
-            reinfreAbreEvPer.evtReabreEvPer.ideEvento.procEmi = byte.Parse(evento.procEmi.Trim());
-            reinfreAbreEvPer.evtReabreEvPer.ideEvento.verProc = evento.verproc.Trim();
+            EvtReabreEvPer.Reinf reinfReabreEvPer = new EvtReabreEvPer.Reinf();
+            reinfReabreEvPer.evtReabreEvPer = new EvtReabreEvPer.ReinfEvtReabreEvPer();
+            reinfReabreEvPer.evtReabreEvPer.id = evento.idEvento;
+            reinfReabreEvPer.evtReabreEvPer.ideEvento = new EvtReabreEvPer.ReinfEvtReabreEvPerIdeEvento();
+            reinfReabreEvPer.evtReabreEvPer.ideEvento.perApur = evento.perapur.Trim();
+            reinfReabreEvPer.evtReabreEvPer.ideEvento.tpAmb = (uint)evento.TipoAmbiente;
+            reinfReabreEvPer.evtReabreEvPer.ideEvento.procEmi = byte.Parse(evento.procEmi.Trim());
+            reinfReabreEvPer.evtReabreEvPer.ideEvento.verProc = evento.verproc.Trim();
 
-            reinfreAbreEvPer.evtReabreEvPer.ideContri = new EvtReabreEvPer.ReinfEvtReabreEvPerIdeContri();
-            reinfreAbreEvPer.evtReabreEvPer.ideContri.tpInsc = byte.Parse(evento.Tpinsc.Trim());
-            reinfreAbreEvPer.evtReabreEvPer.ideContri.nrInsc = Regex.Replace(evento.nrinscContribuinte.Trim(), "[^0-9]", "").Substring(0, 8);
+            reinfReabreEvPer.evtReabreEvPer.ideContri = new EvtReabreEvPer.ReinfEvtReabreEvPerIdeContri();
+            reinfReabreEvPer.evtReabreEvPer.ideContri.tpInsc = byte.Parse(evento.Tpinsc.Trim());
+            reinfReabreEvPer.evtReabreEvPer.ideContri.nrInsc = Regex.Replace(evento.nrinscContribuinte.Trim(), "[^0-9]", "").Substring(0, 8);
 
-            XmlDocument documentoEvento = AssinaEvento<EvtReabreEvPer.Reinf>(reinfreAbreEvPer);
+            XmlDocument documentoEvento = AssinaEvento<EvtReabreEvPer.Reinf>(reinfReabreEvPer);
 
             return new EnvioLoteEventos.TArquivoeReinf()
             {
-                id = reinfreAbreEvPer.evtReabreEvPer.id,
+                id = reinfReabreEvPer.evtReabreEvPer.id,
                 Any = documentoEvento.DocumentElement
             };
         }

@@ -107,7 +107,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                     // The lot ends in situation 3 unless it carries an R-2099, which sets it to 2.
                     // ConsultaRetornoFechamento only queries totals for lots in situation 2, so
                     // this value is what later enables that query.
-                    int situacaoFinalLote = 3; //Enviado
+                    int situacaoFinalLote = (int)DocumentoEletronicoLoteSituacao.Processado; //Enviado
                     List<EnvioLoteEventos.TArquivoeReinf> eventosProcessar = new List<EnvioLoteEventos.TArquivoeReinf>();
                     foreach (DocumentoEletronicoLote_Documento documento in documentos)
                     {
@@ -159,7 +159,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                             case "R-2099":
                                 evento = ProcessaR2099(reinf_Declaracao, eventoCarregado);
                                 // The R-2099 branch also records that this lot carries a closing.
-                                situacaoFinalLote = 2;
+                                situacaoFinalLote = (int)DocumentoEletronicoLoteSituacao.Processando_Aguardando_Resposta;
                                 break;
                             case "R-3010":
                                 evento = ProcessaR3010(reinf_Declaracao, eventoCarregado);
@@ -288,7 +288,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                     {
                         // Situation 2 is set when a lot containing an R-2099 is accepted. Only
                         // those lots have consolidated totals to fetch.
-                        if (lote.Situacao == 2)
+                        if (lote.Situacao == (int)DocumentoEletronicoLoteSituacao.Processando_Aguardando_Resposta)
                         {
                             if (!Configuracao.Carregado)
                             {
@@ -368,7 +368,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
 
                                 // The lot ends with error, and the R-2099 event is set to 2, so
                                 // the closing is treated as not accepted.
-                                lote.Situacao = 5;  //Finalizado com erro
+                                lote.Situacao = (int)DocumentoEletronicoLoteSituacao.Erro;  //Finalizado com erro
 
                                 eventoEntrega.SituacaoEvento = 2;
                             }
@@ -519,7 +519,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
 
                                 new BLL.DocumentoEletronicoLote_Documento(conexao).Update(documento);
 
-                                lote.Situacao = 3; // Processamento finalizado com sucesso.
+                                lote.Situacao = (int)DocumentoEletronicoLoteSituacao.Processado; // Processamento finalizado com sucesso.
                             }
                             // The lot and the R-2099 event are saved in both branches, inside the
                             // same transaction as the occurrences and totals.
@@ -616,7 +616,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
         /// <param name="retornoReinf">Retorno da recepção do lote</param>
         /// <param name="lote">Lote enviado</param>
         /// <param name="situacaoFinalLote">Situação final do lote, por padrão Enviado ou Sucesso</param>
-        private void ProcessaRetornoEnvioLoteEvento(RetornoLoteEventos.Reinf retornoReinf, DocumentoEletronicoLote lote, int situacaoFinalLote = 3)
+        private void ProcessaRetornoEnvioLoteEvento(RetornoLoteEventos.Reinf retornoReinf, DocumentoEletronicoLote lote, int situacaoFinalLote = (int)DocumentoEletronicoLoteSituacao.Processado)
         {
             conexao.WriteLineLog("ProcessaRetornoEnvioLoteEvento()", TipoMensagemLog.CarregaXML);
 
@@ -657,7 +657,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
 
                     // A rejected lot ends in situation 5 and its documents and events are left
                     // unchanged.
-                    lote.Situacao = 5; // Processamento finalizado com erro.
+                    lote.Situacao = (int)DocumentoEletronicoLoteSituacao.Erro; // Processamento finalizado com erro.
                 }
                 else
                 {

@@ -452,7 +452,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                         eventoRPrest.idreiNFdeclaRacaoEventor2099 = r2099.idreiNFdeclaRacaoEventor2099;
                                         eventoRPrest.idreiNFdeclaRacaoEventor2099rPrest = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rprest(conexao).GeraSequencia();
                                         eventoRPrest.nrinscTomador = rPrest.nrInscTomador;
-                                        eventoRPrest.TpinscTomador = (int)rPrest.tpInscTomador;
+                                        eventoRPrest.TpinscTomador = rPrest.tpInscTomador;
                                         eventoRPrest.vlrTotalBaseret = decimal.Parse(rPrest.vlrTotalBaseRet);
                                         eventoRPrest.vlrTotalnretadic = decimal.Parse(rPrest.vlrTotalNRetAdic);
                                         eventoRPrest.vlrTotalnreTprInc = decimal.Parse(rPrest.vlrTotalNRetPrinc);

@@ -600,7 +600,7 @@ namespace DrateVio.Virtual.Services.WebRPT
                         string str = string.Empty;
                         for (int index = 0; index < identyLevel; ++index)
                             str += "\t";
-                        streamWriter.WriteLine(str + string.Format("{0} : ", (object)DateTime.Now) + textToWrite);
+                        streamWriter.WriteLine(str + string.Format("{0} : ", DateTime.Now) + textToWrite);
 
                     }
 

@@ -41,7 +41,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
                 // A transmission that ended in Situacao 2 (error) is left out: the lot is then sent
                 // again with a new transmission.
-                var gnreTransmissao_list = new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).SelectByLote(documentoEletronicoLote.Grupo, documentoEletronicoLote.Empresa, documentoEletronicoLote.Uf, documentoEletronicoLote.TipoDocumento, documentoEletronicoLote.NumeroLote).Where(t => t.Situacao != 2).ToList();
+                var gnreTransmissao_list = new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).SelectByLote(documentoEletronicoLote.Grupo, documentoEletronicoLote.Empresa, documentoEletronicoLote.Uf, documentoEletronicoLote.TipoDocumento, documentoEletronicoLote.NumeroLote).Where(t => t.Situacao != (int)GnreTransmissaoSituacao.Erro).ToList();
                 // The lot lookup must give at most one other transmission, because its idsessao is
                 // the receipt used for the query. Two rows would leave it unclear which receipt to
                 // poll.
@@ -57,7 +57,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
                 // A transmission in Situacao 1 or 5 already has a receipt, so it is only queried.
                 // Any other state, or no transmission row, sends the lot again.
-                if (gnreTransmissao != null && (gnreTransmissao.Situacao == 5 || gnreTransmissao.Situacao == 1)) {
+                if (gnreTransmissao != null && (gnreTransmissao.Situacao == (int)GnreTransmissaoSituacao.EmProcessamento || gnreTransmissao.Situacao == (int)GnreTransmissaoSituacao.Enviada)) {
                     ret = ConsultarDados(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnreTransmissao, gnre_Parametrizacao, gnre_Parametrizacao_Grupo_Empresa);
                 } else {
                     ret = EnviarDados(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Parametrizacao, gnre_Parametrizacao_Grupo_Empresa);
@@ -117,9 +117,9 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     if (!conexao.InTransaction)
                         conexao.BeginTransaction();
                     try {
-                        gnre_transmissao.Situacao = 3;
+                        gnre_transmissao.Situacao = (int)GnreTransmissaoSituacao.Processada;
                         new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).Update(gnre_transmissao);
-                        documentoEletronicoLote.Situacao = 3;
+                        documentoEletronicoLote.Situacao = (int)DocumentoEletronicoLoteSituacao.Processado;
                         // The response code must be numeric. int.Parse throws on anything else,
                         // and the outer catch turns that into a failed RetornoWSDrateVio after the
                         // rollback.
@@ -146,7 +146,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     if (!conexao.InTransaction)
                         conexao.BeginTransaction();
                     try {
-                        gnre_transmissao.Situacao = 1;
+                        gnre_transmissao.Situacao = (int)GnreTransmissaoSituacao.Enviada;
                         new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).Update(gnre_transmissao);
                         ProcessaResultadoLote(tResultLote_GNRE.resultado, gnre_transmissao, documentoEletronicoLote, conhecimento);
                         if (conexao.InTransaction)
@@ -166,10 +166,10 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     if (!conexao.InTransaction)
                         conexao.BeginTransaction();
                     try {
-                        gnre_transmissao.Situacao = 2;
+                        gnre_transmissao.Situacao = (int)GnreTransmissaoSituacao.Erro;
                         new Virtual.BLL.Dratevioi.Gnre_Transmissao(this.conexao).Update(gnre_transmissao);
 
-                        documentoEletronicoLote.Situacao = 5;
+                        documentoEletronicoLote.Situacao = (int)DocumentoEletronicoLoteSituacao.Erro;
                         documentoEletronicoLote.CodigoStatusResposta = int.Parse(tResultLote_GNRE.situacaoProcess.codigo);
                         documentoEletronicoLote.DescricaoStatusResposta = tResultLote_GNRE.situacaoProcess.descricao;
                         documentoEletronicoLote.DtResposta = DateTime.Now;
@@ -483,7 +483,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
             if (tRetLote_GNRE.situacaoRecepcao.codigo == "100")
                 ret = RegistraTransmissaoGNRE(documentoEletronicoLote, conhecimento, tRetLote_GNRE);
             else {
-                documentoEletronicoLote.Situacao = 5;
+                documentoEletronicoLote.Situacao = (int)DocumentoEletronicoLoteSituacao.Erro;
                 // Like the other status codes, this one must be numeric or int.Parse throws.
                 documentoEletronicoLote.CodigoStatusEnvio = int.Parse(tRetLote_GNRE.situacaoRecepcao.codigo);
                 documentoEletronicoLote.DescricaoStatusEnvio = tRetLote_GNRE.situacaoRecepcao.descricao;
@@ -970,14 +970,14 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                 gnre_Transmissao.idsessao = recibo.recibo.numero;
                 gnre_Transmissao.MensagemRetorno = recibo.situacaoRecepcao.descricao;
                 gnre_Transmissao.NumeroLote = documentoEletronicoLote.NumeroLote;
-                gnre_Transmissao.Situacao = 1;//Transmitida
+                gnre_Transmissao.Situacao = (int)GnreTransmissaoSituacao.Enviada;
                 gnre_Transmissao.TipoDocumento = documentoEletronicoLote.TipoDocumento;
                 // The id comes from GeraSequencia before the insert, inside the same transaction.
                 gnre_Transmissao.id = new Virtual.BLL.Dratevioi.Gnre_Transmissao(conexao).GeraSequencia();
                 gnre_Transmissao.DtInc = DateTime.Now;
                 new Virtual.BLL.Dratevioi.Gnre_Transmissao(conexao).Insert(gnre_Transmissao, documentoEletronicoLote.Usuario, gnre_Transmissao.Grupo, gnre_Transmissao.Empresa, conhecimento.Filial, conhecimento.Unidade);
 
-                documentoEletronicoLote.Situacao = 2; //aguardando retorno
+                documentoEletronicoLote.Situacao = (int)DocumentoEletronicoLoteSituacao.Processando_Aguardando_Resposta;
                 documentoEletronicoLote.CodigoStatusEnvio = int.Parse(recibo.situacaoRecepcao.codigo);
                 documentoEletronicoLote.DescricaoStatusEnvio = recibo.situacaoRecepcao.descricao;
                 documentoEletronicoLote.DtEnvio = DateTime.Now;

@@ -330,21 +330,21 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
             if (!Enum.TryParse(conhecimento.UfColeta.ToUpper(), true, out uf))
                 throw new Exception("Não foi possível identificar a UF de Coleta do CTE");
 
-            // In the state's flags, 0 is the value that triggers filling a field. Every exige*
+            // In the state's flags, S is the value that triggers filling a field. Every exige*
             // check below follows the same rule.
-            if (config.exigeUfFavorecida.Value == 0)
+            if (config.exigeUfFavorecida.Value == TSimNao.S)
                 gnreTransmissao.c01_UfFavorecida = uf;
 
             campoExtraList = new List<TLote_GNRETDadosGNRECampoExtra>();
-            if (config.exigeReceita.Value == 0) {
+            if (config.exigeReceita.Value == TSimNao.S) {
                 // Only the rules for revenue 100030 are used. If the state lists none, the guide
                 // goes out with just the value, the total, the identifier and any favored state.
                 configUfReceita = config.receitas.Where(r => r.codigo == "100030").FirstOrDefault();
                 if (configUfReceita != null) {
-                    if (configUfReceita.exigeDetalhamentoReceita.Value == 0)
+                    if (configUfReceita.exigeDetalhamentoReceita.Value == TSimNao.S)
                         gnreTransmissao.c25_detalhamentoReceita = ProcessaDetalhamentoReceita(uf)?.FirstOrDefault()?.codigo;
 
-                    if (configUfReceita.exigeCamposAdicionais.Value == 0) {
+                    if (configUfReceita.exigeCamposAdicionais.Value == TSimNao.S) {
                         foreach (var campoAdicional in configUfReceita.camposAdicionais) {
                             // Each state's handler returns at most one extra field per additional
                             // field. A null result adds nothing. Values the handlers leave empty
@@ -358,7 +358,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     // cadastroRemetente is always null at this point, so only the flag decides.
                     // The record loaded here is the one for conhecimento.Destinatario and fills
                     // the c34–c38 recipient fields.
-                    if (configUfReceita.exigeContribuinteDestinatario == 0 && cadastroRemetente == null) {
+                    if (configUfReceita.exigeContribuinteDestinatario == TSimNao.S && cadastroRemetente == null) {
                         cadastroRemetente = new Virtual.BLL.Cadastro(conexao).Select(conhecimento.Destinatario);
                         if (cadastroRemetente == null || cadastroRemetente.Codigo == null)
                             throw new Exception("Não foi possível obter os dados do destinatário com o código " + conhecimento.Destinatario);
@@ -381,7 +381,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                         gnreTransmissao.c35_idContribuinteDestinatario.Item = cadastroRemetente.Codigo;
                     }
 
-                    if (configUfReceita.exigeContribuinteEmitente == 0) {
+                    if (configUfReceita.exigeContribuinteEmitente == TSimNao.S) {
                         if (gnreTransmissao.c03_idContribuinteEmitente == null)
                             gnreTransmissao.c03_idContribuinteEmitente = new TLote_GNRETDadosGNREC03_idContribuinteEmitente();
                         gnreTransmissao.c03_idContribuinteEmitente.ItemElementName = ItemChoiceType.CNPJ;
@@ -403,13 +403,13 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                             gnreTransmissao.c21_cepEmitente = cadastroEmitenteCTE.Cep.GetValueOrDefault().ToString();
                     }
 
-                    if (configUfReceita.exigeDataPagamento.Value == 0)
+                    if (configUfReceita.exigeDataPagamento.Value == TSimNao.S)
                         gnreTransmissao.c33_dataPagamento = Gnre.CalculaVencimentoGnre(gnre_Parametrizacao_Grupo_Empresa).ToString("yyyy-MM-dd");
 
-                    if (configUfReceita.exigeDataVencimento.Value == 0)
+                    if (configUfReceita.exigeDataVencimento.Value == TSimNao.S)
                         gnreTransmissao.c14_dataVencimento = Gnre.CalculaVencimentoGnre(gnre_Parametrizacao_Grupo_Empresa).ToString("yyyy-MM-dd");
 
-                    if (configUfReceita.exigeDocumentoOrigem.Value == 0) {
+                    if (configUfReceita.exigeDocumentoOrigem.Value == TSimNao.S) {
                         gnreTransmissao.c04_docOrigem = conhecimento.Numero.ToString();
                         // SC and TO take document origin type "10". Every other state takes "07".
                         if (uf == TUf.SC || uf == TUf.TO)
@@ -431,7 +431,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                     gnreTransmissao.c05_referencia.mes = mes;
                     gnreTransmissao.c05_referencia.mesSpecified = true;
 
-                    if (configUfReceita.exigeProduto.Value == 0)
+                    if (configUfReceita.exigeProduto.Value == TSimNao.S)
                         gnreTransmissao.c26_produto = Gnre.GetCodigoProdutoSefaz(conexao, gnre_Parametrizacao, conhecimento).ToString();
                 }
             }
@@ -565,9 +565,9 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisAC(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            // A handler fills a field only when the configuration marks it with obrigatorio 0.
+            // A handler fills a field only when the configuration marks it with obrigatorio S.
             // Codes it does not recognise give null.
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 24) {
                     // Remetente is loaded once per instance. A later conhecimento on the same
                     // instance keeps the first sender.
@@ -601,7 +601,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisAL(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 65) {
                     campoExtra = new TLote_GNRETDadosGNRECampoExtra();
                     campoExtra.codigo = 65;
@@ -614,7 +614,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisAM(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 14) {
                     // The manifest is only checked for existence. The call throws if none is
                     // found, and the field is still sent empty.
@@ -640,7 +640,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisAP(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 103) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Amapá exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -656,7 +656,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisBA(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 81) {
                     campoExtra = new TLote_GNRETDadosGNRECampoExtra();
                     campoExtra.codigo = 81;
@@ -669,7 +669,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisCE(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 104) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Ceará exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -685,7 +685,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisGO(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 102) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Ceará exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -711,7 +711,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisMA(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 93) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Maranhão exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -727,7 +727,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisMG(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 45) {
                     campoExtra = new TLote_GNRETDadosGNRECampoExtra();
                     campoExtra.codigo = 45;
@@ -740,7 +740,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisMS(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 88) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Mato Grosso do Sul exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -756,7 +756,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisPA(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 100) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Pará exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -772,7 +772,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisPB(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 99) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado da Paraíba exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -788,7 +788,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisRN(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 61) {
                     campoExtra = new TLote_GNRETDadosGNRECampoExtra();
                     campoExtra.codigo = 61;
@@ -801,7 +801,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisRO(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 89) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Rondônia exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -817,7 +817,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisRR(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 36) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado de Roraima exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -838,7 +838,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisRS(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 74) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado do Rio Grande do Sul exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -859,7 +859,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisSE(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 78) {
                     if (string.IsNullOrEmpty(conhecimento.ChaveAcessoCTe.Trim()))
                         throw new Exception($"A emissão de GNRE no estado de Sergipe do Sul exige a chave de acesso de CTE, porém o Conhecimento Nr {Conhecimento.Numero}, não possui chave de acesso.");
@@ -880,7 +880,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
         private TLote_GNRETDadosGNRECampoExtra ProcessaCamposAdicionaisTO(TConfigUfReceitaCampoAdicional campoAdicional, DrateVio.Virtual.Types.Conhecimento conhecimento, ref TLote_GNRETDadosGNRE guia) {
             TLote_GNRETDadosGNRECampoExtra campoExtra = null;
-            if (campoAdicional.obrigatorio == 0) {
+            if (campoAdicional.obrigatorio == TSimNao.S) {
                 if (campoAdicional.codigo.Value == 72) {
                     campoExtra = new TLote_GNRETDadosGNRECampoExtra();
                     campoExtra.codigo = 72;

@@ -290,7 +290,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
             Conhecimento = conhecimento;
 
-            Virtual.Types.Cadastro cadastroRemetente = null;
+            Virtual.Types.Cadastro cadastroDestinatario = null;
             Virtual.Types.Cadastro cadastroEmitenteCTE = null;
 
             Virtual.Types.Cidade_IBGE cidade_IBGE = null;
@@ -355,12 +355,12 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                         }
                     }
 
-                    // cadastroRemetente is always null at this point, so only the flag decides.
+                    // cadastroDestinatario is always null at this point, so only the flag decides.
                     // The record loaded here is the one for conhecimento.Destinatario and fills
                     // the c34–c38 recipient fields.
-                    if (configUfReceita.exigeContribuinteDestinatario == TSimNao.S && cadastroRemetente == null) {
-                        cadastroRemetente = new Virtual.BLL.Cadastro(conexao).Select(conhecimento.Destinatario);
-                        if (cadastroRemetente == null || cadastroRemetente.Codigo == null)
+                    if (configUfReceita.exigeContribuinteDestinatario == TSimNao.S && cadastroDestinatario == null) {
+                        cadastroDestinatario = new Virtual.BLL.Cadastro(conexao).Select(conhecimento.Destinatario);
+                        if (cadastroDestinatario == null || cadastroDestinatario.Codigo == null)
                             throw new Exception("Não foi possível obter os dados do destinatário com o código " + conhecimento.Destinatario);
 
                         gnreTransmissao.c34_tipoIdentificacaoDestinatario = TIdentificacao.Item1; //E9 - Evento NF-e está utilizando este padrão desde o inicio
@@ -368,17 +368,17 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
 
                         // InscricaoEstadual must not be null, because Trim is called before the
                         // empty check.
-                        if (!string.IsNullOrEmpty(cadastroRemetente.InscricaoEstadual.Trim()))
-                            gnreTransmissao.c36_inscricaoEstadualDestinatario = cadastroRemetente.InscricaoEstadual.Trim();
+                        if (!string.IsNullOrEmpty(cadastroDestinatario.InscricaoEstadual.Trim()))
+                            gnreTransmissao.c36_inscricaoEstadualDestinatario = cadastroDestinatario.InscricaoEstadual.Trim();
 
-                        gnreTransmissao.c37_razaoSocialDestinatario = cadastroRemetente.RazaoSocial.Trim(); ;
+                        gnreTransmissao.c37_razaoSocialDestinatario = cadastroDestinatario.RazaoSocial.Trim(); ;
 
-                        cidade_IBGE = new Virtual.BLL.Cidade_IBGE(conexao).Select("BRA", cadastroRemetente.Uf, cadastroRemetente.Cidade.Trim());
+                        cidade_IBGE = new Virtual.BLL.Cidade_IBGE(conexao).Select("BRA", cadastroDestinatario.Uf, cadastroDestinatario.Cidade.Trim());
                         if (cidade_IBGE != null && cidade_IBGE.CodigoIBGE != null)
                             gnreTransmissao.c38_municipioDestinatario = cidade_IBGE.CodigoIBGE.Value.ToString().Substring(2, 5);
 
                         gnreTransmissao.c35_idContribuinteDestinatario = new TLote_GNRETDadosGNREC35_idContribuinteDestinatario();
-                        gnreTransmissao.c35_idContribuinteDestinatario.Item = cadastroRemetente.Codigo;
+                        gnreTransmissao.c35_idContribuinteDestinatario.Item = cadastroDestinatario.Codigo;
                     }
 
                     if (configUfReceita.exigeContribuinteEmitente == TSimNao.S) {

@@ -34,7 +34,7 @@ namespace DrateVio.Virtual.Services.NFSe
         /// </summary>
         public MIGRATE_Consulta(DrateVio.Virtual.OpenAccess.AvaConnection pConexao, Int32 pGrupo, Int32 pEmpresa, Int32 pFilial, Int32 pUnidade)
         {
-            this.conexao = (AvaConnection)pConexao;
+            this.conexao = pConexao;
             this.configuracao = new Configuracao(pConexao);
             this.configuracao.Carregar(pGrupo, pEmpresa, pFilial, pUnidade, DrateVio.Virtual.Types.NFSe.Enums.Integradora.Migrate);
         }

@@ -32,7 +32,7 @@ namespace DrateVio.Virtual.Services.NFSe
             conexao = pConexao;
 
             configuracao = new Configuracao(pConexao);
-            configuracao.Carregar(pGrupo, pEmpresa, pFilial, pUnidade, Integradora.MIGRATE);
+            configuracao.Carregar(pGrupo, pEmpresa, pFilial, pUnidade, Integradora.Migrate);
         }
 
         public RetornoNFSe Emissao(Int32 pGrupo, Int32 pEmpresa, Int32 pFilial, Int32 pUnidade, Int32 pDiferenciadorNumero, Int32 pSerie, Int32 pNumero, NotaFiscalServico nfs)

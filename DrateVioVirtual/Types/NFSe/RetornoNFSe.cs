@@ -95,13 +95,12 @@ namespace DrateVio.Virtual.Types.NFSe
 namespace DrateVio.Virtual.Types.NFSe.Enums
 {
     /// <summary>
-    /// Integradoras de NFS-e (Migrate e MIGRATE são a mesma)
+    /// Integradoras de NFS-e
     /// </summary>
     public enum Integradora
     {
         Jinfonet = 1,
-        Migrate = 2,
-        MIGRATE = 2
+        Migrate = 2
     }
 
     /// <summary>

@@ -343,9 +343,9 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
             decimal valorICMS = conhecimento.ValorICMSOutraUF.Value, parcelaICMS = Math.Round(valorICMS / notasFiscaisConhecimento.Count, 2);
             foreach (var conhecimento_NotaFiscal in notasFiscaisConhecimento)
             {
-                var itemItemPagamento = GeraItemDocumento(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Parametrizacao, dataVencimento, cadastroParticipante, conhecimento_NotaFiscal,
+                var itemPagamento = GeraItemDocumento(documentoEletronicoLote, documentoEletronicoLote_Documento, conhecimento, gnre_Parametrizacao, dataVencimento, cadastroParticipante, conhecimento_NotaFiscal,
                     itensPagamento.Count == notasFiscaisConhecimento.Count - 1 ? valorICMS - parcelaICMS * itensPagamento.Count : parcelaICMS);
-                itensPagamento.Add(itemItemPagamento);
+                itensPagamento.Add(itemPagamento);
             }
             documento.ItensPagamentos = itensPagamento.ToArray();
 

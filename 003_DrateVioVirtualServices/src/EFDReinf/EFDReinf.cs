@@ -263,10 +263,10 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 throw new Exception(string.Format("Não foi possível localizar um evento do tipo R-2099 na declaração {0}.", idDeclaracao));
             }
 
-            Reinf_Declaracao_Evento_R2099 r2099 = new BLL.Reinf.Reinf_Declaracao_Evento_R2099(conexao).SelectByEvento(eventoEntrega.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R2099 r2099 = new BLL.Reinf.Reinf_Declaracao_Evento_R2099(conexao).SelectByEvento(eventoEntrega.idReinfDeclaracaoEvento);
             if (r2099 == null)
             {
-                throw new Exception(string.Format("Não foi possível localizar um evento do tipo R-2099 vinculado ao evento {0}.", eventoEntrega.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não foi possível localizar um evento do tipo R-2099 vinculado ao evento {0}.", eventoEntrega.idReinfDeclaracaoEvento));
             }
 
             // A transaction is opened only if none is active. The commit and rollback below act on
@@ -277,7 +277,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
             try
             {
                 //Identifica o lote do evento
-                DocumentoEletronicoLote_Documento documento = new DAL.DocumentoEletronicoLote_Documento(conexao).SelectByReinfEvento2099(eventoEntrega.idreiNFdeclaRacaoEvento);
+                DocumentoEletronicoLote_Documento documento = new DAL.DocumentoEletronicoLote_Documento(conexao).SelectByReinfEvento2099(eventoEntrega.idReinfDeclaracaoEvento);
                 // If the event has no lot document, or the lot is not in situation 2, nothing is
                 // queried and the transaction commits empty with sucesso = true.
                 if (documento != null)
@@ -417,8 +417,8 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                         Reinf_Declaracao_Evento_R2099_Sumario_Rcoml eventoRComl = new Reinf_Declaracao_Evento_R2099_Sumario_Rcoml();
                                         eventoRComl.crComl = rComl.CRComl;
                                         eventoRComl.DtInc = DateTime.Now;
-                                        eventoRComl.idreiNFdeclaRacaoEventor2099 = r2099.idreiNFdeclaRacaoEventor2099;
-                                        eventoRComl.idreiNFdeclaRacaoEventor2099rComl = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rcoml(conexao).GeraSequencia();
+                                        eventoRComl.idReinfDeclaracaoEventoR2099 = r2099.idReinfDeclaracaoEventoR2099;
+                                        eventoRComl.idReinfDeclaracaoEventoR2099RComl = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rcoml(conexao).GeraSequencia();
                                         // decimal.Parse uses the current culture, so the
                                         // response's decimal separator must match it or the parse
                                         // fails and the transaction rolls back.
@@ -435,8 +435,8 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                         Reinf_Declaracao_Evento_R2099_Sumario_Rcprb eventoRCPRB = new Reinf_Declaracao_Evento_R2099_Sumario_Rcprb();
                                         eventoRCPRB.crcprb = rCPRB.CRCPRB;
                                         eventoRCPRB.DtInc = DateTime.Now;
-                                        eventoRCPRB.idreiNFdeclaRacaoEventor2099 = r2099.idreiNFdeclaRacaoEventor2099;
-                                        eventoRCPRB.idreiNFdeclaRacaoEventor2099rcprb = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rcprb(conexao).GeraSequencia();
+                                        eventoRCPRB.idReinfDeclaracaoEventoR2099 = r2099.idReinfDeclaracaoEventoR2099;
+                                        eventoRCPRB.idReinfDeclaracaoEventoR2099RCprb = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rcprb(conexao).GeraSequencia();
                                         eventoRCPRB.vlrcrcprb = decimal.Parse(rCPRB.vlrCRCPRB);
                                         eventoRCPRB.vlrcrcprbsusp = decimal.Parse(rCPRB.vlrCRCPRBSusp);
                                         new BLL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rcprb(conexao).Insert(eventoRCPRB);
@@ -449,15 +449,15 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                     {
                                         Reinf_Declaracao_Evento_R2099_Sumario_Rprest eventoRPrest = new Reinf_Declaracao_Evento_R2099_Sumario_Rprest();
                                         eventoRPrest.DtInc = DateTime.Now;
-                                        eventoRPrest.idreiNFdeclaRacaoEventor2099 = r2099.idreiNFdeclaRacaoEventor2099;
-                                        eventoRPrest.idreiNFdeclaRacaoEventor2099rPrest = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rprest(conexao).GeraSequencia();
+                                        eventoRPrest.idReinfDeclaracaoEventoR2099 = r2099.idReinfDeclaracaoEventoR2099;
+                                        eventoRPrest.idReinfDeclaracaoEventoR2099RPrest = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rprest(conexao).GeraSequencia();
                                         eventoRPrest.nrinscTomador = rPrest.nrInscTomador;
                                         eventoRPrest.TpinscTomador = rPrest.tpInscTomador;
                                         eventoRPrest.vlrTotalBaseret = decimal.Parse(rPrest.vlrTotalBaseRet);
                                         eventoRPrest.vlrTotalnretadic = decimal.Parse(rPrest.vlrTotalNRetAdic);
-                                        eventoRPrest.vlrTotalnreTprInc = decimal.Parse(rPrest.vlrTotalNRetPrinc);
+                                        eventoRPrest.vlrTotalNRetPrinc = decimal.Parse(rPrest.vlrTotalNRetPrinc);
                                         eventoRPrest.vlrTotalretadic = decimal.Parse(rPrest.vlrTotalRetAdic);
-                                        eventoRPrest.vlrTotalreTprInc = decimal.Parse(rPrest.vlrTotalRetPrinc);
+                                        eventoRPrest.vlrTotalRetPrinc = decimal.Parse(rPrest.vlrTotalRetPrinc);
                                         new BLL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rprest(conexao).Insert(eventoRPrest);
                                     }
                                 }
@@ -467,11 +467,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                     foreach (RetornoTotalizadorContribuinte.ReinfEvtTotalContribInfoTotalContribRRecRepAD rRecRepAD in conRetornoReinf.evtTotalContrib.infoTotalContrib.RRecRepAD)
                                     {
                                         Reinf_Declaracao_Evento_R2099_Sumario_Rrecrepad eventoRRecRepAD = new Reinf_Declaracao_Evento_R2099_Sumario_Rrecrepad();
-                                        eventoRRecRepAD.CnpjassoCdesp = rRecRepAD.cnpjAssocDesp;
+                                        eventoRRecRepAD.CnpjAssocDesp = rRecRepAD.cnpjAssocDesp;
                                         eventoRRecRepAD.crRecrepad = rRecRepAD.CRRecRepAD;
                                         eventoRRecRepAD.DtInc = DateTime.Now;
-                                        eventoRRecRepAD.idreiNFdeclaRacaoEventor2099 = r2099.idreiNFdeclaRacaoEventor2099;
-                                        eventoRRecRepAD.idreiNFdeclaRacaoEventor2099rRecrepad = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rrecrepad(conexao).GeraSequencia();
+                                        eventoRRecRepAD.idReinfDeclaracaoEventoR2099 = r2099.idReinfDeclaracaoEventoR2099;
+                                        eventoRRecRepAD.idReinfDeclaracaoEventoR2099RRecRepAD = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rrecrepad(conexao).GeraSequencia();
                                         eventoRRecRepAD.vlrcrRecrepad = decimal.Parse(rRecRepAD.vlrCRRecRepAD);
                                         eventoRRecRepAD.vlrcrRecrepadsusp = decimal.Parse(rRecRepAD.vlrCRRecRepADSusp);
                                         eventoRRecRepAD.vlrTotalrep = decimal.Parse(rRecRepAD.vlrTotalRep);
@@ -484,13 +484,13 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                     foreach (RetornoTotalizadorContribuinte.ReinfEvtTotalContribInfoTotalContribRTom rTom in conRetornoReinf.evtTotalContrib.infoTotalContrib.RTom)
                                     {
                                         Reinf_Declaracao_Evento_R2099_Sumario_Rtom eventoRTom = new Reinf_Declaracao_Evento_R2099_Sumario_Rtom();
-                                        eventoRTom.CnpjPrEstador = rTom.cnpjPrestador;
+                                        eventoRTom.CnpjPrestador = rTom.cnpjPrestador;
                                         eventoRTom.DtInc = DateTime.Now;
-                                        eventoRTom.idreiNFdeclaRacaoEventor2099 = r2099.idreiNFdeclaRacaoEventor2099;
+                                        eventoRTom.idReinfDeclaracaoEventoR2099 = r2099.idReinfDeclaracaoEventoR2099;
                                         // The parent row's key is generated before its insert
                                         // because the infoCRTom children below copy it as their
                                         // foreign key.
-                                        eventoRTom.idreiNFdeclaRacaoEventor2099rtom = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rtom(conexao).GeraSequencia();
+                                        eventoRTom.idReinfDeclaracaoEventoR2099RTom = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rtom(conexao).GeraSequencia();
                                         eventoRTom.vlrTotalBaseret = decimal.Parse(rTom.vlrTotalBaseRet);
                                         new BLL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rtom(conexao).Insert(eventoRTom);
 
@@ -503,8 +503,8 @@ namespace DrateVio.Virtual.Services.EFDReinf
                                                 eventoInfoRTom.DtInc = DateTime.Now;
                                                 // This links the child to the parent row inserted
                                                 // just above, so the parent insert must come first.
-                                                eventoInfoRTom.idreiNFdeclaRacaoEventor2099rtom = eventoRTom.idreiNFdeclaRacaoEventor2099rtom;
-                                                eventoInfoRTom.idreiNFdeclaRacaoEventor2099rtomiNFo = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rtom_Info(conexao).GeraSequencia();
+                                                eventoInfoRTom.idReinfDeclaracaoEventoR2099RTom = eventoRTom.idReinfDeclaracaoEventoR2099RTom;
+                                                eventoInfoRTom.idReinfDeclaracaoEventoR2099RTomInfo = new DAL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rtom_Info(conexao).GeraSequencia();
                                                 eventoInfoRTom.vlrCRTom = decimal.Parse(infoRTom.VlrCRTom);
                                                 eventoInfoRTom.vlrCRTomsusp = decimal.Parse(infoRTom.VlrCRTomSusp);
                                                 new BLL.Reinf.Reinf_Declaracao_Evento_R2099_Sumario_Rtom_Info(conexao).Insert(eventoInfoRTom);
@@ -668,11 +668,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
                         RetornoTotalizadorEvento.Reinf retornoEvento = Util.Xml.Deserialize<RetornoTotalizadorEvento.Reinf>(tArquivo.Any.OuterXml);
                         // Returned events are matched back by the event id inside the cached
                         // declaration. An id that matches nothing is skipped silently.
-                        Reinf_Declaracao_Evento documentoEvento = new BLL.Reinf.Reinf_Declaracao_Evento(conexao).SelectByIdEvento(reinf_Declaracao.idreiNFdeclaRacao, retornoEvento.evtTotal.infoRecEv.idEv);
+                        Reinf_Declaracao_Evento documentoEvento = new BLL.Reinf.Reinf_Declaracao_Evento(conexao).SelectByIdEvento(reinf_Declaracao.idReinfDeclaracao, retornoEvento.evtTotal.infoRecEv.idEv);
 
                         if (documentoEvento != null)
                         {
-                            DocumentoEletronicoLote_Documento documento = new BLL.DocumentoEletronicoLote_Documento(conexao).SelectByReinfEvento(lote.Grupo, lote.Empresa, lote.Uf, lote.TipoDocumento, lote.NumeroLote, documentoEvento.idreiNFdeclaRacaoEvento);
+                            DocumentoEletronicoLote_Documento documento = new BLL.DocumentoEletronicoLote_Documento(conexao).SelectByReinfEvento(lote.Grupo, lote.Empresa, lote.Uf, lote.TipoDocumento, lote.NumeroLote, documentoEvento.idReinfDeclaracaoEvento);
                             if (documento != null)
                             {
                                 // Earlier status is cleared so that an event with no occurrences
@@ -818,16 +818,16 @@ namespace DrateVio.Virtual.Services.EFDReinf
         private EnvioLoteEventos.TArquivoeReinf ProcessaR1000(Reinf_Declaracao declaracao, Reinf_Declaracao_Evento evento)
         {
             // Obtendo as informações do evento R1000 do evento
-            Reinf_Declaracao_Evento_R1000 r1000 = new BLL.Reinf.Reinf_Declaracao_Evento_R1000(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R1000 r1000 = new BLL.Reinf.Reinf_Declaracao_Evento_R1000(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (r1000 == null)
             {
-                throw new Exception(string.Format("Não há um evento R-1000 relacionado com o evento {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não há um evento R-1000 relacionado com o evento {0}.", evento.idReinfDeclaracaoEvento));
             }
 
             // The software house data is read from the row with key 1 and is required for
             // inclusion and alteration.
-            var aboutDrateVioShreiNF = new BLL.Aboutjetclass(conexao).Select(1);
-            if (aboutDrateVioShreiNF == null)
+            var aboutDrateVioShReinf = new BLL.Aboutjetclass(conexao).Select(1);
+            if (aboutDrateVioShReinf == null)
             {
                 throw new Exception("Não foi possível obter os dados da software house.");
             }
@@ -863,9 +863,9 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 }
                 inclusao.infoCadastro = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriInclusaoInfoCadastro();
                 inclusao.infoCadastro.classTrib = r1000.ClassificacaoTributaria.Trim();
-                inclusao.infoCadastro.indEscrituracao = uint.Parse(r1000.inDEscrituracao);
-                inclusao.infoCadastro.indDesoneracao = uint.Parse(r1000.inddesoneRacao);
-                inclusao.infoCadastro.indAcordoIsenMulta = uint.Parse(r1000.indaCordoisenMulta);
+                inclusao.infoCadastro.indEscrituracao = uint.Parse(r1000.indEscrituracao);
+                inclusao.infoCadastro.indDesoneracao = uint.Parse(r1000.indDesoneracao);
+                inclusao.infoCadastro.indAcordoIsenMulta = uint.Parse(r1000.indAcordoIsenMulta);
                 // The PJ situation is sent only for tpInsc 1. The Specified flag is what makes
                 // XmlSerializer emit this optional element.
                 if (inclusaoReinf.evtInfoContri.ideContri.tpInsc == 1)
@@ -886,11 +886,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 List<EvtInfoContribuinte.ReinfEvtInfoContriInfoContriInclusaoInfoCadastroSoftHouse> Listasofthouse = new List<EvtInfoContribuinte.ReinfEvtInfoContriInfoContriInclusaoInfoCadastroSoftHouse>();
                 EvtInfoContribuinte.ReinfEvtInfoContriInfoContriInclusaoInfoCadastroSoftHouse softhouse = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriInclusaoInfoCadastroSoftHouse();
                 // For inclusion, the software house CNPJ is reduced to digits only.
-                softhouse.cnpjSoftHouse = Regex.Replace(aboutDrateVioShreiNF.CnpjsoftwarehouSereiNF.Trim(), "[^0-9]", "");
-                softhouse.nmRazao = aboutDrateVioShreiNF.RazaoSocialshreiNF.Trim();
-                softhouse.nmCont = aboutDrateVioShreiNF.NomeContatoshreiNF.Trim();
-                softhouse.telefone = aboutDrateVioShreiNF.TelefoneContatoshreiNF.Trim();
-                softhouse.email = aboutDrateVioShreiNF.EmailContatoshreiNF.Trim();
+                softhouse.cnpjSoftHouse = Regex.Replace(aboutDrateVioShReinf.CnpjSoftwareHouseReinf.Trim(), "[^0-9]", "");
+                softhouse.nmRazao = aboutDrateVioShReinf.RazaoSocialShReinf.Trim();
+                softhouse.nmCont = aboutDrateVioShReinf.NomeContatoShReinf.Trim();
+                softhouse.telefone = aboutDrateVioShReinf.TelefoneContatoShReinf.Trim();
+                softhouse.email = aboutDrateVioShReinf.EmailContatoShReinf.Trim();
                 Listasofthouse.Add(softhouse);
                 // The schema takes a list of software houses. Exactly one is sent here.
                 inclusao.infoCadastro.softHouse = Listasofthouse.ToArray();
@@ -911,9 +911,9 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 }
                 alterar.infoCadastro = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastro();
                 alterar.infoCadastro.classTrib = r1000?.ClassificacaoTributaria?.Trim();
-                alterar.infoCadastro.indEscrituracao = uint.Parse(r1000?.inDEscrituracao?.Trim());
-                alterar.infoCadastro.indDesoneracao = uint.Parse(r1000?.inddesoneRacao?.Trim());
-                alterar.infoCadastro.indAcordoIsenMulta = uint.Parse(r1000?.indaCordoisenMulta?.Trim());
+                alterar.infoCadastro.indEscrituracao = uint.Parse(r1000?.indEscrituracao?.Trim());
+                alterar.infoCadastro.indDesoneracao = uint.Parse(r1000?.indDesoneracao?.Trim());
+                alterar.infoCadastro.indAcordoIsenMulta = uint.Parse(r1000?.indAcordoIsenMulta?.Trim());
                 if (inclusaoReinf.evtInfoContri.ideContri.tpInsc == 1)
                 {
                     alterar.infoCadastro.indSitPJ = (uint)r1000.Situacaopj;
@@ -931,11 +931,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 List<EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse> ListaSofthouse = new List<EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse>();
                 EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse softhouse = new EvtInfoContribuinte.ReinfEvtInfoContriInfoContriAlteracaoInfoCadastroSoftHouse();
                 // As for inclusion, the software house CNPJ is reduced to digits only.
-                softhouse.cnpjSoftHouse = Regex.Replace(aboutDrateVioShreiNF.CnpjsoftwarehouSereiNF.Trim(), "[^0-9]", "");
-                softhouse.nmRazao = aboutDrateVioShreiNF?.RazaoSocialshreiNF?.Trim();
-                softhouse.nmCont = aboutDrateVioShreiNF?.NomeContatoshreiNF?.Trim();
-                softhouse.telefone = aboutDrateVioShreiNF?.TelefoneContatoshreiNF?.Trim();
-                softhouse.email = aboutDrateVioShreiNF?.EmailContatoshreiNF?.Trim();
+                softhouse.cnpjSoftHouse = Regex.Replace(aboutDrateVioShReinf.CnpjSoftwareHouseReinf.Trim(), "[^0-9]", "");
+                softhouse.nmRazao = aboutDrateVioShReinf?.RazaoSocialShReinf?.Trim();
+                softhouse.nmCont = aboutDrateVioShReinf?.NomeContatoShReinf?.Trim();
+                softhouse.telefone = aboutDrateVioShReinf?.TelefoneContatoShReinf?.Trim();
+                softhouse.email = aboutDrateVioShReinf?.EmailContatoShReinf?.Trim();
                 ListaSofthouse.Add(softhouse);
                 alterar.infoCadastro.softHouse = ListaSofthouse.ToArray();
 
@@ -995,16 +995,16 @@ namespace DrateVio.Virtual.Services.EFDReinf
         private EnvioLoteEventos.TArquivoeReinf ProcessaR2010(Reinf_Declaracao declaracao, Reinf_Declaracao_Evento evento)
         {
             conexao.WriteLineLog("ProcessaR2020()", TipoMensagemLog.CarregaXML);
-            Reinf_Declaracao_Evento_R2010 r2010 = new BLL.Reinf.Reinf_Declaracao_Evento_R2010(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R2010 r2010 = new BLL.Reinf.Reinf_Declaracao_Evento_R2010(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (r2010 == null)
             {
-                throw new Exception(string.Format("Não foi possível obter os dados do evento 2010 com código {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não foi possível obter os dados do evento 2010 com código {0}.", evento.idReinfDeclaracaoEvento));
             }
 
-            List<Reinf_Declaracao_Evento_NFs> listaNotas = new BLL.Reinf.Reinf_Declaracao_Evento_NFs(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            List<Reinf_Declaracao_Evento_NFs> listaNotas = new BLL.Reinf.Reinf_Declaracao_Evento_NFs(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (listaNotas == null || listaNotas.Count() == 0)
             {
-                throw new Exception(string.Format("Não há notas fiscais vinculadas ao evento {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não há notas fiscais vinculadas ao evento {0}.", evento.idReinfDeclaracaoEvento));
             }
 
             EvtTomadorServicos.Reinf tomadorPrestadorReinf = new EvtTomadorServicos.Reinf();
@@ -1037,14 +1037,14 @@ namespace DrateVio.Virtual.Services.EFDReinf
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.indObra = byte.Parse(r2010.indObra.Trim());
 
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ = new EvtTomadorServicos.ReinfEvtServTomInfoServTomIdeEstabObraIdePrestServ();
-            tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.cnpjPrestador = r2010.CnpjPrEstador.Trim();
+            tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.cnpjPrestador = r2010.CnpjPrestador.Trim();
             // "#0.00" always writes two decimals, for example 1234.5 gives "1234.50" and null
             // gives "0.00". It uses the current culture's decimal separator.
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalBruto = r2010.vlrTotalBruto.GetValueOrDefault().ToString("#0.00");
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalBaseRet = r2010.vlrTotalBaseret.GetValueOrDefault().ToString("#0.00");
-            tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalRetPrinc = r2010.vlrTotalreTprInc.GetValueOrDefault().ToString("#0.00");
+            tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalRetPrinc = r2010.vlrTotalRetPrinc.GetValueOrDefault().ToString("#0.00");
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalRetAdic = r2010.vlrTotalretadic.GetValueOrDefault().ToString("#0.00");
-            tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalNRetPrinc = r2010.vlrTotalnreTprInc.GetValueOrDefault().ToString("#0.00");
+            tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalNRetPrinc = r2010.vlrTotalNRetPrinc.GetValueOrDefault().ToString("#0.00");
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.vlrTotalNRetAdic = r2010.vlrTotalnretadic.GetValueOrDefault().ToString("#0.00");
             tomadorPrestadorReinf.evtServTom.infoServTom.ideEstabObra.idePrestServ.indCPRB = byte.Parse(r2010.indcprb.Trim());
 
@@ -1060,7 +1060,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 tomaPrestaNFs.vlrBruto = r2010NFs.vlrBruto.GetValueOrDefault().ToString("#0.00");
                 tomaPrestaNFs.obs = r2010NFs.Obs?.Trim();
 
-                List<Reinf_Declaracao_Evento_NFs_TipoServico> tipoServicos = new BLL.Reinf.Reinf_Declaracao_Evento_NFs_TipoServico(conexao).SelectByNotaFiscal(r2010NFs.idreiNFdeclaRacaoEventoNFs);
+                List<Reinf_Declaracao_Evento_NFs_TipoServico> tipoServicos = new BLL.Reinf.Reinf_Declaracao_Evento_NFs_TipoServico(conexao).SelectByNotaFiscal(r2010NFs.idReinfDeclaracaoEventoNFs);
                 // Service types are optional per note. A note without them is sent with no
                 // infoTpServ.
                 if (tipoServicos != null && tipoServicos.Count > 0)
@@ -1073,7 +1073,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                         servicos.vlrBaseRet = tipoServico.vlrBaseret.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrRetencao = tipoServico.vlrRetencao.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrRetSub = tipoServico.vlrretsub.GetValueOrDefault().ToString("#0.00");
-                        servicos.vlrNRetPrinc = tipoServico.vlrnreTprInc.GetValueOrDefault().ToString("#0.00");
+                        servicos.vlrNRetPrinc = tipoServico.vlrNRetPrinc.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrServicos15 = tipoServico.vlrServicos15.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrServicos20 = tipoServico.vlrServicos20.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrServicos25 = tipoServico.vlrServicos25.GetValueOrDefault().ToString("#0.00");
@@ -1105,16 +1105,16 @@ namespace DrateVio.Virtual.Services.EFDReinf
         private EnvioLoteEventos.TArquivoeReinf ProcessaR2020(Reinf_Declaracao declaracao, Reinf_Declaracao_Evento evento)
         {
             conexao.WriteLineLog("ProcessaR2020()", TipoMensagemLog.CarregaXML);
-            Reinf_Declaracao_Evento_R2020 r2020 = new BLL.Reinf.Reinf_Declaracao_Evento_R2020(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R2020 r2020 = new BLL.Reinf.Reinf_Declaracao_Evento_R2020(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (r2020 == null)
             {
-                throw new Exception(string.Format("Não foi possível obter os dados do evento 2020 com o código {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não foi possível obter os dados do evento 2020 com o código {0}.", evento.idReinfDeclaracaoEvento));
             }
 
-            List<Reinf_Declaracao_Evento_NFs> listaNotas = new BLL.Reinf.Reinf_Declaracao_Evento_NFs(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            List<Reinf_Declaracao_Evento_NFs> listaNotas = new BLL.Reinf.Reinf_Declaracao_Evento_NFs(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (listaNotas == null || listaNotas.Count() == 0)
             {
-                throw new Exception(string.Format("Não há notas fiscais vinculadas ao evento {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não há notas fiscais vinculadas ao evento {0}.", evento.idReinfDeclaracaoEvento));
             }
 
             EvtPrestadorServicos.Reinf ptrbReinf = new EvtPrestadorServicos.Reinf();
@@ -1154,9 +1154,9 @@ namespace DrateVio.Virtual.Services.EFDReinf
             ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.indObra = byte.Parse(r2020.indObra.Trim());
             ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalBruto = r2020.vlrTotalBruto.GetValueOrDefault().ToString("#0.00");
             ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalBaseRet = r2020.vlrTotalBaseret.GetValueOrDefault().ToString("#0.00");
-            ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalRetPrinc = r2020.vlrTotalreTprInc.GetValueOrDefault().ToString("#0.00");
+            ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalRetPrinc = r2020.vlrTotalRetPrinc.GetValueOrDefault().ToString("#0.00");
             ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalRetAdic = r2020.vlrTotalretadic.GetValueOrDefault().ToString("#0.00");
-            ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalNRetPrinc = r2020.vlrTotalnreTprInc.GetValueOrDefault().ToString("#0.00");
+            ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalNRetPrinc = r2020.vlrTotalNRetPrinc.GetValueOrDefault().ToString("#0.00");
             ptrbReinf.evtServPrest.infoServPrest.ideEstabPrest.ideTomador.vlrTotalNRetAdic = r2020.vlrTotalnretadic.GetValueOrDefault().ToString("#0.00");
 
             List<EvtPrestadorServicos.ReinfEvtServPrestInfoServPrestIdeEstabPrestIdeTomadorNfs> ListaNotasR2020 = new List<EvtPrestadorServicos.ReinfEvtServPrestInfoServPrestIdeEstabPrestIdeTomadorNfs>();
@@ -1168,7 +1168,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 notasR2020.dtEmissaoNF = r2020NFs.DtEmissaoNF.Value;
                 notasR2020.vlrBruto = r2020NFs.vlrBruto.GetValueOrDefault().ToString("#0.00");
                 notasR2020.obs = r2020NFs.Obs?.Trim();
-                List<Reinf_Declaracao_Evento_NFs_TipoServico> tipoServicos = new BLL.Reinf.Reinf_Declaracao_Evento_NFs_TipoServico(conexao).SelectByNotaFiscal(r2020NFs.idreiNFdeclaRacaoEventoNFs);
+                List<Reinf_Declaracao_Evento_NFs_TipoServico> tipoServicos = new BLL.Reinf.Reinf_Declaracao_Evento_NFs_TipoServico(conexao).SelectByNotaFiscal(r2020NFs.idReinfDeclaracaoEventoNFs);
                 if (tipoServicos != null && tipoServicos.Count > 0)
                 {
                     List<EvtPrestadorServicos.ReinfEvtServPrestInfoServPrestIdeEstabPrestIdeTomadorNfsInfoTpServ> LISTA_EVENTO = new List<EvtPrestadorServicos.ReinfEvtServPrestInfoServPrestIdeEstabPrestIdeTomadorNfsInfoTpServ>();
@@ -1179,7 +1179,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                         servicos.vlrBaseRet = tipoServico.vlrBaseret.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrRetencao = tipoServico.vlrRetencao.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrRetSub = tipoServico.vlrretsub.GetValueOrDefault().ToString("#0.00");
-                        servicos.vlrNRetPrinc = tipoServico.vlrnreTprInc.GetValueOrDefault().ToString("#0.00");
+                        servicos.vlrNRetPrinc = tipoServico.vlrNRetPrinc.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrServicos15 = tipoServico.vlrServicos15.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrServicos20 = tipoServico.vlrServicos20.GetValueOrDefault().ToString("#0.00");
                         servicos.vlrServicos25 = tipoServico.vlrServicos25.GetValueOrDefault().ToString("#0.00");
@@ -1242,10 +1242,10 @@ namespace DrateVio.Virtual.Services.EFDReinf
         /// <param name="evento">Evento a ser processado</param>
         private EnvioLoteEventos.TArquivoeReinf ProcessaR2060(Reinf_Declaracao declaracao, Reinf_Declaracao_Evento evento)
         {
-            Reinf_Declaracao_Evento_R2060 r2060 = new BLL.Reinf.Reinf_Declaracao_Evento_R2060(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R2060 r2060 = new BLL.Reinf.Reinf_Declaracao_Evento_R2060(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (r2060 == null)
             {
-                throw new Exception(string.Format("Não foi possível obter os dados do evento 2060 com o código {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não foi possível obter os dados do evento 2060 com o código {0}.", evento.idReinfDeclaracaoEvento));
             }
 
             EvtInfoCPRB.Reinf ptrbReinf = new EvtInfoCPRB.Reinf();
@@ -1278,10 +1278,10 @@ namespace DrateVio.Virtual.Services.EFDReinf
             ptrbReinf.evtCPRB.infoCPRB.ideEstab.tpInscEstab = (uint)r2060.Tpinscestab;
             ptrbReinf.evtCPRB.infoCPRB.ideEstab.vlrCPApurTotal = r2060.vlrcpapurTotal.GetValueOrDefault().ToString("#0.00");
             ptrbReinf.evtCPRB.infoCPRB.ideEstab.vlrCPRBSuspTotal = r2060.vlrcprbsuspTotal.GetValueOrDefault().ToString("#0.00");
-            ptrbReinf.evtCPRB.infoCPRB.ideEstab.vlrRecBrutaTotal = r2060.vlrRecbrutATotal.GetValueOrDefault().ToString("#0.00");
+            ptrbReinf.evtCPRB.infoCPRB.ideEstab.vlrRecBrutaTotal = r2060.vlrRecBrutaTotal.GetValueOrDefault().ToString("#0.00");
 
             // The activity list is iterated directly, so a null list throws here.
-            List<Reinf_Declaracao_Evento_Atividade_Economica> ListaAtividadeEconomica = new BLL.Reinf.Reinf_Declaracao_Evento_Atividade_Economica(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            List<Reinf_Declaracao_Evento_Atividade_Economica> ListaAtividadeEconomica = new BLL.Reinf.Reinf_Declaracao_Evento_Atividade_Economica(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             List<EvtInfoCPRB.ReinfEvtCPRBInfoCPRBIdeEstabTipoCod> ListaRetAtividade = new List<EvtInfoCPRB.ReinfEvtCPRBInfoCPRBIdeEstabTipoCod>();
             foreach (Reinf_Declaracao_Evento_Atividade_Economica atividadeEconomica in ListaAtividadeEconomica)
             {
@@ -1293,7 +1293,7 @@ namespace DrateVio.Virtual.Services.EFDReinf
                 RetornaRetencao.vlrExcRecBruta = atividadeEconomica.vlrexcRecbruta.GetValueOrDefault().ToString("#0.00");
                 RetornaRetencao.vlrRecBrutaAtiv = atividadeEconomica.vlrRecbrutaAtividade.GetValueOrDefault().ToString("#0.00");
 
-                List<Reinf_Declaracao_Evento_Ajuste> ListaAjustes = new BLL.Reinf.Reinf_Declaracao_Evento_Ajuste(conexao).SelectByAtividadeEconomica(atividadeEconomica.idreiNFdeclaRacaoEventoAtividade);
+                List<Reinf_Declaracao_Evento_Ajuste> ListaAjustes = new BLL.Reinf.Reinf_Declaracao_Evento_Ajuste(conexao).SelectByAtividadeEconomica(atividadeEconomica.idReinfDeclaracaoEventoAtividade);
                 // Adjustments are optional per activity and are omitted when there are none.
                 if (ListaAjustes != null && ListaAjustes.Count > 0)
                 {
@@ -1377,10 +1377,10 @@ namespace DrateVio.Virtual.Services.EFDReinf
         /// <param name="evento">Evento a ser processado</param>
         private EnvioLoteEventos.TArquivoeReinf ProcessaR2099(Reinf_Declaracao declaracao, Reinf_Declaracao_Evento evento)
         {
-            Reinf_Declaracao_Evento_R2099 r2099 = new BLL.Reinf.Reinf_Declaracao_Evento_R2099(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R2099 r2099 = new BLL.Reinf.Reinf_Declaracao_Evento_R2099(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (r2099 == null)
             {
-                throw new Exception(string.Format("Não foi possível obter os dados do evento 2099 com o código {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não foi possível obter os dados do evento 2099 com o código {0}.", evento.idReinfDeclaracaoEvento));
             }
 
             EvtFechamento.Reinf r2099Fechamento = new EvtFechamento.Reinf();
@@ -1407,11 +1407,11 @@ namespace DrateVio.Virtual.Services.EFDReinf
             r2099Fechamento.evtFechaEvPer.infoFech.compSemMovto = r2099.ComSemmovto;
             // Each flag text is parsed ignoring case against the generated enum. A null or unknown
             // value throws and fails the lot.
-            r2099Fechamento.evtFechaEvPer.infoFech.evtAssDespRec = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRec)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRec), r2099.evtassdesPRec, true);
-            r2099Fechamento.evtFechaEvPer.infoFech.evtAssDespRep = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRep)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRep), r2099.evtassdesPrep, true);
+            r2099Fechamento.evtFechaEvPer.infoFech.evtAssDespRec = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRec)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRec), r2099.evtAssDespRec, true);
+            r2099Fechamento.evtFechaEvPer.infoFech.evtAssDespRep = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRep)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtAssDespRep), r2099.evtAssDespRep, true);
             r2099Fechamento.evtFechaEvPer.infoFech.evtComProd = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtComProd)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtComProd), r2099.evtComprod, true);
             r2099Fechamento.evtFechaEvPer.infoFech.evtCPRB = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtCPRB)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtCPRB), r2099.evtcprb, true);
-            r2099Fechamento.evtFechaEvPer.infoFech.evtPgtos = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtPgtos)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtPgtos), r2099.evTpgtos, true);
+            r2099Fechamento.evtFechaEvPer.infoFech.evtPgtos = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtPgtos)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtPgtos), r2099.evtPgtos, true);
             r2099Fechamento.evtFechaEvPer.infoFech.evtServPr = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtServPr)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtServPr), r2099.evtServpr, true);
             r2099Fechamento.evtFechaEvPer.infoFech.evtServTm = (EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtServTm)System.Enum.Parse(typeof(EvtFechamento.ReinfEvtFechaEvPerInfoFechEvtServTm), r2099.evtServtm, true);
 
@@ -1461,10 +1461,10 @@ namespace DrateVio.Virtual.Services.EFDReinf
         /// <param name="evento">Evento a ser processado</param>
         private EnvioLoteEventos.TArquivoeReinf ProcessaR9000(Reinf_Declaracao declaracao, Reinf_Declaracao_Evento evento)
         {
-            Reinf_Declaracao_Evento_R9000 r9000 = new BLL.Reinf.Reinf_Declaracao_Evento_R9000(conexao).SelectByEvento(evento.idreiNFdeclaRacaoEvento);
+            Reinf_Declaracao_Evento_R9000 r9000 = new BLL.Reinf.Reinf_Declaracao_Evento_R9000(conexao).SelectByEvento(evento.idReinfDeclaracaoEvento);
             if (r9000 == null)
             {
-                throw new Exception(string.Format("Não foi possível obter os dados do evento 9000 com o código {0}.", evento.idreiNFdeclaRacaoEvento));
+                throw new Exception(string.Format("Não foi possível obter os dados do evento 9000 com o código {0}.", evento.idReinfDeclaracaoEvento));
             }
 
             EvtExclusao.Reinf evtExclusao = new EvtExclusao.Reinf();

@@ -55,7 +55,7 @@ namespace DrateVio.Virtual.BLL.Reinf
 
         public void Update(Tipos.Reinf_Declaracao_Evento pEvento)
         {
-            Linhas.Atualizar(Conexao, "reinf_declaracao_evento", pEvento, "idreiNFdeclaRacaoEvento");
+            Linhas.Atualizar(Conexao, "reinf_declaracao_evento", pEvento, "idReinfDeclaracaoEvento");
         }
     }
 

@@ -7,7 +7,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao
     {
-        public long idreiNFdeclaRacao { get; set; }
+        public long idReinfDeclaracao { get; set; }
         public int TipoAmbiente { get; set; }
     }
 
@@ -16,7 +16,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento
     {
-        public long idreiNFdeclaRacaoEvento { get; set; }
+        public long idReinfDeclaracaoEvento { get; set; }
         public string idEvento { get; set; }
         public string TipoEvento { get; set; }
         public int TipoAmbiente { get; set; }
@@ -40,9 +40,9 @@ namespace DrateVio.Virtual.Types.Ixlanor
         public string perinivalid { get; set; }
         public string perFimvalid { get; set; }
         public string ClassificacaoTributaria { get; set; }
-        public string inDEscrituracao { get; set; }
-        public string inddesoneRacao { get; set; }
-        public string indaCordoisenMulta { get; set; }
+        public string indEscrituracao { get; set; }
+        public string indDesoneracao { get; set; }
+        public string indAcordoIsenMulta { get; set; }
         public int? Situacaopj { get; set; }
         public string Nomectt { get; set; }
         public string Cpfctt { get; set; }
@@ -59,7 +59,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
         public string Tpinscestab { get; set; }
         public string nrinscestab { get; set; }
         public string indObra { get; set; }
-        public string CnpjPrEstador { get; set; }
+        public string CnpjPrestador { get; set; }
         public string indcprb { get; set; }
     }
 
@@ -82,9 +82,9 @@ namespace DrateVio.Virtual.Types.Ixlanor
     {
         public decimal? vlrTotalBruto { get; set; }
         public decimal? vlrTotalBaseret { get; set; }
-        public decimal? vlrTotalreTprInc { get; set; }
+        public decimal? vlrTotalRetPrinc { get; set; }
         public decimal? vlrTotalretadic { get; set; }
-        public decimal? vlrTotalnreTprInc { get; set; }
+        public decimal? vlrTotalNRetPrinc { get; set; }
         public decimal? vlrTotalnretadic { get; set; }
     }
 
@@ -95,7 +95,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
     {
         public int? Tpinscestab { get; set; }
         public string nrinscestab { get; set; }
-        public decimal? vlrRecbrutATotal { get; set; }
+        public decimal? vlrRecBrutaTotal { get; set; }
         public decimal? vlrcpapurTotal { get; set; }
         public decimal? vlrcprbsuspTotal { get; set; }
     }
@@ -105,7 +105,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099
     {
-        public long idreiNFdeclaRacaoEventor2099 { get; set; }
+        public long idReinfDeclaracaoEventoR2099 { get; set; }
         public string Cpfresp { get; set; }
         public string Email { get; set; }
         public string nmresp { get; set; }
@@ -113,11 +113,11 @@ namespace DrateVio.Virtual.Types.Ixlanor
         public string ComSemmovto { get; set; }
         public string evtServtm { get; set; }
         public string evtServpr { get; set; }
-        public string evtassdesPRec { get; set; }
-        public string evtassdesPrep { get; set; }
+        public string evtAssDespRec { get; set; }
+        public string evtAssDespRep { get; set; }
         public string evtComprod { get; set; }
         public string evtcprb { get; set; }
-        public string evTpgtos { get; set; }
+        public string evtPgtos { get; set; }
     }
 
     /// <summary>
@@ -135,7 +135,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_NFs
     {
-        public long idreiNFdeclaRacaoEventoNFs { get; set; }
+        public long idReinfDeclaracaoEventoNFs { get; set; }
         public string Seriedocto { get; set; }
         public string numdocto { get; set; }
         public DateTime? DtEmissaoNF { get; set; }
@@ -152,7 +152,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
         public decimal? vlrBaseret { get; set; }
         public decimal? vlrRetencao { get; set; }
         public decimal? vlrretsub { get; set; }
-        public decimal? vlrnreTprInc { get; set; }
+        public decimal? vlrNRetPrinc { get; set; }
         public decimal? vlrServicos15 { get; set; }
         public decimal? vlrServicos20 { get; set; }
         public decimal? vlrServicos25 { get; set; }
@@ -165,7 +165,7 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_Atividade_Economica
     {
-        public long idreiNFdeclaRacaoEventoAtividade { get; set; }
+        public long idReinfDeclaracaoEventoAtividade { get; set; }
         public string codAtividadeEconomica { get; set; }
         public decimal? vlrRecbrutaAtividade { get; set; }
         public decimal? vlrexcRecbruta { get; set; }
@@ -191,8 +191,8 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099_Sumario_Rcoml
     {
-        public long idreiNFdeclaRacaoEventor2099rComl { get; set; }
-        public long idreiNFdeclaRacaoEventor2099 { get; set; }
+        public long idReinfDeclaracaoEventoR2099RComl { get; set; }
+        public long idReinfDeclaracaoEventoR2099 { get; set; }
         public string crComl { get; set; }
         public decimal vlrcrComl { get; set; }
         public decimal vlrcrComlsusp { get; set; }
@@ -204,8 +204,8 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099_Sumario_Rcprb
     {
-        public long idreiNFdeclaRacaoEventor2099rcprb { get; set; }
-        public long idreiNFdeclaRacaoEventor2099 { get; set; }
+        public long idReinfDeclaracaoEventoR2099RCprb { get; set; }
+        public long idReinfDeclaracaoEventoR2099 { get; set; }
         public string crcprb { get; set; }
         public decimal vlrcrcprb { get; set; }
         public decimal vlrcrcprbsusp { get; set; }
@@ -217,14 +217,14 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099_Sumario_Rprest
     {
-        public long idreiNFdeclaRacaoEventor2099rPrest { get; set; }
-        public long idreiNFdeclaRacaoEventor2099 { get; set; }
+        public long idReinfDeclaracaoEventoR2099RPrest { get; set; }
+        public long idReinfDeclaracaoEventoR2099 { get; set; }
         public int TpinscTomador { get; set; }
         public string nrinscTomador { get; set; }
         public decimal vlrTotalBaseret { get; set; }
-        public decimal vlrTotalreTprInc { get; set; }
+        public decimal vlrTotalRetPrinc { get; set; }
         public decimal vlrTotalretadic { get; set; }
-        public decimal vlrTotalnreTprInc { get; set; }
+        public decimal vlrTotalNRetPrinc { get; set; }
         public decimal vlrTotalnretadic { get; set; }
         public DateTime DtInc { get; set; }
     }
@@ -234,9 +234,9 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099_Sumario_Rrecrepad
     {
-        public long idreiNFdeclaRacaoEventor2099rRecrepad { get; set; }
-        public long idreiNFdeclaRacaoEventor2099 { get; set; }
-        public string CnpjassoCdesp { get; set; }
+        public long idReinfDeclaracaoEventoR2099RRecRepAD { get; set; }
+        public long idReinfDeclaracaoEventoR2099 { get; set; }
+        public string CnpjAssocDesp { get; set; }
         public string crRecrepad { get; set; }
         public decimal vlrcrRecrepad { get; set; }
         public decimal vlrcrRecrepadsusp { get; set; }
@@ -249,9 +249,9 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099_Sumario_Rtom
     {
-        public long idreiNFdeclaRacaoEventor2099rtom { get; set; }
-        public long idreiNFdeclaRacaoEventor2099 { get; set; }
-        public string CnpjPrEstador { get; set; }
+        public long idReinfDeclaracaoEventoR2099RTom { get; set; }
+        public long idReinfDeclaracaoEventoR2099 { get; set; }
+        public string CnpjPrestador { get; set; }
         public decimal vlrTotalBaseret { get; set; }
         public DateTime DtInc { get; set; }
     }
@@ -261,8 +261,8 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Reinf_Declaracao_Evento_R2099_Sumario_Rtom_Info
     {
-        public long idreiNFdeclaRacaoEventor2099rtomiNFo { get; set; }
-        public long idreiNFdeclaRacaoEventor2099rtom { get; set; }
+        public long idReinfDeclaracaoEventoR2099RTomInfo { get; set; }
+        public long idReinfDeclaracaoEventoR2099RTom { get; set; }
         public string CRTom { get; set; }
         public decimal vlrCRTom { get; set; }
         public decimal vlrCRTomsusp { get; set; }
@@ -274,10 +274,10 @@ namespace DrateVio.Virtual.Types.Ixlanor
     /// </summary>
     public class Aboutjetclass
     {
-        public string CnpjsoftwarehouSereiNF { get; set; }
-        public string RazaoSocialshreiNF { get; set; }
-        public string NomeContatoshreiNF { get; set; }
-        public string TelefoneContatoshreiNF { get; set; }
-        public string EmailContatoshreiNF { get; set; }
+        public string CnpjSoftwareHouseReinf { get; set; }
+        public string RazaoSocialShReinf { get; set; }
+        public string NomeContatoShReinf { get; set; }
+        public string TelefoneContatoShReinf { get; set; }
+        public string EmailContatoShReinf { get; set; }
     }
 }

@@ -147,13 +147,13 @@ namespace DrateVio.Virtual.Tests
         [Fact]
         public void VencimentoECodigoProduto()
         {
-            var p = new Gnre_Parametrizacao_Grupo_Empresa { iDTipoVencimentognre = 1, ValorTipoVencimentognre = 5 };
+            var p = new Gnre_Parametrizacao_Grupo_Empresa { IdTipoVencimentoGnre = 1, ValorTipoVencimentoGnre = 5 };
             Assert.Equal(DateTime.Today.AddDays(5), GnreServico.CalculaVencimentoGnre(p).Date);
-            p.iDTipoVencimentognre = 2;
-            p.ValorTipoVencimentognre = 31;
+            p.IdTipoVencimentoGnre = 2;
+            p.ValorTipoVencimentoGnre = 31;
             DateTime mes = DateTime.Today.AddMonths(1);
             Assert.Equal(new DateTime(mes.Year, mes.Month, DateTime.DaysInMonth(mes.Year, mes.Month)), GnreServico.CalculaVencimentoGnre(p));
-            p.ValorTipoVencimentognre = null;
+            p.ValorTipoVencimentoGnre = null;
             Assert.Equal(DateTime.Today, GnreServico.CalculaVencimentoGnre(p).Date);
             int g = Lote("PE");
             var cte = new BLL.Conhecimento(Banco.Conexao).Select(g, 1, 1, 1, 0, 1, g);

@@ -235,22 +235,22 @@ namespace DrateVio.Virtual.Services.Gnre
             // When neither due-date rule applies, either because the value is null or the type is
             // unrecognised, the due date stays at the current moment. Dates from this method keep
             // the current time of day, except in the month-day case, which gives midnight.
-            if (gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentognre != null &&
-                gnre_Parametrizacao_Grupo_Empresa.iDTipoVencimentognre == (int)Gnre_Parametrizacao_Grupo_Empresa.TIPO_VENCIMENTO_GNRE.DIASCORRIDOS)
+            if (gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentoGnre != null &&
+                gnre_Parametrizacao_Grupo_Empresa.IdTipoVencimentoGnre == (int)Gnre_Parametrizacao_Grupo_Empresa.TIPO_VENCIMENTO_GNRE.DIASCORRIDOS)
             {
                 // In the calendar-day rule a value of 0 means today, and a negative value gives a
                 // date in the past.
-                vencimento = DateTime.Now.AddDays((double)gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentognre);
+                vencimento = DateTime.Now.AddDays((double)gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentoGnre);
             }
-            else if (gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentognre != null &&
-                gnre_Parametrizacao_Grupo_Empresa.iDTipoVencimentognre == (int)Gnre_Parametrizacao_Grupo_Empresa.TIPO_VENCIMENTO_GNRE.DIASMES)
+            else if (gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentoGnre != null &&
+                gnre_Parametrizacao_Grupo_Empresa.IdTipoVencimentoGnre == (int)Gnre_Parametrizacao_Grupo_Empresa.TIPO_VENCIMENTO_GNRE.DIASMES)
             {
                 // Pushes the date into the next month before choosing the day. Taking the minimum
                 // with that month's length keeps a configured day such as 31 valid. For example, a
                 // value of 31 run on 15 January gives 28 or 29 February, and a value of 10 gives
                 // 10 February.
                 vencimento = DateTime.Now.AddMonths(1);
-                int dia = Math.Min((int)gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentognre,
+                int dia = Math.Min((int)gnre_Parametrizacao_Grupo_Empresa.ValorTipoVencimentoGnre,
                     DateTime.DaysInMonth(vencimento.Year, vencimento.Month));
                 vencimento = new DateTime(vencimento.Year, vencimento.Month, dia);
             }

@@ -122,7 +122,7 @@ namespace DrateVio.Virtual.BLL.Dratevioi
         {
             Linhas.Ler<Sequencia>(Conexao, "INSERT INTO gnre_transmissao_guia (id, idtransmissao, codigobarras, dtpagamento, mensagem, nossonumerosefaz, numerocontrole, valormora, valormulta, valorprincipal, valortotal, usuario, dtinc) " +
                 "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12) RETURNING id AS valor",
-                g.id, g.iDTransmissao, g.CodigoBarras, g.DTPagamento, g.Mensagem, g.NossoNumeroSEFAZ, g.NumeroControle, g.Valormora, g.ValorMulta, g.ValorprIncipal, g.ValorTotal, pUsuario, g.DtInc);
+                g.id, g.IdTransmissao, g.CodigoBarras, g.DTPagamento, g.Mensagem, g.NossoNumeroSEFAZ, g.NumeroControle, g.ValorMora, g.ValorMulta, g.ValorPrincipal, g.ValorTotal, pUsuario, g.DtInc);
         }
     }
 
@@ -140,7 +140,7 @@ namespace DrateVio.Virtual.BLL.Dratevioi
         {
             Linhas.Ler<Sequencia>(Conexao, "INSERT INTO gnre_transmissao_retorno (id, idtransmissao, codigomensagem, descricaomensagem, dtretorno, usuario, dtinc) " +
                 "VALUES (COALESCE(@p0, nextval('gnre_transmissao_retorno_id_seq')), @p1, @p2, @p3, @p4, @p5, COALESCE(@p6, now())) RETURNING id AS valor",
-                r.id == 0 ? (object)null : r.id, r.iDTransmissao, r.CodigoMensagem, r.DescricaoMensagem, r.DtRetorno, pUsuario, r.DtInc == DateTime.MinValue ? (object)null : r.DtInc);
+                r.id == 0 ? (object)null : r.id, r.IdTransmissao, r.CodigoMensagem, r.DescricaoMensagem, r.DtRetorno, pUsuario, r.DtInc == DateTime.MinValue ? (object)null : r.DtInc);
         }
     }
 

@@ -48,8 +48,8 @@ namespace DrateVio.Virtual.Types.Dratevioi
 
         public int? CodigoHistorico { get; set; }
         public int? Reduzido { get; set; }
-        public int iDTipoVencimentognre { get; set; }
-        public int? ValorTipoVencimentognre { get; set; }
+        public int IdTipoVencimentoGnre { get; set; }
+        public int? ValorTipoVencimentoGnre { get; set; }
     }
 
     /// <summary>
@@ -85,15 +85,15 @@ namespace DrateVio.Virtual.Types.Dratevioi
     public class Gnre_Transmissao_Guia
     {
         public long id { get; set; }
-        public long iDTransmissao { get; set; }
+        public long IdTransmissao { get; set; }
         public string CodigoBarras { get; set; }
         public DateTime? DTPagamento { get; set; }
         public string Mensagem { get; set; }
         public string NossoNumeroSEFAZ { get; set; }
         public int? NumeroControle { get; set; }
-        public decimal? Valormora { get; set; }
+        public decimal? ValorMora { get; set; }
         public decimal? ValorMulta { get; set; }
-        public decimal? ValorprIncipal { get; set; }
+        public decimal? ValorPrincipal { get; set; }
         public decimal? ValorTotal { get; set; }
         public DateTime DtInc { get; set; }
     }
@@ -104,7 +104,7 @@ namespace DrateVio.Virtual.Types.Dratevioi
     public class Gnre_Transmissao_Retorno
     {
         public long id { get; set; }
-        public long iDTransmissao { get; set; }
+        public long IdTransmissao { get; set; }
         public long CodigoMensagem { get; set; }
         public string DescricaoMensagem { get; set; }
         public DateTime DtRetorno { get; set; }

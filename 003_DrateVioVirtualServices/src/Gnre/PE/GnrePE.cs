@@ -242,7 +242,7 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
             gnre_Transmissao_Retorno.CodigoMensagem = long.Parse(codigoRetorno);
             gnre_Transmissao_Retorno.DescricaoMensagem = mensagemRetorno;
             gnre_Transmissao_Retorno.DtRetorno = DateTime.Now;
-            gnre_Transmissao_Retorno.iDTransmissao = gnre_transmissao.id;
+            gnre_Transmissao_Retorno.IdTransmissao = gnre_transmissao.id;
 
             new Virtual.BLL.Dratevioi.Gnre_Transmissao_Retorno(conexao).Insert(gnre_Transmissao_Retorno, documentoEletronicoLote.Usuario, gnre_transmissao.Grupo, gnre_transmissao.Empresa, conhecimento.Filial, conhecimento.Unidade);
         }
@@ -260,24 +260,24 @@ namespace DrateVio.Virtual.Services.Gnre.PE {
                 // Digits that do not form a valid date make the DateTime constructor throw.
                 var dtpagamento = new DateTime(int.Parse(dpagamento.Substring(4, 4)), int.Parse(dpagamento.Substring(2, 2)), int.Parse(dpagamento.Substring(0, 2)));
                 guia.DTPagamento = dtpagamento;
-                guia.iDTransmissao = gnre_transmissao.id;
+                guia.IdTransmissao = gnre_transmissao.id;
                 var nvl_atu_monetaria = linha.Substring(948, 15);
                 // Each amount has 15 digits with two implied decimals, and a comma is inserted
                 // before the last two. For example, "000000000123456" becomes "0000000001234,56",
                 // read with the pt-BR culture as 1234.56.
                 nvl_atu_monetaria = nvl_atu_monetaria.Substring(0, 13) + "," + nvl_atu_monetaria.Substring(13, 2);
-                guia.Valormora = decimal.Parse(nvl_atu_monetaria, new System.Globalization.CultureInfo("pt-BR"));
+                guia.ValorMora = decimal.Parse(nvl_atu_monetaria, new System.Globalization.CultureInfo("pt-BR"));
                 var vlr_multa = linha.Substring(963, 15);
                 vlr_multa = vlr_multa.Substring(0, 13) + "," + vlr_multa.Substring(13, 2);
                 guia.ValorMulta = decimal.Parse(vlr_multa, new System.Globalization.CultureInfo("pt-BR"));
                 var vlr_principal = linha.Substring(918, 15);
                 vlr_principal = vlr_principal.Substring(0, 13) + "," + vlr_principal.Substring(13, 2);
-                guia.ValorprIncipal = decimal.Parse(vlr_principal, new System.Globalization.CultureInfo("pt-BR"));
+                guia.ValorPrincipal = decimal.Parse(vlr_principal, new System.Globalization.CultureInfo("pt-BR"));
                 // The lot number must be present, because .Value throws on null.
                 guia.NumeroControle = (int)gnre_transmissao.NumeroLote.Value;
                 // A missing component counts as 0 in the total. For example, principal 100.00,
                 // fine 2.00 and interest 0.50 give 102.50.
-                guia.ValorTotal = guia.Valormora.GetValueOrDefault() + guia.ValorMulta.GetValueOrDefault() + guia.ValorprIncipal.GetValueOrDefault();
+                guia.ValorTotal = guia.ValorMora.GetValueOrDefault() + guia.ValorMulta.GetValueOrDefault() + guia.ValorPrincipal.GetValueOrDefault();
                 guia.id = new Virtual.BLL.Dratevioi.Gnre_Transmissao_Guia(conexao).GeraSequencia();
                 guia.DtInc = DateTime.Now;
                 new Virtual.BLL.Dratevioi.Gnre_Transmissao_Guia(conexao).Insert(guia, documentoEletronicoLote.Usuario, gnre_transmissao.Grupo, gnre_transmissao.Empresa, conhecimento.Filial, conhecimento.Unidade);

@@ -143,7 +143,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                             gnreRetorno.CodigoBarras = documentosRetorno.ListaCodigoBarra;
                             // The service returns the payment date day first, as it was sent.
                             gnreRetorno.DTPagamento = DateTime.Parse(documentosRetorno.DataPagamento, new System.Globalization.CultureInfo("pt-BR"));
-                            gnreRetorno.iDTransmissao = gnre_transmissao.id;
+                            gnreRetorno.IdTransmissao = gnre_transmissao.id;
                             gnreRetorno.Mensagem = documentosRetorno.MsgInsercao;
                             gnreRetorno.NossoNumeroSEFAZ = documentosRetorno.NossoNumeroSEFAZ;
 
@@ -153,9 +153,9 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                                 // This parses the control number sent as the batch number in
                                 // GeraItemDocumento.
                                 gnreRetorno.NumeroControle = int.Parse(itemPagamentoRetorno.NumControleContribuinte);
-                                gnreRetorno.Valormora = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSMora);
+                                gnreRetorno.ValorMora = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSMora);
                                 gnreRetorno.ValorMulta = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSMulta);
-                                gnreRetorno.ValorprIncipal = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSPrincipal);
+                                gnreRetorno.ValorPrincipal = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSPrincipal);
                                 gnreRetorno.ValorTotal = documentosRetorno.ItensRetorno.Sum(i => (decimal?)i.ValorICMSTotal);
                             }
 
@@ -225,7 +225,7 @@ namespace DrateVio.Virtual.Services.Gnre.RJ
                             gnreRetorno.DescricaoMensagem = falha.Mensagem;
                             gnreRetorno.DtInc = DateTime.Now;
                             gnreRetorno.DtRetorno = DateTime.Now;
-                            gnreRetorno.iDTransmissao = gnre_transmissao.id;
+                            gnreRetorno.IdTransmissao = gnre_transmissao.id;
                             gnreRetorno.id = new Gnre_Transmissao_Retorno_BLL(conexao).GeraSequencia();
 
                             new Gnre_Transmissao_Retorno_BLL(conexao).Insert(gnreRetorno, documentoEletronicoLote.Usuario, gnre_transmissao.Grupo, gnre_transmissao.Empresa, conhecimento.Filial, conhecimento.Unidade);

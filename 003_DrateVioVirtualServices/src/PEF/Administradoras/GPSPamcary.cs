@@ -998,10 +998,10 @@ namespace DrateVio.Virtual.Services.PEF.Administradoras
             var roterizacao = new GPS.Pedagio(avaConnection);
             try
             {
-                var findRntgc = roterizacao.GerarConsultarRNTRC(pGrupo, pEmpresa, pFilial, pUnidade, pCodigoCadastro);
+                var findRntrc = roterizacao.GerarConsultarRNTRC(pGrupo, pEmpresa, pFilial, pUnidade, pCodigoCadastro);
                 using (var pamcard = new Pamcard(avaConnection, TipoIntegracao.PEF, pGrupo, pEmpresa, pFilial, pUnidade, 1))
                 {
-                    var retornoPamcard = pamcard.TransmiteArquivoPEF(pGrupo, pEmpresa, findRntgc, DRATEVIOPEFTypes.GPSPamcary.Enums.Context.FindRNTRC, true);
+                    var retornoPamcard = pamcard.TransmiteArquivoPEF(pGrupo, pEmpresa, findRntrc, DRATEVIOPEFTypes.GPSPamcary.Enums.Context.FindRNTRC, true);
 
                     pamcard.SaveXmlPEF(DRATEVIOPEFTypes.GPSPamcary.Enums.Context.FindRNTRC, "FindRNTRC" + Convert.ToString(pCodigoCadastro), retornoPamcard.ArquivoEnvio, retornoPamcard.ArquivoRetorno);
 
